@@ -1,0 +1,5 @@
+// Stand-in (UnityEngine): skeleton types of this area.
+namespace UnityEngine
+{
+    public class GUIStyle { }
+}

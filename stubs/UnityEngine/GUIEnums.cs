@@ -1,0 +1,5 @@
+// Stand-in (Unity): text styles.
+namespace UnityEngine
+{
+    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+}
