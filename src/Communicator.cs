@@ -393,10 +393,10 @@ namespace Daltarex
                     EndSession("They walked off.");
                     return;
                 }
-                double dist = (partner.WorldPos - vessel.GetWorldPos3D()).magnitude;
+                double gap = (partner.WorldPos - vessel.GetWorldPos3D()).magnitude;
                 // Once started, a conversation is held up to holdRange, which is separate from the
                 // range needed to start one.
-                if (dist > lang.holdRange)
+                if (gap > lang.holdRange)
                 {
                     EndSession("Too far away - the conversation is lost.");
                     return;

@@ -738,7 +738,7 @@ namespace Daltarex
             }
             // Gives up at 1.2× alert distance rather than at alert distance, so it doesn't flicker
             // at the edge.
-            if ((state == CreatureState.Alert || state == CreatureState.Approach) && (!threat || dist > def.alertDistance * 1.2))
+            if ((state == CreatureState.Alert || state == CreatureState.Approach || state == CreatureState.Chase) && (!threat || dist > def.alertDistance * 1.2))
                 state = CreatureState.Wander;
 
             switch (state)
@@ -754,6 +754,7 @@ namespace Daltarex
                     targetHeading = bearing;
                     targetSpeed = 0;
                     break;
+                case CreatureState.Chase:
                 case CreatureState.Approach:
                     // The flank angle grows from 0 at fleeDistance to 45°. With flee 10, alert 50
                     // and dist 35 it is (25/50)×45 = 22.5°.

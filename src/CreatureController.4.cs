@@ -432,7 +432,7 @@ namespace Daltarex
             // A sleep schedule overrides daylight when the creature has one.
             bool night = def.sleep != null ? IsSleepTime() : !Geo.IsDaylight(body, lat, lon);
 
-            if (dmode == DMode.Rest) StartRoutine(night);
+            if (dmode == DMode.Start) StartRoutine(night);
             if (dBreathT > 0)
             {
                 dBreathT -= dt;

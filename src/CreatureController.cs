@@ -376,7 +376,7 @@ namespace Daltarex
             // Seafloor kinds never leap, and a leap cannot start during another action or
             // cooldown.
             if (L == null || leapCooldown > 0f || InAction || def.seafloor) return;
-            leapGround = def.habitat == Habitat.Land
+            leapGround = def.habitat == Habitat.Ground
                          || (def.habitat == Habitat.Flyer && !airborne);
             if (!leapGround && def.habitat != Habitat.Water
                             && def.habitat != Habitat.Underwater)

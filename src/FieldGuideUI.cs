@@ -595,7 +595,7 @@ namespace Daltarex
             if (!string.IsNullOrEmpty(l.scientificName)) GUILayout.Label(l.scientificName, italic);
             GUILayout.Label("<b>Lineage:</b> " + LineageText(l.parentClade, scen), small);
             GUILayout.Label(string.Format("<b>Habitat:</b> {0}   <b>Active:</b> {1}\n<b>Temperament:</b> {2}   <b>Size:</b> {3:0.#} m",
-                l.habitat, l.activeTime == XenoLifeform.ActiveTime.Any ? "day & night" : l.activeTime.ToString(), l.temperament, l.size), small);
+                l.habitat, l.activeTime == ActivityTime.Any ? "day & night" : l.activeTime.ToString(), l.temperament, l.size), small);
             if (l.biomes.Length > 0) GUILayout.Label("<b>Range:</b> " + string.Join(", ", RangeNames(l)), small);
             if (l.adultDef != null) GUILayout.Label("<b>" + (string.IsNullOrEmpty(l.lifeStage) ? "Juvenile form" : l.lifeStage) + " of:</b> " + (scen.IsDiscovered(l.adultDef) ? l.adultDef.displayName : "an adult form not yet observed"), small);
             foreach (var j in l.juveniles) GUILayout.Label("<b>" + (string.IsNullOrEmpty(j.lifeStage) ? "Juvenile" : j.lifeStage) + ":</b> " + (scen.IsDiscovered(j) ? j.displayName : "not yet observed"), small);

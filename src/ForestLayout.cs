@@ -1705,7 +1705,7 @@ namespace Daltarex
                 if (Dist(x, z, pond[0], pond[1]) > BasinRAt(pond, a) - 1.2) continue;
                 props.Add(new ForestInstance
                 {
-                    kind = (int)ForestProp.Leaf, variant = rng.Next(2), x = (float)x, z = (float)z,
+                    kind = (int)ForestProp.Lily, variant = rng.Next(2), x = (float)x, z = (float)z,
                     y = (float)(pond[2] + .01), scale = (float)(.6 + rng.NextDouble() * .7), yaw = (float)(rng.NextDouble() * 360)
                 });
             }

@@ -60,6 +60,21 @@ namespace Daltarex
             return null;
         }
 
+        // The nearest built lair on the vessel's body within maxDist metres of it, or null.
+        public LairInstance NearestLoaded(Vessel v, double maxDist)
+        {
+            if (v == null) return null;
+            LairInstance best = null;
+            double bestD = maxDist * maxDist;
+            foreach (LairInstance li in live.Values)
+            {
+                if (li == null || li.body != v.mainBody) continue;
+                double n, e;
+                Geo.Delta(li.body, li.lat, li.lon, v.latitude, v.longitude, out n, out e);
+                if (n * n + e * e <= bestD) { bestD = n * n + e * e; best = li; }
+            }
+            return best;
+        }
         private void OnDestroy()
         {
             foreach (LairInstance li in live.Values) if (li != null) Destroy(li.gameObject);

@@ -24,7 +24,7 @@ namespace Daltarex
         /// Every XENO_BDA_TARGETS node is read in turn, so later nodes override earlier ones.
         /// MaxTargets ends up within 0–32.
         /// </summary>
-        static void ReadSettings() { foreach (var n in XenoDatabase.configs("XENO_BDA_TARGETS")) { n.TryGetValue("maxTargets", ref MaxTargets); n.TryGetValue("range", ref Range); n.TryGetValue("gpsRange", ref GpsRange); n.TryGetValue("gpsMinSize", ref GpsMinSize); } MaxTargets = Mathf.Clamp(MaxTargets, 0, 32); }
+        static void ReadSettings() { foreach (var n in GameDatabase.Instance.GetConfigNodes("XENO_BDA_TARGETS")) { n.TryGetValue("maxTargets", ref MaxTargets); n.TryGetValue("range", ref Range); n.TryGetValue("gpsRange", ref GpsRange); n.TryGetValue("gpsMinSize", ref GpsMinSize); } MaxTargets = Mathf.Clamp(MaxTargets, 0, 32); }
         public static int MaxTargets = 8; public static float Range = 6000f, GpsRange = 40000f, GpsMinSize = 25f;
 
         static readonly Dictionary<Guid, Proxy> byVessel = new Dictionary<Guid, Proxy>();

@@ -83,7 +83,7 @@ namespace Daltarex
         {
             if (r == null) return false;
             int n = r.Count(trigger, body);
-            if (trigger == XenoAchievement.LifeformObserved && percent > 0)
+            if (trigger == XenoAchievement.Discover && percent > 0)
             {
                 int pool = body.Length > 0 ? XenoDatabase.Lifeforms.Values.Count(l => string.Equals(l.body, body, StringComparison.OrdinalIgnoreCase))
                                            : XenoDatabase.Lifeforms.Count;

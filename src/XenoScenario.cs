@@ -325,7 +325,7 @@ namespace Daltarex
             if (days <= t.zooDays) return;
             t.zooDays = days;
 
-            var ev = NewEvent(XenoAchievement.Keepership, "Xenozoo", FlightGlobals.GetHomeBodyName(),
+            var ev = NewEvent(XenoAchievement.ZooKeeping, "Xenozoo", FlightGlobals.GetHomeBodyName(),
                 new List<ProtoCrewMember> { k });
             ev.newToSave = true;
             XenoEvents.Fire(ev);
@@ -699,9 +699,9 @@ namespace Daltarex
                 score += XenoTrade.EvidenceFor(c.name);
                 cladeScore[c.name] = score;
                 // A score of 0 or less is Hidden, reaching the threshold is Revealed, and anything
-                // between is Partial. A threshold of 0 or below is treated as 1. With a threshold
-                // of 5, a score of 3 is Partial and 5 or more is Revealed.
-                RevealState s = score <= 0 ? RevealState.Hidden : score >= Math.Max(1, c.revealThreshold) ? RevealState.Revealed : RevealState.Partial;
+                // between is Hinted. A threshold of 0 or below is treated as 1. With a threshold
+                // of 5, a score of 3 is Hinted and 5 or more is Revealed.
+                RevealState s = score <= 0 ? RevealState.Hidden : score >= Math.Max(1, c.revealThreshold) ? RevealState.Revealed : RevealState.Hinted;
                 cladeState[c.name] = s;
             }
 
@@ -717,7 +717,7 @@ namespace Daltarex
                 if (p.targetCladeDef != null && CladeState(p.targetCladeDef) == RevealState.Revealed) score++;
                 foreach (string mid in p.microbeEvidence) if (MicrobeBridge.IsDiscovered(mid)) score++;
                 panScore[p.name] = score;
-                panState[p.name] = score <= 0 ? RevealState.Hidden : score >= Math.Max(1, p.revealThreshold) ? RevealState.Revealed : RevealState.Partial;
+                panState[p.name] = score <= 0 ? RevealState.Hidden : score >= Math.Max(1, p.revealThreshold) ? RevealState.Revealed : RevealState.Hinted;
             }
 
             if (announceNew)

@@ -49,6 +49,9 @@ namespace Daltarex
         Spent,
         Grab,
         Hold,
+        Run,
+        Walk,
+        Chase,
     }
 
     public enum EmitWhen

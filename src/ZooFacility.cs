@@ -473,7 +473,7 @@ namespace Daltarex
                     {
                         b.Ground(ts, e, ZooMat.Solid(ZooMat.Grass), e.floor, 0.08f);
                         if (!e.Terrace) b.Fence(ts, e, Mathf.Max(1.3f, e.height), 4f,
-                                                ZooMat.Solid(ZooMat.Wood), ZooMat.Solid(ZooMat.Wood));
+                                                ZooMat.Solid(ZooMat.Wood), ZooMat.Solid(ZooMat.Wood), true);
                         var mid = e.Middle;
                         float offz = e.Wedge ? (e.outerRadius - e.innerRadius) * 0.25f : Mathf.Min(e.width, e.length) * 0.3f;
                         b.Box(ts, "trough", mid.x + offz, e.floor + 0.35f, mid.y + offz * 0.6f, 2.4f, 0.7f, 0.8f,
@@ -753,7 +753,7 @@ namespace Daltarex
             var rail = ZooMat.Solid(new Color(0.94f, 0.93f, 0.9f));
             foreach (var p in ZooBuilder.Outline(e, 0.35f))
                 b.Box(t, "picket", p.x, 0.45f, p.z, 0.09f, 0.9f, 0.09f, rail, false);
-            b.Fence(t, e, 0.95f, 2.4f, rail, rail);
+            b.Fence(t, e, 0.95f, 2.4f, rail, rail, true);
             // Barn
             float bx = e.x + e.width * 0.25f, bz = e.z + e.length * 0.28f;
             var red = ZooMat.Solid(new Color(0.62f, 0.16f, 0.12f));

@@ -93,7 +93,7 @@ namespace Daltarex
         /// only while every call that draws from rng stays in the same order. Adding or removing a
         /// draw shifts everything placed after it.
         /// </summary>
-        readonly Random rng = new Random(4242);
+        readonly System.Random rng = new System.Random(4242);
         readonly ZooBuilder B;
         readonly ZooFacilityDef f;
         readonly ZooSite site;

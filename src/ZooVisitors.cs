@@ -459,7 +459,8 @@ namespace Daltarex
         void NextRound(Visitor v)
         {
             var stop = stops[rng.Next(stops.Count)];
-            var sign = new Vector2(stop.x, stop.y), animal = new Vector2(stop.z, stop.w);
+            var sign = new Vector2(stop.x, stop.y);
+            var animal = new Vector2(stop.z, stop.w);
             var inward = (animal - sign).normalized;
             var side = new Vector2(inward.y, -inward.x) * (rng.NextDouble() < 0.5 ? -2.6f : 2.6f);
             // The keeper stands 2.6 m to one side of the sign and 0.8 m towards the animal, and

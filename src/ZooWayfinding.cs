@@ -237,7 +237,7 @@ namespace Daltarex
             var teal = new Color(0.14f, 0.30f, 0.23f);
 
             // header
-            ZooPanelPainter.Rect(c, 0f, 0.885f, 1.6f, 0.115f, teal);
+            ZooPanelPainter.Rect(c, 0f, 0.885f, 1.6f, 0.115f, teal, 0.9f);
             ZooPanelPainter.Text(c, "<b>" + f.title.ToUpperInvariant() + "</b>",
                 0.04f, 0.975f, 0.050f, new Color(0.97f, 0.94f, 0.84f), 1.1f, false, FontStyle.Normal, 1);
             ZooPanelPainter.Text(c, "VISITOR MAP", 1.56f, 0.968f, 0.030f,
