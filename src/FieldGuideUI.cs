@@ -610,6 +610,8 @@ namespace Daltarex
                     rec.discoveredBy, string.IsNullOrEmpty(rec.firstBiome) ? "" : " in " + rec.firstBiome, KSPUtil.PrintDateCompact(rec.firstSeenUT, true, false), rec.observations), small);
                 if (scen.IsAnalysed(l)) GUILayout.Label("<color=#9FE0B0>Lab-analysed: tissue sampled and sequenced.</color>", small);
             }
+            LanguageUI.Draw(l, wrap, small);
+            ZooFieldGuide.Draw(l, scen, wrap, small, header);
         }
 
         /// <summary>Renders one diet entry — a lifeform or a microbe name. Microbes go through
