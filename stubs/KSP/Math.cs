@@ -66,6 +66,13 @@ public struct Vector3d : IEquatable<Vector3d>
     public static Vector3d operator *(Vector3d a, double d) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static Vector3d operator *(double d, Vector3d a) => new Vector3d(a.x * d, a.y * d, a.z * d);
     public static Vector3d operator /(Vector3d a, double d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+    public static Vector3d operator *(Vector3d a, float d) => new Vector3d(a.x * d, a.y * d, a.z * d);
+    public static Vector3d operator *(float d, Vector3d a) => new Vector3d(a.x * d, a.y * d, a.z * d);
+    public static Vector3d operator /(Vector3d a, float d) => new Vector3d(a.x / d, a.y / d, a.z / d);
+    public static bool operator ==(Vector3d a, Vector3 b) => a == (Vector3d)b;
+    public static bool operator !=(Vector3d a, Vector3 b) => !(a == (Vector3d)b);
+    public static bool operator ==(Vector3 a, Vector3d b) => (Vector3d)a == b;
+    public static bool operator !=(Vector3 a, Vector3d b) => !((Vector3d)a == b);
     public static bool operator ==(Vector3d a, Vector3d b) => (a - b).sqrMagnitude < 1e-22;
     public static bool operator !=(Vector3d a, Vector3d b) => !(a == b);
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
