@@ -17,11 +17,11 @@ namespace UnityEngine
     public class Object
     {
         static int nextId = 1;
-        readonly int instanceId;
+        int instanceId;
         string objName = "";
         internal bool destroyed, destroyQueued, dontDestroy;
 
-        public Object() { instanceId = nextId++; }
+        public Object() { instanceId = System.Threading.Interlocked.Increment(ref nextId); }
 
         public virtual string name { get { return objName; } set { objName = value ?? ""; } }
         public HideFlags hideFlags { get; set; }
@@ -125,7 +125,7 @@ namespace UnityEngine
         internal Object CloneShallow() { var c = (Object)MemberwiseClone(); c.SetFreshId(); return c; }
         void SetFreshId()
         {
-            typeof(Object).GetField("instanceId", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(this, nextId++);
+            instanceId = System.Threading.Interlocked.Increment(ref nextId);
             destroyed = false; destroyQueued = false; dontDestroy = false;
         }
     }

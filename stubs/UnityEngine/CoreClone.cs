@@ -93,6 +93,7 @@ namespace UnityEngine
             if (typeof(Delegate).IsAssignableFrom(t)) return false;
             if (t.IsArray) t = t.GetElementType();
             else if (t.IsGenericType && t.GetGenericTypeDefinition() == typeof(List<>)) t = t.GetGenericArguments()[0];
+            if (t.IsGenericType && !t.IsValueType) return false;
             return t.IsPrimitive || t.IsEnum || t == typeof(string) || typeof(Object).IsAssignableFrom(t) || t.IsValueType
                 || t.IsSerializable;
         }

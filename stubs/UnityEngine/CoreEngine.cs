@@ -15,7 +15,7 @@ namespace UnityEngine
         static readonly List<Coroutine> routines = new List<Coroutine>();
         static readonly List<Inv> invokes = new List<Inv>();
         static readonly List<KeyValuePair<Object, float>> destroyQueue = new List<KeyValuePair<Object, float>>();
-        static readonly Dictionary<string, MethodInfo> methodCache = new Dictionary<string, MethodInfo>();
+        static readonly Dictionary<(Type, string, bool), MethodInfo> methodCache = new Dictionary<(Type, string, bool), MethodInfo>();
         static Action<float> physicsSimulate;
         static Action guiBegin, guiEnd;
         static bool hooksLooked;
@@ -43,7 +43,7 @@ namespace UnityEngine
             RunInvokes();
             int frame = Time.frameCount;
             ResumeRoutines(c => c.waitFrame < frame && (c.waitFor == null
-                || (c.waitFor is WaitForSeconds && Time.time >= c.resumeAt)
+                || (c.waitFor is WaitForSeconds && Time.time >= c.resumeAt - 1e-5f)
                 || (c.waitFor is Coroutine other && other.done)));
             foreach (var mb in behaviours.ToArray()) if (mb.started && mb.isActiveAndEnabled) Call(mb, "LateUpdate", null, false);
             guiBegin?.Invoke();
@@ -144,10 +144,10 @@ namespace UnityEngine
         // ---- messages ----
         static MethodInfo FindMethod(Type type, string name, bool withArg)
         {
-            string key = type.AssemblyQualifiedName + ":" + name + ":" + withArg;
+            var key = (type, name, withArg);
             if (methodCache.TryGetValue(key, out var mi)) return mi;
             const BindingFlags f = BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly;
-            MethodInfo any = null;
+            MethodInfo none = null;
             for (var t = type; t != null && mi == null; t = t.BaseType)
                 foreach (var m in t.GetMethods(f))
                 {
@@ -155,9 +155,9 @@ namespace UnityEngine
                     int n = m.GetParameters().Length;
                     if (n == 0 && !withArg) { mi = m; break; }
                     if (n == 1 && withArg) { mi = m; break; }
-                    if (n <= 1 && any == null) any = m;
+                    if (n == 0 && none == null) none = m;
                 }
-            mi = mi ?? any;
+            mi = mi ?? (withArg ? none : null);
             methodCache[key] = mi;
             return mi;
         }
@@ -173,7 +173,7 @@ namespace UnityEngine
 
         internal static object CallReturn(object target, string name, object arg)
         {
-            var m = FindMethod(target.GetType(), name, arg != null);
+            var m = FindMethod(target.GetType(), name, arg != null) ?? FindMethod(target.GetType(), name, arg == null);
             return m == null ? null : Invoke(target, m, arg);
         }
 
@@ -236,7 +236,12 @@ namespace UnityEngine
             }
         }
 
-        static void Finish(Coroutine c) { c.done = true; c.stack.Clear(); routines.Remove(c); }
+        static void Finish(Coroutine c)
+        {
+            c.done = true; c.stack.Clear(); routines.Remove(c);
+            foreach (var w in routines.ToArray())
+                if (!w.done && w.waitFor == c && !w.owner.destroyed && w.owner.go.activeInHierarchy) Advance(w);
+        }
 
         static void ResumeRoutines(Predicate<Coroutine> ready)
         {
@@ -385,11 +390,6 @@ namespace UnityEngine
             if (b != null) guiBegin = (Action)Delegate.CreateDelegate(typeof(Action), b);
             if (e != null) guiEnd = (Action)Delegate.CreateDelegate(typeof(Action), e);
         }
-    }
-
-    static class PrimitiveMeshes
-    {
-        internal static void Attach(GameObject go, PrimitiveType type) { }
     }
 
     public static class Time
