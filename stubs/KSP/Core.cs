@@ -262,7 +262,7 @@ public class ConfigNode
                     int eq = seg.IndexOf('=');
                     if (eq >= 0)
                     {
-                        stack.Peek().values.Add(new Value(seg.Substring(0, eq).Trim(), seg.Substring(eq + 1).Trim()));
+                        stack.Peek().values.Add(new Value(seg.Substring(0, eq).Trim(), seg.Substring(eq + 1).Trim().Replace("\\n", "\n")));
                         pending = null;
                     }
                     else pending = seg;

@@ -143,11 +143,11 @@ public class GameDatabase
         if (textures.TryGetValue(url, out t)) return t;
         string p = FindFile(url, TexExt);
         if (p == null) return null;
-        t = null; // PENDING U-RENDER: new Texture2D(2, 2) { name = url }
-        if (t == null) return null;
+        t = new Texture2D(2, 2);
+        t.name = url;
         string ext = Path.GetExtension(p).ToLowerInvariant();
         if (ext == ".png" || ext == ".jpg" || ext == ".jpeg")
-            try { /* PENDING U-RENDER: ImageConversion.LoadImage(t, File.ReadAllBytes(p)); */ } catch { }
+            try { ImageConversion.LoadImage(t, File.ReadAllBytes(p)); } catch { }
         textures[url] = t;
         return t;
     }

@@ -28,6 +28,8 @@ public static class GameHost
         string root = Path.GetDirectoryName(dirs[0].TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
         KSPUtil.ApplicationRootPath = root.EndsWith(Path.DirectorySeparatorChar.ToString()) ? root : root + Path.DirectorySeparatorChar;
 
+        EngineHost.Reset();
+        TimingManager.Reset();
         HighLogic.CurrentGame = null;
         HighLogic.ResetAddons();
         ScreenMessages.Clear();
@@ -72,7 +74,7 @@ public static class GameHost
     public static void Frame()
     {
         if (HighLogic.CurrentGame != null && HighLogic.LoadedSceneIsGame)
-            Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + FrameTime * TimeWarp.CurrentRate);
+            Planetarium.SetUniversalTime(Planetarium.GetUniversalTime() + 0.02 * TimeWarp.CurrentRate);
         EngineHost.Step(FrameTime);
     }
 

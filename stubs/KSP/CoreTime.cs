@@ -65,6 +65,8 @@ public class TimingManager : MonoBehaviour
         Ensure();
     }
 
+    public static void Reset() { fixedUpdate.Clear(); update.Clear(); driver = null; }
+
     public static void FixedUpdateAdd(TimingStage stage, Callback c) { Add(fixedUpdate, stage, c); }
     public static void FixedUpdateRemove(TimingStage stage, Callback c) { List<Callback> l; if (fixedUpdate.TryGetValue(stage, out l)) l.Remove(c); }
     public static void UpdateAdd(TimingStage stage, Callback c) { Add(update, stage, c); }
