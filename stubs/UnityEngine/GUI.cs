@@ -13,14 +13,14 @@ namespace UnityEngine
             get => current ?? (current = defaultSkin ?? (defaultSkin = new GUISkin { name = "default" }));
             set => current = value;
         }
-        public static Color color = default(Color) /*DEP white*/;
+        public static Color color = new Color(1f, 1f, 1f, 1f);
         public static bool enabled = true;
         public static bool changed;
 
         internal static void ResetState()
         {
             current = null;
-            color = default(Color) /*DEP white*/;
+            color = new Color(1f, 1f, 1f, 1f);
             enabled = true;
             changed = false;
         }
@@ -55,8 +55,8 @@ namespace UnityEngine
         {
             foreach (var o in options ?? new GUILayoutOption[0])
             {
-                //DEP if (o.kind == GUILayoutOption.Kind.Width) screenRect.width = o.value;
-                //DEP else if (o.kind == GUILayoutOption.Kind.Height) screenRect.height = o.value;
+                if (o.kind == GUILayoutOption.Kind.Width) screenRect.width = o.value;
+                else if (o.kind == GUILayoutOption.Kind.Height) screenRect.height = o.value;
             }
             GUIHost.Line("== " + GUIHost.Plain(text) + " ==");
             bool wasEnabled = GUI.enabled;
@@ -101,7 +101,7 @@ namespace UnityEngine
         // No real layout: every control gets a rect of its asked size (default 100 x 20) at the origin.
         static Rect last;
 
-        internal static void Reset() { last = default(Rect) /*DEP*/; }
+        internal static void Reset() { last = new Rect(0f, 0f, 0f, 0f); }
 
         internal static Rect Place(GUILayoutOption[] options, float width = 100f, float height = 20f)
         {
@@ -111,7 +111,7 @@ namespace UnityEngine
                 else if (o.kind == GUILayoutOption.Kind.Height) height = o.value;
                 else if (o.kind == GUILayoutOption.Kind.MinHeight && height < o.value) height = o.value;
             }
-            return last = default(Rect) /*DEP*/;
+            return last = new Rect(0f, 0f, width, height);
         }
 
         public static Rect GetRect(float width, float height, params GUILayoutOption[] options) => Place(options, width, height);

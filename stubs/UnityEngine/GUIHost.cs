@@ -38,8 +38,8 @@ namespace UnityEngine
             GUI.ResetState();
             GUILayoutUtility.Reset();
             var e = new Event { type = EventType.Repaint };
-            //DEP var m = Input.mousePosition;
-            //DEP e.mousePosition = new Vector2(m.x, Screen.height - m.y);
+            var m = Input.mousePosition;
+            e.mousePosition = new Vector2(m.x, Screen.height - m.y);
             Event.current = e;
         }
 

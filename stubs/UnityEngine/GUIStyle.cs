@@ -3,7 +3,7 @@ namespace UnityEngine
 {
     public class GUIStyleState
     {
-        public Color textColor = default(Color) /*DEP white*/;
+        public Color textColor = new Color(1f, 1f, 1f, 1f);
         public Texture2D background;
     }
 
