@@ -40,7 +40,7 @@ namespace UnityEngine
             float ts;
             if (RaySphere(o, d, a, R, max, out ts) && ts < t) t = ts;
             if (RaySphere(o, d, b, R, max, out ts) && ts < t) t = ts;
-            return t <= max;
+            return !float.IsPositiveInfinity(t) && t <= max;
         }
 
         // Ray against a box centred at the origin with half extents h, in the box's own frame.
@@ -86,7 +86,7 @@ namespace UnityEngine
                         if (RayCapsule(o, d, a, b, r, max, out tt) && tt < t) t = tt;
                     }
             }
-            return t <= max;
+            return !float.IsPositiveInfinity(t) && t <= max;
         }
 
         // Ray (r = 0) or swept sphere against a triangle. One-sided (front = clockwise as seen, Unity's
@@ -119,7 +119,7 @@ namespace UnityEngine
             if (RayCapsule(o, d, a, b, r, max, out te) && te < t) t = te;
             if (RayCapsule(o, d, b, c, r, max, out te) && te < t) t = te;
             if (RayCapsule(o, d, c, a, r, max, out te) && te < t) t = te;
-            if (t > max) return false;
+            if (float.IsPositiveInfinity(t) || t > max) return false;
             Vector3 at = o + d * t;
             n = (at - ClosestOnTriangle(at, a, b, c)).normalized;
             return true;
