@@ -129,6 +129,12 @@ namespace UnityEngine
                 foreach (var e in (IList)v) l.Add(Convert(e, map));
                 return l;
             }
+            if (v is IDictionary d && v.GetType().IsGenericType && v.GetType().GetGenericTypeDefinition() == typeof(Dictionary<,>))
+            {
+                var nd = (IDictionary)Activator.CreateInstance(v.GetType());
+                foreach (DictionaryEntry e in d) nd[e.Key] = Convert(e.Value, map);
+                return nd;
+            }
             return v;
         }
     }
