@@ -72,9 +72,8 @@ namespace UnityEngine
             foreach (var c in src.components)
             {
                 if (c is Transform || c.destroyed) continue;
-                Component n;
-                if (c is MonoBehaviour) n = (Component)Activator.CreateInstance(c.GetType(), true);
-                else n = (Component)c.CloneShallow();
+                // constructed afresh (constructors may register the component, e.g. colliders), then the fields are copied
+                var n = (Component)Activator.CreateInstance(c.GetType(), true);
                 n.go = g;
                 if (n is MonoBehaviour nm) { nm.awoken = nm.started = nm.onEnableCalled = false; }
                 g.components.Add(n);
@@ -105,7 +104,6 @@ namespace UnityEngine
                 foreach (var f in t.GetFields(F))
                 {
                     if (f.IsLiteral || (serializedOnly && !Serialized(f))) continue;
-                    if (!serializedOnly && f.IsInitOnly && !(f.FieldType.IsArray || IsList(f.FieldType))) continue;
                     f.SetValue(dst, Convert(f.GetValue(src), map));
                 }
         }
