@@ -414,8 +414,13 @@ namespace UnityEngine
     [RequireComponent(typeof(MeshRenderer))]
     public sealed class TextMesh : Component
     {
-        public string text { get; set; } = "Hello World";
-        public Font font { get; set; }
+        // The mesh renderer comes with the text ([RequireComponent]); until AddComponent honours that,
+        // setting the text or font adds it.
+        void Ensure() { var g = gameObject; if (!ReferenceEquals(g, null) && g.GetComponent<MeshRenderer>() == null) g.AddComponent<MeshRenderer>(); }
+        string txt = "Hello World";
+        Font fnt;
+        public string text { get { return txt; } set { Ensure(); txt = value; } }
+        public Font font { get { return fnt; } set { Ensure(); fnt = value; } }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public float characterSize { get; set; } = 1f;

@@ -193,7 +193,7 @@ namespace UnityEngine
             public bool enabled { get; set; }
             public ParticleSystemCollisionType type { get; set; } = ParticleSystemCollisionType.Planes;
             public ParticleSystemCollisionMode mode { get; set; } = ParticleSystemCollisionMode.Collision3D;
-            public int collidesWith { get; set; } = -1;   // a layer mask
+            public LayerMask collidesWith { get; set; } = -1;
             public ParticleSystemCollisionQuality quality { get; set; } = ParticleSystemCollisionQuality.High;
             public MinMaxCurve dampen { get; set; } = 0f;
             public MinMaxCurve bounce { get; set; } = 1f;
@@ -215,9 +215,13 @@ namespace UnityEngine
         readonly TextureSheetAnimationModule sheetM = new TextureSheetAnimationModule();
         readonly CollisionModule collisionM = new CollisionModule();
 
-        public MainModule main { get { return mainM; } }
-        public EmissionModule emission { get { return emissionM; } }
-        public ShapeModule shape { get { return shapeM; } }
+        // The renderer comes with the system ([RequireComponent]); until AddComponent honours that, the
+        // first use of the system adds it.
+        void Ensure() { var g = gameObject; if (!ReferenceEquals(g, null) && g.GetComponent<ParticleSystemRenderer>() == null) g.AddComponent<ParticleSystemRenderer>(); }
+
+        public MainModule main { get { Ensure(); return mainM; } }
+        public EmissionModule emission { get { Ensure(); return emissionM; } }
+        public ShapeModule shape { get { Ensure(); return shapeM; } }
         public ColorOverLifetimeModule colorOverLifetime { get { return colM; } }
         public SizeOverLifetimeModule sizeOverLifetime { get { return sizeM; } }
         public RotationOverLifetimeModule rotationOverLifetime { get { return rotM; } }
@@ -244,6 +248,7 @@ namespace UnityEngine
 
         ParticleSystem[] Family(bool withChildren)
         {
+            Ensure();
             return withChildren ? GetComponentsInChildren<ParticleSystem>(true) : new[] { this };
         }
         public void Play() { Play(true); }
@@ -270,6 +275,7 @@ namespace UnityEngine
         }
         public void Emit(int count)
         {
+            Ensure();
             if (count <= 0) return;
             emitted += count;
             this.count = Math.Min(Math.Max(0, mainM.maxParticles), this.count + count);
