@@ -171,10 +171,10 @@ public static class WorldSystem
         if (h < -60) return "Water";
         if (h < 25) return "Shores";
         if (Math.Abs(lat) > 70) return "IceCaps";
-        if (h > 1800) return "Mountains";
-        if (h > 900) return "Highlands";
+        if (h > 3800) return "Mountains";
+        if (h > 2000) return "Highlands";
         if (Math.Abs(lat) > 50) return "Tundra";
-        if (Math.Abs(lat) < 25 && Math.Sin(3 * lon * Math.PI / 180 + 1) > 0.6) return "Deserts";
+        if (Math.Abs(lat) < 25 && Math.Sin(3 * lon * Math.PI / 180 + 4) > 0.6) return "Deserts";
         return "Grasslands";
     }
 
