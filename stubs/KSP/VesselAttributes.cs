@@ -10,6 +10,7 @@ public class KSPAddon : Attribute
         /// <summary>Every game scene that the app launcher lists: space centre, flight, tracking station, editor.</summary>
         AllGameScenes = -5,
         FlightAndKSC = -3,
+        Instantly = -2,
         EveryScene = -1,
         MainMenu = 2,
         SpaceCentre = 5,
