@@ -4,8 +4,10 @@ using UnityEngine;
 
 public static class WorldSystem
 {
-    // Kerbin's centre sits so that its surface at latitude 0, longitude 0 is the world origin.
-    public static readonly Vector3d KerbinCentre = new Vector3d(-600000, 0, 0);
+    // The launch site (the space centre's coordinates): Kerbin's centre sits so that sea level there is the world
+    // origin, where floats are most precise, and Kerbin's terrain is turned so the site is low land by the sea.
+    public const double SiteLatitude = -0.0972, SiteLongitude = -74.5577;
+    public static readonly Vector3d KerbinCentre = Centre(600000, SiteLatitude, SiteLongitude);
     public const double SunDistance = 13599840256;
 
     static readonly double[] KerbinTerms = {
@@ -60,17 +62,17 @@ public static class WorldSystem
         Sun.Instance = sun.GetComponent<Sun>();
 
         CelestialBody kerbin = Body("Kerbin", sun, KerbinCentre, 600000, 3.5316e12, 21549.425, 21600, 1000000,
-            KerbinTerms, 250, true, true, 101.325);
+            TurnLongitude(KerbinTerms, -SiteLongitude), 250, true, true, 101.325);
         kerbin.isHomeWorld = true; kerbin.atmosphereDepth = 70000;
         sun.positionFunc = () => SunPosition(kerbin);
         sun.transform.position = (Vector3)sun.position;
         Biomes(kerbin, KerbinBiome, "Water", "Shores", "Grasslands", "Highlands", "Mountains", "Deserts", "Tundra", "IceCaps");
 
-        CelestialBody mun = Body("Mun", kerbin, new Vector3d(0, 0, 2000000), 200000, 6.5138398e10, 138984.38, 141115.4, 600000,
+        CelestialBody mun = Body("Mun", kerbin, new Vector3d(0, 2000000, 0), 200000, 6.5138398e10, 138984.38, 141115.4, 600000,
             MunTerms, 0, false, false, 0);
         Biomes(mun, MunBiome, "Midlands", "Highlands", "Lowlands", "Poles");
 
-        CelestialBody laythe = Body("Laythe", sun, new Vector3d(0, 0, -2500000), 500000, 1.962e12, 52980.879, 53007.7, 800000,
+        CelestialBody laythe = Body("Laythe", sun, new Vector3d(0, -2500000, 0), 500000, 1.962e12, 52980.879, 53007.7, 800000,
             LaytheTerms, -300, true, true, 60.795);
         laythe.atmosphereDepth = 50000;
         Biomes(laythe, LaytheBiome, "Water", "Shallows", "Dunes", "Peaks", "Poles");
@@ -83,8 +85,9 @@ public static class WorldSystem
         UnityEngine.Object.DontDestroyOnLoad(camGo);
         camGo.tag = "MainCamera";
         Camera cam = camGo.AddComponent<Camera>();
-        camGo.transform.position = new Vector3(90, -25, 0);   // above Kerbin's lat 0 / lon 0, a little south
-        camGo.transform.rotation = Quaternion.LookRotation(new Vector3(-0.3f, 1, 0), new Vector3(1, 0, 0));
+        Vector3 up = kerbin.GetSurfaceNVector(SiteLatitude, SiteLongitude);   // above the site, a little south
+        camGo.transform.position = (Vector3)kerbin.GetWorldSurfacePosition(SiteLatitude - 0.0025, SiteLongitude, 90);
+        camGo.transform.rotation = Quaternion.LookRotation(Vector3.ProjectOnPlane(new Vector3(0, 1, 0), up) - up * 0.3f, up);
         FlightCamera fc = camGo.AddComponent<FlightCamera>();
         fc.mainCamera = cam;
         FlightCamera.fetch = fc;
@@ -92,13 +95,28 @@ public static class WorldSystem
         Physics.terrainRaycaster = TerrainRay;
     }
 
-    // The sun circles the home body's axis once a solar day, westward; at UT 0 it stands 45 deg east of longitude 0.
+    // The sun circles the home body's axis once a solar day, westward; at UT 0 it stands 45 deg east of the site.
     static Vector3d SunPosition(CelestialBody home)
     {
         double ut = Planetarium.GetUniversalTime();
-        double lon = 45.0 - 360.0 * ut / home.solarDayLength;
+        double lon = SiteLongitude + 45.0 - 360.0 * ut / home.solarDayLength;
         Vector3d n = home.GetRelSurfaceNVector(0, lon), c = home.position;
         return new Vector3d(c.x + n.x * SunDistance, c.y + n.y * SunDistance, c.z + n.z * SunDistance);
+    }
+
+    static Vector3d Centre(double radius, double lat, double lon)
+    {
+        double la = lat * Math.PI / 180, lo = lon * Math.PI / 180;
+        return new Vector3d(-radius * Math.Cos(la) * Math.Cos(lo), -radius * Math.Sin(la), -radius * Math.Cos(la) * Math.Sin(lo));
+    }
+
+    // The same height field turned about the pole: h'(lat, lon) = h(lat, lon + deg).
+    static double[] TurnLongitude(double[] terms, double deg)
+    {
+        double c = Math.Cos(deg * Math.PI / 180), s = Math.Sin(deg * Math.PI / 180);
+        var t = (double[])terms.Clone();
+        for (int i = 0; i < t.Length; i += 5) { t[i] = terms[i] * c + terms[i + 2] * s; t[i + 2] = -terms[i] * s + terms[i + 2] * c; }
+        return t;
     }
 
     static CelestialBody Body(string name, CelestialBody parent, Vector3d centre, double radius, double gm, double rot,
