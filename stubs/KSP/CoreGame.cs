@@ -21,7 +21,7 @@ public class Game
     public Modes Mode = Modes.CAREER;
     public GameScenes startScene = GameScenes.SPACECENTER;
     public FlightState flightState = new FlightState();
-    public object CrewRoster;
+    public KerbalRoster CrewRoster;
     /// The saved nodes of the scenario modules (SCENARIO, with name = the module's class name), kept across scenes.
     public List<ConfigNode> scenarios = new List<ConfigNode>();
 
@@ -95,20 +95,24 @@ public class Game
 /// Where the game meets vessels and crew (K-VESSEL's ProtoVessel and KerbalRoster) when it saves and loads.
 public static class GamePersistence
 {
-    public static ProtoVessel VesselFromNode(ConfigNode node, Game game) { return null; /* PENDING K-VESSEL: new ProtoVessel(node, game) */ }
+    public static ProtoVessel VesselFromNode(ConfigNode node, Game game) { return new ProtoVessel(node, game); }
 
     public static void SaveVessels(Game game, ConfigNode flightState)
     {
+        VesselHost.RefreshAll();
+        Vessel active = FlightGlobals.ActiveVessel;
+        if (active != null && active.protoVessel != null) game.flightState.activeVesselIdx = game.flightState.protoVessels.IndexOf(active.protoVessel);
+        flightState.SetValue("activeVessel", game.flightState.activeVesselIdx);
         foreach (ProtoVessel pv in game.flightState.protoVessels)
         {
             if (pv == null) continue;
-            // PENDING K-VESSEL: pv.Save(flightState.AddNode("VESSEL"));
+            pv.Save(flightState.AddNode("VESSEL"));
         }
     }
 
-    public static object NewRoster(Game game) { return null; }
-    public static void SaveRoster(object roster, ConfigNode node) { }
-    public static object LoadRoster(ConfigNode node, Game game) { return null; }
+    public static KerbalRoster NewRoster(Game game) { return KerbalRoster.GenerateInitialCrewRoster(); }
+    public static void SaveRoster(KerbalRoster roster, ConfigNode node) { roster.Save(node); }
+    public static KerbalRoster LoadRoster(ConfigNode node, Game game) { return new KerbalRoster(node); }
 
     /// Writes the current game to a file (the game's cfg syntax); fires onGameStateSave with the GAME node first.
     public static string SaveGame(string file)
@@ -233,7 +237,14 @@ public static class HighLogic
         }
     }
 
-    public static void ResetAddons() { onceCreated.Clear(); }
+    /// Host: back to the loading scene with no game and no add-on created yet.
+    public static void BeginLoading()
+    {
+        onceCreated.Clear();
+        CurrentGame = null;
+        LoadedScene = GameScenes.LOADING;
+        KSP.UI.Screens.ApplicationLauncher.Teardown();
+    }
 
     // ---- scenarios ----
     public static IEnumerable<Type> ScenarioTypes()
@@ -282,6 +293,12 @@ public static class HighLogic
     {
         GameEvents.onGameSceneLoadRequested.Fire(scene);
         SaveScenarios();
+        if (CurrentGame != null)
+        {
+            Vessel active = FlightGlobals.ActiveVessel;
+            if (active != null && active.protoVessel != null) CurrentGame.flightState.activeVesselIdx = CurrentGame.flightState.protoVessels.IndexOf(active.protoVessel);
+        }
+        VesselHost.OnSceneLeaving(LoadedScene);
         KSP.UI.Screens.ApplicationLauncher.Teardown();
         InputLockManager.ClearControlLocks();
         PopupDialog.OnSceneChange();
@@ -290,8 +307,17 @@ public static class HighLogic
         EngineHost.ClearScene();
         LoadedScene = scene;
         Console.WriteLine("[Game] scene " + scene);
+        if (scene != GameScenes.LOADING && scene != GameScenes.MAINMENU)
+        {
+            FlightGlobals.CreateSystem();
+            if (Planetarium.fetch.Sun == null) Planetarium.fetch.Sun = FlightGlobals.GetBodyByName("Sun") ?? FlightGlobals.Bodies.FirstOrDefault();
+            if (Planetarium.fetch.Home == null) Planetarium.fetch.Home = FlightGlobals.GetHomeBody();
+            // The space centre's site (the coordinates the mod itself falls back to).
+            if (SpaceCenter.Instance == null) SpaceCenter.Instance = new SpaceCenter { Latitude = -0.0972, Longitude = -74.5577 };
+        }
         GameHost.BeforeSceneObjects?.Invoke(scene);
         CreateScenarios(scene);
+        VesselHost.OnSceneObjects(scene);
         CreateAddons(scene);
         GameHost.Frame();
         GameEvents.onLevelWasLoaded.Fire(scene);

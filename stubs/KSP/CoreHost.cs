@@ -30,8 +30,7 @@ public static class GameHost
 
         EngineHost.Reset();
         TimingManager.Reset();
-        HighLogic.CurrentGame = null;
-        HighLogic.ResetAddons();
+        HighLogic.BeginLoading();
         ScreenMessages.Clear();
         KSP.UI.Screens.MessageSystem.Reset();
         PopupDialog.ClearAll();
@@ -50,7 +49,7 @@ public static class GameHost
         HighLogic.CreateAddons(GameScenes.LOADING);
         Frame();
         Frame();
-        // PENDING K-VESSEL: PartLoader.CompileAll();
+        PartLoader.CompileAll();
         HighLogic.LoadScene(GameScenes.MAINMENU);
     }
 

@@ -73,7 +73,10 @@ public class ScreenMessages
         if (!showing) active.Add(msg);
         string line = ShownText.Line(msg.message);
         string key = Regex.Replace(line, "[0-9.,%:]+", "#");
-        if (line.Length > 0 && (!showing || key != msg.printed))
+        // The same words already on screen (posted again as a new message) are not printed twice.
+        bool twin = !showing && active.Exists(m => m != msg && m.printed != null && ShownText.Line(m.message) == line);
+        if (twin) msg.printed = key;
+        if (line.Length > 0 && !twin && (!showing || key != msg.printed))
         {
             msg.printed = key;
             Shown.Add(line);
