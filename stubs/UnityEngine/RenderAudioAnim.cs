@@ -71,9 +71,11 @@ namespace UnityEngine
 
     public sealed class AnimationState
     {
-        internal AnimationState(AnimationClip clip, string name)
+        internal int owner;   // instance id of the Animation it belongs to
+        internal AnimationState Copy(int newOwner) { var c = (AnimationState)MemberwiseClone(); c.owner = newOwner; return c; }
+        internal AnimationState(AnimationClip clip, string name, int owner)
         {
-            this.clip = clip; this.name = name;
+            this.clip = clip; this.name = name; this.owner = owner;
             wrapMode = clip != null ? clip.wrapMode : WrapMode.Default;
         }
         public AnimationClip clip { get; private set; }
@@ -91,7 +93,17 @@ namespace UnityEngine
 
     public sealed class Animation : Behaviour, IEnumerable
     {
-        readonly List<AnimationState> states = new List<AnimationState>();
+        List<AnimationState> list = new List<AnimationState>();
+        // The states of this component; a copy made by Instantiate takes copies of the original's states.
+        List<AnimationState> states
+        {
+            get
+            {
+                int id = GetInstanceID();
+                if (list.Count > 0 && list[0].owner != id) list = list.ConvertAll(s => s.Copy(id));
+                return list;
+            }
+        }
         public AnimationClip clip { get; set; }
         public bool playAutomatically { get; set; } = true;
         public AnimationCullingType cullingType { get; set; } = AnimationCullingType.AlwaysAnimate;
@@ -113,7 +125,7 @@ namespace UnityEngine
         {
             if (clip == null || string.IsNullOrEmpty(newName)) return;
             RemoveClip(newName);
-            states.Add(new AnimationState(clip, newName));
+            states.Add(new AnimationState(clip, newName, GetInstanceID()));
             if (this.clip == null) this.clip = clip;
         }
         public void RemoveClip(string clipName) { states.RemoveAll(s => s.name == clipName); }

@@ -364,7 +364,9 @@ namespace UnityEngine
         public Font() { name = ""; }
         public Font(string name) { this.name = name ?? ""; }
 
+#pragma warning disable 0067
         public static event Action<Font> textureRebuilt;
+#pragma warning restore 0067
         public int fontSize { get; set; } = 16;
         public int lineHeight { get { return (int)Math.Round(fontSize * 1.15f); } }
         public bool dynamic { get { return true; } }

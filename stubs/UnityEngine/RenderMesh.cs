@@ -180,7 +180,8 @@ namespace UnityEngine
     public sealed class MeshFilter : Component
     {
         Mesh shared;
-        bool own;
+        int ownedBy;   // instance id of the filter that made its own mesh (a copy by Instantiate is not that filter)
+        bool own { get { return ownedBy != 0 && ownedBy == GetInstanceID(); } set { ownedBy = value ? GetInstanceID() : 0; } }
         public Mesh sharedMesh { get { return shared; } set { shared = value; own = false; } }
         /// <summary>This filter's own mesh: the shared one is copied on first use, as Unity does.</summary>
         public Mesh mesh
@@ -198,7 +199,8 @@ namespace UnityEngine
     public class Renderer : Component
     {
         Material[] mats = new Material[0];
-        bool ownMats;
+        int matsOwnedBy;   // instance id of the renderer that made its own material copies
+        bool ownMats { get { return matsOwnedBy != 0 && matsOwnedBy == GetInstanceID(); } set { matsOwnedBy = value ? GetInstanceID() : 0; } }
         bool on = true;
 
         public bool enabled { get { return on; } set { on = value; } }

@@ -89,7 +89,10 @@ namespace UnityEngine
             public static implicit operator MinMaxGradient(Gradient gradient) { return new MinMaxGradient(gradient); }
         }
 
-        public sealed class MainModule
+        /// <summary>Base of the modules (structs in Unity); a module is a view on one system's settings.</summary>
+        public abstract class Module { internal Module Copy() { return (Module)MemberwiseClone(); } }
+
+        public sealed class MainModule : Module
         {
             public float duration { get; set; } = 5f;
             public bool loop { get; set; } = true;
@@ -114,14 +117,14 @@ namespace UnityEngine
             public ParticleSystemScalingMode scalingMode { get; set; } = ParticleSystemScalingMode.Local;
             public int maxParticles { get; set; } = 1000;
         }
-        public sealed class EmissionModule
+        public sealed class EmissionModule : Module
         {
             public bool enabled { get; set; } = true;
             public MinMaxCurve rateOverTime { get; set; } = 10f;
             public float rateOverTimeMultiplier { get { var c = rateOverTime; return c.Multiplier; } set { var c = rateOverTime; c.Multiplier = value; rateOverTime = c; } }
             public MinMaxCurve rateOverDistance { get; set; } = 0f;
         }
-        public sealed class ShapeModule
+        public sealed class ShapeModule : Module
         {
             public bool enabled { get; set; } = true;
             public ParticleSystemShapeType shapeType { get; set; } = ParticleSystemShapeType.Cone;
@@ -132,18 +135,18 @@ namespace UnityEngine
             public Vector3 rotation { get; set; }
             public Vector3 scale { get; set; } = new Vector3(1f, 1f, 1f);
         }
-        public sealed class ColorOverLifetimeModule
+        public sealed class ColorOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public MinMaxGradient color { get; set; } = Color.white;
         }
-        public sealed class SizeOverLifetimeModule
+        public sealed class SizeOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public bool separateAxes { get; set; }
             public MinMaxCurve size { get; set; } = 1f;
         }
-        public sealed class RotationOverLifetimeModule
+        public sealed class RotationOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public bool separateAxes { get; set; }
@@ -151,7 +154,7 @@ namespace UnityEngine
             public MinMaxCurve y { get; set; } = 0f;
             public MinMaxCurve z { get; set; } = 0f;
         }
-        public sealed class NoiseModule
+        public sealed class NoiseModule : Module
         {
             public bool enabled { get; set; }
             public bool separateAxes { get; set; }
@@ -162,14 +165,14 @@ namespace UnityEngine
             public int octaveCount { get; set; } = 1;
             public ParticleSystemNoiseQuality quality { get; set; } = ParticleSystemNoiseQuality.High;
         }
-        public sealed class LimitVelocityOverLifetimeModule
+        public sealed class LimitVelocityOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public MinMaxCurve limit { get; set; } = 1f;
             public float dampen { get; set; }
             public MinMaxCurve drag { get; set; } = 0f;
         }
-        public sealed class ForceOverLifetimeModule
+        public sealed class ForceOverLifetimeModule : Module
         {
             public bool enabled { get; set; }
             public ParticleSystemSimulationSpace space { get; set; } = ParticleSystemSimulationSpace.Local;
@@ -178,7 +181,7 @@ namespace UnityEngine
             public MinMaxCurve z { get; set; } = 0f;
             public bool randomized { get; set; }
         }
-        public sealed class TextureSheetAnimationModule
+        public sealed class TextureSheetAnimationModule : Module
         {
             public bool enabled { get; set; }
             public int numTilesX { get; set; } = 1;
@@ -188,7 +191,7 @@ namespace UnityEngine
             public MinMaxCurve startFrame { get; set; } = 0f;
             public int cycleCount { get; set; } = 1;
         }
-        public sealed class CollisionModule
+        public sealed class CollisionModule : Module
         {
             public bool enabled { get; set; }
             public ParticleSystemCollisionType type { get; set; } = ParticleSystemCollisionType.Planes;
@@ -203,33 +206,45 @@ namespace UnityEngine
             public bool enableDynamicColliders { get; set; } = true;
         }
 
-        readonly MainModule mainM = new MainModule();
-        readonly EmissionModule emissionM = new EmissionModule();
-        readonly ShapeModule shapeM = new ShapeModule();
-        readonly ColorOverLifetimeModule colM = new ColorOverLifetimeModule();
-        readonly SizeOverLifetimeModule sizeM = new SizeOverLifetimeModule();
-        readonly RotationOverLifetimeModule rotM = new RotationOverLifetimeModule();
-        readonly NoiseModule noiseM = new NoiseModule();
-        readonly LimitVelocityOverLifetimeModule limitM = new LimitVelocityOverLifetimeModule();
-        readonly ForceOverLifetimeModule forceM = new ForceOverLifetimeModule();
-        readonly TextureSheetAnimationModule sheetM = new TextureSheetAnimationModule();
-        readonly CollisionModule collisionM = new CollisionModule();
+        MainModule mainM = new MainModule();
+        EmissionModule emissionM = new EmissionModule();
+        ShapeModule shapeM = new ShapeModule();
+        ColorOverLifetimeModule colM = new ColorOverLifetimeModule();
+        SizeOverLifetimeModule sizeM = new SizeOverLifetimeModule();
+        RotationOverLifetimeModule rotM = new RotationOverLifetimeModule();
+        NoiseModule noiseM = new NoiseModule();
+        LimitVelocityOverLifetimeModule limitM = new LimitVelocityOverLifetimeModule();
+        ForceOverLifetimeModule forceM = new ForceOverLifetimeModule();
+        TextureSheetAnimationModule sheetM = new TextureSheetAnimationModule();
+        CollisionModule collisionM = new CollisionModule();
+        int modulesOf;   // the instance id the modules were made for: a copy made by Instantiate gets its own
+
+        public ParticleSystem() { modulesOf = GetInstanceID(); }
+        void Own()
+        {
+            if (modulesOf == GetInstanceID()) return;
+            modulesOf = GetInstanceID();
+            mainM = (MainModule)mainM.Copy(); emissionM = (EmissionModule)emissionM.Copy(); shapeM = (ShapeModule)shapeM.Copy();
+            colM = (ColorOverLifetimeModule)colM.Copy(); sizeM = (SizeOverLifetimeModule)sizeM.Copy(); rotM = (RotationOverLifetimeModule)rotM.Copy();
+            noiseM = (NoiseModule)noiseM.Copy(); limitM = (LimitVelocityOverLifetimeModule)limitM.Copy(); forceM = (ForceOverLifetimeModule)forceM.Copy();
+            sheetM = (TextureSheetAnimationModule)sheetM.Copy(); collisionM = (CollisionModule)collisionM.Copy();
+        }
 
         // The renderer comes with the system ([RequireComponent]); until AddComponent honours that, the
         // first use of the system adds it.
-        void Ensure() { var g = gameObject; if (!ReferenceEquals(g, null) && g.GetComponent<ParticleSystemRenderer>() == null) g.AddComponent<ParticleSystemRenderer>(); }
+        void Ensure() { Own(); var g = gameObject; if (!ReferenceEquals(g, null) && g.GetComponent<ParticleSystemRenderer>() == null) g.AddComponent<ParticleSystemRenderer>(); }
 
         public MainModule main { get { Ensure(); return mainM; } }
         public EmissionModule emission { get { Ensure(); return emissionM; } }
         public ShapeModule shape { get { Ensure(); return shapeM; } }
-        public ColorOverLifetimeModule colorOverLifetime { get { return colM; } }
-        public SizeOverLifetimeModule sizeOverLifetime { get { return sizeM; } }
-        public RotationOverLifetimeModule rotationOverLifetime { get { return rotM; } }
-        public NoiseModule noise { get { return noiseM; } }
-        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { return limitM; } }
-        public ForceOverLifetimeModule forceOverLifetime { get { return forceM; } }
-        public TextureSheetAnimationModule textureSheetAnimation { get { return sheetM; } }
-        public CollisionModule collision { get { return collisionM; } }
+        public ColorOverLifetimeModule colorOverLifetime { get { Own(); return colM; } }
+        public SizeOverLifetimeModule sizeOverLifetime { get { Own(); return sizeM; } }
+        public RotationOverLifetimeModule rotationOverLifetime { get { Own(); return rotM; } }
+        public NoiseModule noise { get { Own(); return noiseM; } }
+        public LimitVelocityOverLifetimeModule limitVelocityOverLifetime { get { Own(); return limitM; } }
+        public ForceOverLifetimeModule forceOverLifetime { get { Own(); return forceM; } }
+        public TextureSheetAnimationModule textureSheetAnimation { get { Own(); return sheetM; } }
+        public CollisionModule collision { get { Own(); return collisionM; } }
 
         bool playing = true, paused, emitting = true;   // a new system plays on awake, as main.playOnAwake says
         int count;
