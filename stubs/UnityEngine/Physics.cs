@@ -93,6 +93,7 @@ namespace UnityEngine
         // ---------------- registries (main thread only, like Unity's physics scene) ----------------
         static readonly List<Collider> colliders = new List<Collider>();
         static readonly List<Rigidbody> bodies = new List<Rigidbody>();
+        static int pruneAt = 64;
         static readonly HashSet<long> ignoredPairs = new HashSet<long>();
         static Dictionary<long, bool> contacts = new Dictionary<long, bool>();   // pair -> isTrigger
         static readonly Dictionary<long, Collider[]> contactPairs = new Dictionary<long, Collider[]>();
@@ -122,13 +123,13 @@ namespace UnityEngine
 
         static bool Wanted(Collider c, int layerMask, QueryTriggerInteraction q)
         {
-            if (!Usable(c) || (layerMask & (1 << c.gameObject.layer)) == 0) return false;
+            if (c == null || !c.enabled || c.gameObject == null || (layerMask & (1 << c.gameObject.layer)) == 0) return false;
             if (c.isTrigger)
             {
                 if (q == QueryTriggerInteraction.Ignore) return false;
                 if (q == QueryTriggerInteraction.UseGlobal && !queriesHitTriggers) return false;
             }
-            return true;
+            return c.Prepare();
         }
 
         // ---------------- queries ----------------
@@ -140,24 +141,35 @@ namespace UnityEngine
             float len = direction.magnitude;
             if (len < 1e-12f || float.IsNaN(len) || maxDistance < 0f) return result;
             Vector3 d = direction / len;
-            Prune(colliders);
+            if (colliders.Count > pruneAt) { Prune(colliders); pruneAt = colliders.Count * 2 + 64; }
             float best = float.PositiveInfinity;
             for (int i = 0; i < colliders.Count; i++)
             {
                 Collider c = colliders[i];
                 if (!Wanted(c, layerMask, q)) continue;
                 float lim = nearestOnly ? Math.Min(maxDistance, best) : maxDistance;
+                if (!PhysicsShapes.RayBox(origin, d, c.bmin, c.bmax, radius, lim)) continue;
                 float t; Vector3 p, n;
                 if (!c.Cast(origin, d, radius, lim, out t, out p, out n)) continue;
                 var h = new RaycastHit(p, n, t, c);
                 if (nearestOnly) { result.Clear(); best = t; }
                 result.Add(h);
             }
-            if (radius <= 0f && (layerMask & (1 << TerrainLayer)) != 0 && terrainRaycaster != null)
+            if ((layerMask & (1 << TerrainLayer)) != 0 && terrainRaycaster != null)
             {
                 RaycastHit th;
                 float lim = nearestOnly ? Math.Min(maxDistance, best) : maxDistance;
-                if (terrainRaycaster(new Ray(origin, d), lim, out th) && th.distance <= lim)
+                bool got = terrainRaycaster(new Ray(origin, d), radius > 0f ? lim + radius * 20f : lim, out th);
+                if (got && radius > 0f)
+                {
+                    // A swept sphere meets the terrain where its centre is `radius` above the surface
+                    // (the surface taken as the plane at the ray's hit).
+                    Vector3 n = th.normal.normalized;
+                    float ts = th.distance - radius / Math.Max(0.05f, -Vector3.Dot(d, n));
+                    got = ts >= 0f;
+                    if (got) th = new RaycastHit(origin + d * ts - n * radius, n, ts, th.collider);
+                }
+                if (got && th.distance <= lim)
                 {
                     bool dup = false;   // a collider already hit keeps one hit, the nearer one
                     for (int i = 0; i < result.Count && th.collider != null; i++)
@@ -248,9 +260,8 @@ namespace UnityEngine
             QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
         {
             var l = new List<Collider>();
-            Prune(colliders);
             foreach (var c in colliders)
-                if (Wanted(c, layerMask, queryTriggerInteraction) && (c.ClosestPoint(position) - position).sqrMagnitude <= radius * radius)
+                if (Wanted(c, layerMask, queryTriggerInteraction) && (c.Closest(position) - position).sqrMagnitude <= radius * radius)
                     l.Add(c);
             return l.ToArray();
         }
@@ -278,6 +289,7 @@ namespace UnityEngine
             if (step <= 0f) return;
             Prune(bodies);
             Prune(colliders);
+            pruneAt = colliders.Count * 2 + 64;
             var prevPos = new Dictionary<Rigidbody, Vector3>();
             var preVel = new Dictionary<Rigidbody, Vector3>();
             foreach (var rb in bodies)
@@ -290,16 +302,15 @@ namespace UnityEngine
 
             // Attached rigidbody of every usable collider.
             var owner = new Dictionary<Collider, Rigidbody>();
-            var live = new List<Collider>();
-            foreach (var c in colliders)
+            foreach (var rb in bodies)
             {
-                if (!Usable(c)) continue;
-                live.Add(c);
-                Rigidbody rb = c.attachedRigidbody;
-                if (rb != null) owner[c] = rb;
+                if (!rb.gameObject.activeInHierarchy) continue;
+                foreach (var c in rb.GetComponentsInChildren<Collider>())
+                    if (!owner.ContainsKey(c) && ReferenceEquals(c.attachedRigidbody, rb)) owner[c] = rb;
             }
-            var bounds = new Bounds[live.Count];
-            for (int i = 0; i < live.Count; i++) bounds[i] = live[i].bounds;
+            var live = new List<Collider>();
+            if (owner.Count > 0)
+                foreach (var c in colliders) if (c != null && c.enabled && c.Prepare()) live.Add(c);
 
             var found = new List<Pending>();
             var now = new Dictionary<long, bool>();
@@ -313,7 +324,7 @@ namespace UnityEngine
                 bool swept = !ra.isKinematic && ra.collisionDetectionMode != CollisionDetectionMode.Discrete
                     && prevPos.TryGetValue(ra, out from);
                 Vector3 move = swept ? ra.transform.position - from : Vector3.zero;
-                Bounds ba = bounds[i];
+                Bounds ba = a.WorldBounds();
                 if (swept) { ba.Encapsulate(new Bounds(ba.center - move, ba.size)); }
                 for (int j = 0; j < live.Count; j++)
                 {
@@ -327,7 +338,7 @@ namespace UnityEngine
                     bool trigger = a.isTrigger || b.isTrigger;
                     bool dynamic = !ra.isKinematic || (rb != null && !rb.isKinematic);
                     if (!trigger && !dynamic) continue;
-                    if (!ba.Intersects(bounds[j])) continue;
+                    if (!ba.Intersects(b.WorldBounds())) continue;
                     long key = PairKey(a, b);
                     if (ignoredPairs.Contains(key) || now.ContainsKey(key)) continue;
                     ContactPoint cp;

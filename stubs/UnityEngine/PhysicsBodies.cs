@@ -7,6 +7,14 @@ namespace UnityEngine
     public class Collider : Component
     {
         bool m_enabled = true, m_trigger;
+        // World placement cache: the parent chain's local poses when the world data was last computed.
+        Transform[] chain = new Transform[0];
+        Vector3[] kp = new Vector3[0], ks = new Vector3[0];
+        Quaternion[] kr = new Quaternion[0];
+        int depth = -1;
+        internal bool shapeDirty = true;
+        internal Vector3 bmin, bmax;   // world AABB
+
         public Collider() { Physics.Register(this); }
 
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
@@ -16,10 +24,18 @@ namespace UnityEngine
         public Rigidbody attachedRigidbody { get { return gameObject == null ? null : GetComponentInParent<Rigidbody>(); } }
 
         // World-space axis-aligned box around the collider; empty while the collider is off.
-        public Bounds bounds { get { return Physics.Usable(this) ? WorldBounds() : new Bounds(Vector3.zero, Vector3.zero); } }
+        public Bounds bounds
+        {
+            get
+            {
+                if (!Physics.Usable(this)) return new Bounds(Vector3.zero, Vector3.zero);
+                Prepare();
+                return WorldBounds();
+            }
+        }
 
         // Nearest point of the collider to `position` (the position itself when inside a solid shape).
-        public Vector3 ClosestPoint(Vector3 position) { return Closest(position); }
+        public Vector3 ClosestPoint(Vector3 position) { Prepare(); return Closest(position); }
         public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
 
         public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
@@ -27,78 +43,118 @@ namespace UnityEngine
             hitInfo = default(RaycastHit);
             float t; Vector3 p, n;
             Vector3 d = ray.direction.normalized;
-            if (!Physics.Usable(this) || d.sqrMagnitude == 0f || !Cast(ray.origin, d, 0f, maxDistance, out t, out p, out n)) return false;
+            if (!Physics.Usable(this) || d.sqrMagnitude == 0f || !Prepare() || !Cast(ray.origin, d, 0f, maxDistance, out t, out p, out n)) return false;
             hitInfo = new RaycastHit(p, n, t, this);
             return true;
         }
 
+        static bool Same(Vector3 a, Vector3 b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
+        static bool Same(Quaternion a, Quaternion b) { return a.x == b.x && a.y == b.y && a.z == b.z && a.w == b.w; }
+
+        // Walks the parent chain once: tells whether the object is active in the hierarchy, and recomputes
+        // the world data (Refresh) when a pose in the chain, the parenting or the shape has changed.
+        internal bool Prepare()
+        {
+            GameObject g = gameObject;
+            if (g == null) return false;
+            bool same = !shapeDirty && !Unsettled, active = true;
+            int i = 0;
+            for (Transform t = g.transform; t != null; t = t.parent, i++)
+            {
+                if (!t.gameObject.activeSelf) active = false;
+                if (same && (i >= depth || !ReferenceEquals(chain[i], t) || !Same(t.localPosition, kp[i])
+                    || !Same(t.localRotation, kr[i]) || !Same(t.localScale, ks[i]))) same = false;
+            }
+            if (same && i == depth) return active;
+            if (chain.Length < i) { chain = new Transform[i]; kp = new Vector3[i]; ks = new Vector3[i]; kr = new Quaternion[i]; }
+            i = 0;
+            for (Transform t = g.transform; t != null; t = t.parent, i++)
+            { chain[i] = t; kp[i] = t.localPosition; kr[i] = t.localRotation; ks[i] = t.localScale; }
+            for (int k = i; k < chain.Length; k++) chain[k] = null;
+            depth = i;
+            shapeDirty = false;
+            Refresh();
+            return active;
+        }
+
+        internal virtual bool Unsettled { get { return false; } }
+        // Recomputes the world-space shape and bmin/bmax from the transform.
+        internal virtual void Refresh() { bmin = bmax = transform.position; }
+
         // Sweeps a sphere of radius r (0: a ray) from o along the unit direction d; the first touch within
         // maxDistance gives its distance, the contact point on this collider and the surface normal there.
+        // Callers run Prepare() first.
         internal virtual bool Cast(Vector3 o, Vector3 d, float r, float maxDistance, out float t, out Vector3 point, out Vector3 normal)
         { t = 0f; point = normal = Vector3.zero; return false; }
-        internal virtual Bounds WorldBounds() { return new Bounds(transform.position, Vector3.zero); }
-        internal virtual Vector3 Closest(Vector3 p) { return transform.position; }
+        internal Bounds WorldBounds() { var b = new Bounds(); b.SetMinMax(bmin, bmax); return b; }
+        internal virtual Vector3 Closest(Vector3 p) { return bmin; }
 
         internal static float MaxAbs(float a, float b) { return Math.Max(Math.Abs(a), Math.Abs(b)); }
+        internal void Box(Vector3 c, Vector3 e) { bmin = c - e; bmax = c + e; }
     }
 
     public class SphereCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
+        Vector3 m_center; float m_radius = 0.5f;
+        internal Vector3 wc; internal float wr;
+        public Vector3 center { get { return m_center; } set { m_center = value; shapeDirty = true; } }
+        public float radius { get { return m_radius; } set { m_radius = value; shapeDirty = true; } }
 
-        internal void World(out Vector3 c, out float r)
+        internal override void Refresh()
         {
             Vector3 s = transform.lossyScale;
-            c = transform.TransformPoint(center);
-            r = Math.Abs(radius) * MaxAbs(MaxAbs(s.x, s.y), s.z);
+            wc = transform.TransformPoint(m_center);
+            wr = Math.Abs(m_radius) * MaxAbs(MaxAbs(s.x, s.y), s.z);
+            Box(wc, Vector3.one * wr);
         }
 
         internal override bool Cast(Vector3 o, Vector3 d, float r, float maxDistance, out float t, out Vector3 point, out Vector3 normal)
         {
-            Vector3 c; float R; World(out c, out R);
             point = normal = Vector3.zero;
-            if (!PhysicsShapes.RaySphere(o, d, c, R + r, maxDistance, out t)) return false;
-            normal = (o + d * t - c).normalized;
-            point = c + normal * R;
+            if (!PhysicsShapes.RaySphere(o, d, wc, wr + r, maxDistance, out t)) return false;
+            normal = (o + d * t - wc).normalized;
+            point = wc + normal * wr;
             return true;
-        }
-
-        internal override Bounds WorldBounds()
-        {
-            Vector3 c; float R; World(out c, out R);
-            return new Bounds(c, Vector3.one * (2f * R));
         }
 
         internal override Vector3 Closest(Vector3 p)
         {
-            Vector3 c; float R; World(out c, out R);
-            Vector3 v = p - c;
-            return v.sqrMagnitude <= R * R ? p : c + v.normalized * R;
+            Vector3 v = p - wc;
+            return v.sqrMagnitude <= wr * wr ? p : wc + v.normalized * wr;
         }
     }
 
     public class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public Vector3 size { get; set; } = Vector3.one;
-
+        Vector3 m_center, m_size = Vector3.one;
         // Centre, orthonormal axes and half extents in world units.
-        internal void World(out Vector3 c, out Vector3 ax, out Vector3 ay, out Vector3 az, out Vector3 h)
+        internal Vector3 wc, ax, ay, az, wh;
+        public Vector3 center { get { return m_center; } set { m_center = value; shapeDirty = true; } }
+        public Vector3 size { get { return m_size; } set { m_size = value; shapeDirty = true; } }
+
+        internal override void Refresh()
         {
             Transform t = transform;
             Quaternion q = t.rotation;
             Vector3 s = t.lossyScale;
-            c = t.TransformPoint(center);
+            wc = t.TransformPoint(m_center);
             ax = q * Vector3.right; ay = q * Vector3.up; az = q * Vector3.forward;
-            h = new Vector3(Math.Abs(size.x * s.x), Math.Abs(size.y * s.y), Math.Abs(size.z * s.z)) * 0.5f;
+            wh = new Vector3(Math.Abs(m_size.x * s.x), Math.Abs(m_size.y * s.y), Math.Abs(m_size.z * s.z)) * 0.5f;
+            Box(wc, new Vector3(
+                Math.Abs(ax.x) * wh.x + Math.Abs(ay.x) * wh.y + Math.Abs(az.x) * wh.z,
+                Math.Abs(ax.y) * wh.x + Math.Abs(ay.y) * wh.y + Math.Abs(az.y) * wh.z,
+                Math.Abs(ax.z) * wh.x + Math.Abs(ay.z) * wh.y + Math.Abs(az.z) * wh.z));
+        }
+
+        internal Vector3 Local(Vector3 p)
+        {
+            Vector3 r = p - wc;
+            return new Vector3(Vector3.Dot(r, ax), Vector3.Dot(r, ay), Vector3.Dot(r, az));
         }
 
         internal override bool Cast(Vector3 o, Vector3 d, float r, float maxDistance, out float t, out Vector3 point, out Vector3 normal)
         {
-            Vector3 c, ax, ay, az, h; World(out c, out ax, out ay, out az, out h);
-            Vector3 rel = o - c;
-            Vector3 lo = new Vector3(Vector3.Dot(rel, ax), Vector3.Dot(rel, ay), Vector3.Dot(rel, az));
+            Vector3 h = wh, lo = Local(o);
             Vector3 ld = new Vector3(Vector3.Dot(d, ax), Vector3.Dot(d, ay), Vector3.Dot(d, az));
             point = normal = Vector3.zero;
             Vector3 ln;
@@ -106,86 +162,67 @@ namespace UnityEngine
             Vector3 lc = lo + ld * t;
             Vector3 lp = new Vector3(Mathf.Clamp(lc.x, -h.x, h.x), Mathf.Clamp(lc.y, -h.y, h.y), Mathf.Clamp(lc.z, -h.z, h.z));
             if (r > 0f && (lc - lp).sqrMagnitude > 1e-12f) ln = (lc - lp).normalized;
-            point = c + ax * lp.x + ay * lp.y + az * lp.z;
+            point = wc + ax * lp.x + ay * lp.y + az * lp.z;
             normal = (ax * ln.x + ay * ln.y + az * ln.z).normalized;
             return true;
         }
 
-        internal override Bounds WorldBounds()
-        {
-            Vector3 c, ax, ay, az, h; World(out c, out ax, out ay, out az, out h);
-            Vector3 e = new Vector3(
-                Math.Abs(ax.x) * h.x + Math.Abs(ay.x) * h.y + Math.Abs(az.x) * h.z,
-                Math.Abs(ax.y) * h.x + Math.Abs(ay.y) * h.y + Math.Abs(az.y) * h.z,
-                Math.Abs(ax.z) * h.x + Math.Abs(ay.z) * h.y + Math.Abs(az.z) * h.z);
-            return new Bounds(c, e * 2f);
-        }
-
         internal override Vector3 Closest(Vector3 p)
         {
-            Vector3 c, ax, ay, az, h; World(out c, out ax, out ay, out az, out h);
-            Vector3 rel = p - c;
-            return c + ax * Mathf.Clamp(Vector3.Dot(rel, ax), -h.x, h.x) + ay * Mathf.Clamp(Vector3.Dot(rel, ay), -h.y, h.y)
-                     + az * Mathf.Clamp(Vector3.Dot(rel, az), -h.z, h.z);
+            Vector3 l = Local(p);
+            return wc + ax * Mathf.Clamp(l.x, -wh.x, wh.x) + ay * Mathf.Clamp(l.y, -wh.y, wh.y) + az * Mathf.Clamp(l.z, -wh.z, wh.z);
         }
     }
 
     public class CapsuleCollider : Collider
     {
-        public Vector3 center { get; set; }
-        public float radius { get; set; } = 0.5f;
-        public float height { get; set; } = 2f;
-        public int direction { get; set; } = 1;   // 0 = X, 1 = Y, 2 = Z (local axis)
-
+        Vector3 m_center; float m_radius = 0.5f, m_height = 2f; int m_direction = 1;
         // End points of the core segment and the radius, in world units.
-        internal void World(out Vector3 a, out Vector3 b, out float r)
+        internal Vector3 wa, wb; internal float wr;
+        public Vector3 center { get { return m_center; } set { m_center = value; shapeDirty = true; } }
+        public float radius { get { return m_radius; } set { m_radius = value; shapeDirty = true; } }
+        public float height { get { return m_height; } set { m_height = value; shapeDirty = true; } }
+        public int direction { get { return m_direction; } set { m_direction = value; shapeDirty = true; } }   // 0 = X, 1 = Y, 2 = Z
+
+        internal override void Refresh()
         {
             Transform t = transform;
             Vector3 s = t.lossyScale;
-            int dir = direction < 0 || direction > 2 ? 1 : direction;
+            int dir = m_direction < 0 || m_direction > 2 ? 1 : m_direction;
             Vector3 axis = dir == 0 ? Vector3.right : dir == 2 ? Vector3.forward : Vector3.up;
             float axisScale = Math.Abs(dir == 0 ? s.x : dir == 2 ? s.z : s.y);
             float radial = dir == 0 ? MaxAbs(s.y, s.z) : dir == 2 ? MaxAbs(s.x, s.y) : MaxAbs(s.x, s.z);
-            r = Math.Abs(radius) * radial;
-            float half = Math.Max(Math.Abs(height) * axisScale * 0.5f, r) - r;
-            Vector3 c = t.TransformPoint(center), w = t.TransformDirection(axis);
-            a = c - w * half; b = c + w * half;
+            wr = Math.Abs(m_radius) * radial;
+            float half = Math.Max(Math.Abs(m_height) * axisScale * 0.5f, wr) - wr;
+            Vector3 c = t.TransformPoint(m_center), w = t.TransformDirection(axis);
+            wa = c - w * half; wb = c + w * half;
+            Vector3 e = Vector3.one * wr;
+            bmin = Vector3.Min(wa, wb) - e; bmax = Vector3.Max(wa, wb) + e;
         }
 
         internal override bool Cast(Vector3 o, Vector3 d, float r, float maxDistance, out float t, out Vector3 point, out Vector3 normal)
         {
-            Vector3 a, b; float R; World(out a, out b, out R);
             point = normal = Vector3.zero;
-            if (!PhysicsShapes.RayCapsule(o, d, a, b, R + r, maxDistance, out t)) return false;
-            Vector3 at = o + d * t, q = PhysicsShapes.ClosestOnSegment(at, a, b);
+            if (!PhysicsShapes.RayCapsule(o, d, wa, wb, wr + r, maxDistance, out t)) return false;
+            Vector3 at = o + d * t, q = PhysicsShapes.ClosestOnSegment(at, wa, wb);
             normal = (at - q).normalized;
-            point = q + normal * R;
+            point = q + normal * wr;
             return true;
-        }
-
-        internal override Bounds WorldBounds()
-        {
-            Vector3 a, b; float R; World(out a, out b, out R);
-            var bb = new Bounds(a, Vector3.one * (2f * R));
-            bb.Encapsulate(new Bounds(b, Vector3.one * (2f * R)));
-            return bb;
         }
 
         internal override Vector3 Closest(Vector3 p)
         {
-            Vector3 a, b; float R; World(out a, out b, out R);
-            Vector3 q = PhysicsShapes.ClosestOnSegment(p, a, b), v = p - q;
-            return v.sqrMagnitude <= R * R ? p : q + v.normalized * R;
+            Vector3 q = PhysicsShapes.ClosestOnSegment(p, wa, wb), v = p - q;
+            return v.sqrMagnitude <= wr * wr ? p : q + v.normalized * wr;
         }
     }
 
     public class MeshCollider : Collider
     {
         Mesh m_mesh;
-        bool m_assigned;
-        // World-space copy of the triangles, rebuilt when the mesh is assigned again or the transform moves.
-        Vector3[] wv; int[] tris; Bounds[] batch; Bounds wb;
-        Vector3 kPos, kScale; Quaternion kRot; bool built;
+        bool m_assigned, m_convex;
+        // Triangles in world space, grouped in batches of 16 with their boxes; rebuilt on a new mesh or pose.
+        Vector3[] lv, wv; int[] tris; Bounds[] batch;
         const int Batch = 16;
 
         // Unity gives a new mesh collider the mesh of the object's MeshFilter; done here on first use.
@@ -196,23 +233,25 @@ namespace UnityEngine
                 if (!m_assigned && gameObject != null)
                 {
                     MeshFilter mf = GetComponent<MeshFilter>();
-                    if (mf != null && mf.sharedMesh != null) { m_mesh = mf.sharedMesh; m_assigned = true; }
+                    if (mf != null && mf.sharedMesh != null) { m_mesh = mf.sharedMesh; m_assigned = true; tris = null; shapeDirty = true; }
                 }
                 return m_mesh;
             }
-            set { m_mesh = value; m_assigned = true; tris = null; built = false; }
+            set { m_mesh = value; m_assigned = true; tris = null; shapeDirty = true; }
         }
-        public bool convex { get; set; }
+        public bool convex { get { return m_convex; } set { m_convex = value; } }
 
-        bool Build()
+        internal override bool Unsettled { get { return !m_assigned; } }
+        bool HasTriangles { get { return tris != null && batch != null && batch.Length > 0; } }
+
+        internal override void Refresh()
         {
-            Mesh m = sharedMesh;
-            if (m == null) { tris = null; return false; }
             Transform t = transform;
-            Vector3 p = t.position, s = t.lossyScale; Quaternion q = t.rotation;
-            if (built && tris != null && p == kPos && s == kScale && q == kRot) return true;
+            bmin = bmax = t.position;
+            Mesh m = sharedMesh;
+            if (m == null) { tris = null; batch = null; return; }
             if (tris == null) { tris = m.triangles; lv = m.vertices; }
-            if (tris == null || lv == null || tris.Length < 3) { tris = null; return false; }
+            if (tris == null || lv == null || tris.Length < 3) { tris = null; batch = null; return; }
             if (wv == null || wv.Length != lv.Length) wv = new Vector3[lv.Length];
             for (int i = 0; i < lv.Length; i++) wv[i] = t.TransformPoint(lv[i]);
             int nt = tris.Length / 3, nb = (nt + Batch - 1) / Batch;
@@ -220,34 +259,34 @@ namespace UnityEngine
             for (int bi = 0; bi < nb; bi++)
             {
                 Vector3 mn = Vector3.positiveInfinity, mx = Vector3.negativeInfinity;
-                for (int k = bi * Batch * 3; k < Math.Min(tris.Length - 2, (bi + 1) * Batch * 3); k++)
+                for (int k = bi * Batch * 3; k < Math.Min(nt * 3, (bi + 1) * Batch * 3); k++)
                 { mn = Vector3.Min(mn, wv[tris[k]]); mx = Vector3.Max(mx, wv[tris[k]]); }
                 var bb = new Bounds(); bb.SetMinMax(mn, mx); batch[bi] = bb;
-                if (bi == 0) wb = bb; else wb.Encapsulate(bb);
+                if (bi == 0) { bmin = mn; bmax = mx; } else { bmin = Vector3.Min(bmin, mn); bmax = Vector3.Max(bmax, mx); }
             }
-            kPos = p; kScale = s; kRot = q; built = true;
-            return true;
         }
-        Vector3[] lv;
+
+        int End(int bi) { return Math.Min(tris.Length / 3 * 3, (bi + 1) * Batch * 3); }
 
         internal override bool Cast(Vector3 o, Vector3 d, float r, float maxDistance, out float t, out Vector3 point, out Vector3 normal)
         {
             t = float.PositiveInfinity; point = normal = Vector3.zero;
-            if (!Build()) return false;
+            if (!HasTriangles) return false;
             bool any = false;
             float lim = maxDistance;
+            var ray = new Ray(o, d);
             for (int bi = 0; bi < batch.Length; bi++)
             {
                 Bounds bb = batch[bi];
                 bb.Expand(2f * r + 1e-4f);
                 float bt;
-                if (!bb.Contains(o) && (!bb.IntersectRay(new Ray(o, d), out bt) || bt > lim)) continue;
-                int end = Math.Min(tris.Length - 2, (bi + 1) * Batch * 3);
+                if (!bb.Contains(o) && (!bb.IntersectRay(ray, out bt) || bt > lim)) continue;
+                int end = End(bi);
                 for (int k = bi * Batch * 3; k < end; k += 3)
                 {
                     Vector3 a = wv[tris[k]], b = wv[tris[k + 1]], c = wv[tris[k + 2]];
                     float tt; Vector3 n;
-                    if (!PhysicsShapes.SweepTriangle(o, d, r, a, b, c, lim, convex, out tt, out n)) continue;
+                    if (!PhysicsShapes.SweepTriangle(o, d, r, a, b, c, lim, m_convex, out tt, out n)) continue;
                     if (tt < t)
                     {
                         t = tt; lim = tt; any = true;
@@ -260,19 +299,14 @@ namespace UnityEngine
             return any;
         }
 
-        internal override Bounds WorldBounds()
-        {
-            return Build() ? wb : new Bounds(transform.position, Vector3.zero);
-        }
-
         internal override Vector3 Closest(Vector3 p)
         {
-            if (!Build()) return transform.position;
-            Vector3 best = transform.position; float bd = float.PositiveInfinity;
+            if (!HasTriangles) return bmin;
+            Vector3 best = bmin; float bd = float.PositiveInfinity;
             for (int bi = 0; bi < batch.Length; bi++)
             {
                 if (batch[bi].SqrDistance(p) > bd) continue;
-                int end = Math.Min(tris.Length - 2, (bi + 1) * Batch * 3);
+                int end = End(bi);
                 for (int k = bi * Batch * 3; k < end; k += 3)
                 {
                     Vector3 q = PhysicsShapes.ClosestOnTriangle(p, wv[tris[k]], wv[tris[k + 1]], wv[tris[k + 2]]);
@@ -283,14 +317,14 @@ namespace UnityEngine
             return best;
         }
 
-        // Triangles (world space) whose batch touches the box `area`.
+        // Triangles (world space) whose batch touches the box `area`, until `visit` returns true.
         internal void ForTriangles(Bounds area, Func<Vector3, Vector3, Vector3, bool> visit)
         {
-            if (!Build()) return;
+            if (!HasTriangles) return;
             for (int bi = 0; bi < batch.Length; bi++)
             {
                 if (!batch[bi].Intersects(area)) continue;
-                int end = Math.Min(tris.Length - 2, (bi + 1) * Batch * 3);
+                int end = End(bi);
                 for (int k = bi * Batch * 3; k < end; k += 3)
                     if (visit(wv[tris[k]], wv[tris[k + 1]], wv[tris[k + 2]])) return;
             }

@@ -43,6 +43,24 @@ namespace UnityEngine
             return !float.IsPositiveInfinity(t) && t <= max;
         }
 
+        // Broad test: does the ray segment [0, max] come within r of the world box [mn, mx]?
+        public static bool RayBox(Vector3 o, Vector3 d, Vector3 mn, Vector3 mx, float r, float max)
+        {
+            float t0 = 0f, t1 = max;
+            return Slab1(o.x, d.x, mn.x - r, mx.x + r, ref t0, ref t1) && Slab1(o.y, d.y, mn.y - r, mx.y + r, ref t0, ref t1)
+                && Slab1(o.z, d.z, mn.z - r, mx.z + r, ref t0, ref t1);
+        }
+
+        static bool Slab1(float o, float d, float lo, float hi, ref float t0, ref float t1)
+        {
+            if (d > -1e-12f && d < 1e-12f) return o >= lo && o <= hi;
+            float a = (lo - o) / d, b = (hi - o) / d;
+            if (a > b) { float x = a; a = b; b = x; }
+            if (a > t0) t0 = a;
+            if (b < t1) t1 = b;
+            return t0 <= t1;
+        }
+
         // Ray against a box centred at the origin with half extents h, in the box's own frame.
         public static bool Slab(Vector3 o, Vector3 d, Vector3 h, float max, out float t, out Vector3 n)
         {
@@ -166,9 +184,9 @@ namespace UnityEngine
         static bool Round(Collider c, out Vector3 p0, out Vector3 p1, out float R)
         {
             var s = c as SphereCollider;
-            if (s != null) { s.World(out p0, out R); p1 = p0; return true; }
+            if (s != null) { p0 = p1 = s.wc; R = s.wr; return true; }
             var k = c as CapsuleCollider;
-            if (k != null) { k.World(out p0, out p1, out R); return true; }
+            if (k != null) { p0 = k.wa; p1 = k.wb; R = k.wr; return true; }
             p0 = p1 = Vector3.zero; R = 0f;
             return false;
         }
@@ -215,9 +233,8 @@ namespace UnityEngine
 
         static bool BoxBox(BoxCollider p, BoxCollider q)
         {
-            Vector3 ca, cb, ea, eb; var A = new Vector3[3]; var B = new Vector3[3];
-            p.World(out ca, out A[0], out A[1], out A[2], out ea);
-            q.World(out cb, out B[0], out B[1], out B[2], out eb);
+            Vector3 ca = p.wc, cb = q.wc, ea = p.wh, eb = q.wh;
+            Vector3[] A = { p.ax, p.ay, p.az }, B = { q.ax, q.ay, q.az };
             var Rm = new float[3, 3]; var AR = new float[3, 3];
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++) { Rm[i, j] = Vector3.Dot(A[i], B[j]); AR[i, j] = Math.Abs(Rm[i, j]) + 1e-6f; }
@@ -240,21 +257,10 @@ namespace UnityEngine
 
         static bool BoxMesh(BoxCollider box, MeshCollider mesh)
         {
-            Vector3 c, ax, ay, az, h; box.World(out c, out ax, out ay, out az, out h);
+            Vector3 h = box.wh;
             bool hit = false;
-            mesh.ForTriangles(box.WorldBounds(), (a, b, d) =>
-            {
-                Vector3 la = Local(a, c, ax, ay, az), lb = Local(b, c, ax, ay, az), ld = Local(d, c, ax, ay, az);
-                hit = BoxTriangle(h, la, lb, ld);
-                return hit;
-            });
+            mesh.ForTriangles(box.WorldBounds(), (a, b, d) => hit = BoxTriangle(h, box.Local(a), box.Local(b), box.Local(d)));
             return hit;
-        }
-
-        static Vector3 Local(Vector3 p, Vector3 c, Vector3 ax, Vector3 ay, Vector3 az)
-        {
-            Vector3 r = p - c;
-            return new Vector3(Vector3.Dot(r, ax), Vector3.Dot(r, ay), Vector3.Dot(r, az));
         }
 
         // Separating-axis test of a triangle against a box centred at the origin with half extents h.
@@ -286,7 +292,7 @@ namespace UnityEngine
             cp = new ContactPoint(); travelled = 0f;
             Vector3 c; float R;
             var s = a as SphereCollider;
-            if (s != null) s.World(out c, out R);
+            if (s != null) { c = s.wc; R = s.wr; }
             else { Bounds ab = a.WorldBounds(); c = ab.center; R = Math.Min(ab.extents.x, Math.Min(ab.extents.y, ab.extents.z)); }
             float dist = move.magnitude;
             Vector3 d = move / dist;
