@@ -34,7 +34,7 @@ namespace UnityEngine
         public int vertexCount { get { return verts.Length; } }
         public Bounds bounds { get { return box; } set { box = value; } }
 
-        public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { verts = Copy(value); } }
+        public Vector3[] vertices { get { return (Vector3[])verts.Clone(); } set { SetVerts(Copy(value)); } }
         public Vector3[] normals { get { return (Vector3[])norms.Clone(); } set { norms = Copy(value); } }
         public Vector4[] tangents { get { return (Vector4[])tans.Clone(); } set { tans = Copy(value); } }
         public Color[] colors { get { return (Color[])cols.Clone(); } set { cols = Copy(value); } }
@@ -54,7 +54,7 @@ namespace UnityEngine
         public int[] triangles
         {
             get { var l = new List<int>(); foreach (var s in subs) l.AddRange(s); return l.ToArray(); }
-            set { Check(value); subs = new[] { Copy(value) }; RecalculateBounds(); }
+            set { if (!Check(value)) return; subs = new[] { Copy(value) }; RecalculateBounds(); }
         }
         public int subMeshCount
         {
@@ -70,16 +70,26 @@ namespace UnityEngine
 
         static T[] Copy<T>(T[] a) { return a == null ? new T[0] : (T[])a.Clone(); }
         static T[] Copy<T>(List<T> a) { return a == null ? new T[0] : a.ToArray(); }
-        void Check(int[] tris)
+        // As in Unity, bad triangles are refused with a logged error and the mesh keeps what it had.
+        bool Check(int[] tris)
         {
-            if (tris == null) return;
-            if (tris.Length % 3 != 0) throw new ArgumentException("Mesh: the number of triangle indices must be a multiple of 3");
+            if (tris == null) return true;
+            if (tris.Length % 3 != 0) { Debug.LogError("Failed setting triangles. The number of supplied triangle indices must be a multiple of 3."); return false; }
             foreach (int i in tris)
-                if (i < 0 || i >= verts.Length) throw new ArgumentException("Mesh: a triangle index is out of the vertex range (" + i + " of " + verts.Length + ")");
+                if (i < 0 || i >= verts.Length) { Debug.LogError("Failed setting triangles. Some indices are referencing out of bounds vertices. IndexCount: " + tris.Length + ", VertexCount: " + verts.Length); return false; }
+            return true;
         }
 
-        public void SetVertices(List<Vector3> inVertices) { verts = Copy(inVertices); }
-        public void SetVertices(Vector3[] inVertices) { verts = Copy(inVertices); }
+        public void SetVertices(List<Vector3> inVertices) { SetVerts(Copy(inVertices)); }
+        public void SetVertices(Vector3[] inVertices) { SetVerts(Copy(inVertices)); }
+        // As in Unity, fewer vertices than the triangles use are refused with a logged error.
+        void SetVerts(Vector3[] v)
+        {
+            int max = -1;
+            foreach (var s in subs) foreach (int i in s) if (i > max) max = i;
+            if (max >= v.Length) { Debug.LogError("Mesh.vertices is too small. The supplied vertex array has less vertices than are referenced by the triangles array."); return; }
+            verts = v;
+        }
         public void SetNormals(List<Vector3> inNormals) { norms = Copy(inNormals); }
         public void SetNormals(Vector3[] inNormals) { norms = Copy(inNormals); }
         public void SetTangents(List<Vector4> inTangents) { tans = Copy(inTangents); }
@@ -96,10 +106,10 @@ namespace UnityEngine
         public void SetTriangles(int[] triangles, int submesh) { SetTriangles(triangles, submesh, true, 0); }
         public void SetTriangles(int[] triangles, int submesh, bool calculateBounds, int baseVertex = 0)
         {
-            if (submesh < 0 || submesh >= subs.Length) throw new ArgumentException("Mesh.SetTriangles: sub-mesh index out of range");
+            if (submesh < 0 || submesh >= subs.Length) { Debug.LogError("Failed setting triangles. Submesh index is out of bounds."); return; }
             var t = Copy(triangles);
             if (baseVertex != 0) for (int i = 0; i < t.Length; i++) t[i] += baseVertex;
-            Check(t);
+            if (!Check(t)) return;
             var n = (int[][])subs.Clone(); n[submesh] = t; subs = n;
             if (calculateBounds) RecalculateBounds();
         }
@@ -107,7 +117,7 @@ namespace UnityEngine
         public void SetTriangles(List<int> triangles, int submesh, bool calculateBounds, int baseVertex = 0) { SetTriangles(Copy(triangles), submesh, calculateBounds, baseVertex); }
         public int[] GetTriangles(int submesh)
         {
-            if (submesh < 0 || submesh >= subs.Length) throw new IndexOutOfRangeException("Mesh.GetTriangles: sub-mesh index out of range");
+            if (submesh < 0 || submesh >= subs.Length) { Debug.LogError("Failed getting triangles. Submesh index is out of bounds."); return new int[0]; }
             return (int[])subs[submesh].Clone();
         }
         public int[] GetIndices(int submesh) { return GetTriangles(submesh); }
