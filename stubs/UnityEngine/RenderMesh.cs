@@ -254,13 +254,14 @@ namespace UnityEngine
             var mf = GetComponent<MeshFilter>();
             return mf != null && mf.sharedMesh != null ? mf.sharedMesh.bounds : default(Bounds);
         }
+        internal virtual Transform BoundsSpace() { return transform; }
         /// <summary>The world-space box around the renderer's geometry.</summary>
         public Bounds bounds
         {
             get
             {
                 Bounds lb = LocalBounds();
-                Transform t = transform;
+                Transform t = BoundsSpace();
                 Vector3 c = lb.center, e = lb.extents;
                 var w = new Bounds(t.TransformPoint(c), Vector3.zero);
                 for (int i = 0; i < 8; i++)
@@ -286,6 +287,7 @@ namespace UnityEngine
             set { local = value; }
         }
         internal override Bounds LocalBounds() { return localBounds; }
+        internal override Transform BoundsSpace() { return rootBone != null ? rootBone : transform; }
         public void BakeMesh(Mesh mesh)
         {
             if (mesh == null || sharedMesh == null) return;
