@@ -392,7 +392,7 @@ namespace Daltarex
             if (s == null) return 0;
             // Gives 3 + visitorsPerDay / 45, clamped to 3..70, e.g. 900 a day gives 23. At night
             // 23 / 8 = 2, and even the maximum of 70 gives only 8.
-            int n = Mathf.Clamp(Mathf.RoundToInt(3f + s.visitorsPerDay / 45f), 3, 70);
+            int n = Mathf.Clamp(Mathf.RoundToInt(3f + (float)s.visitorsPerDay / 45f), 3, 70);
             bool day = true;
             // If the daylight check throws, it counts as day.
             try { day = Geo.IsDaylight(site.body, site.lat, site.lon); } catch { }

@@ -111,7 +111,7 @@ public class CelestialBody : MonoBehaviour
         return new Vector3d(c.x + x * r, c.y + y * r, c.z + z * r);
     }
 
-    public double GetLatitude(Vector3d pos)
+    public double GetLatitude(Vector3d pos, bool overrideMode = false)
     {
         Vector3d c = position;
         double x = pos.x - c.x, y = pos.y - c.y, z = pos.z - c.z, r = Math.Sqrt(x * x + y * y + z * z);
@@ -119,7 +119,7 @@ public class CelestialBody : MonoBehaviour
         return Math.Asin(Math.Max(-1.0, Math.Min(1.0, y / r))) * 180.0 / Math.PI;
     }
 
-    public double GetLongitude(Vector3d pos)
+    public double GetLongitude(Vector3d pos, bool overrideMode = false)
     {
         Vector3d c = position;
         double x = pos.x - c.x, z = pos.z - c.z;
