@@ -286,6 +286,16 @@ public static class HighLogic
         }
     }
 
+    /// The solar system lives through every scene, as the game builds it while loading (K-WORLD; idempotent).
+    public static void BuildWorld()
+    {
+        FlightGlobals.CreateSystem();
+        if (Planetarium.fetch.Sun == null) Planetarium.fetch.Sun = FlightGlobals.GetBodyByName("Sun") ?? FlightGlobals.Bodies.FirstOrDefault();
+        if (Planetarium.fetch.Home == null) Planetarium.fetch.Home = FlightGlobals.GetHomeBody();
+        // The space centre's site on the home body (the coordinates the mod itself falls back to).
+        if (SpaceCenter.Instance == null) SpaceCenter.Instance = new SpaceCenter { Latitude = -0.0972, Longitude = -74.5577 };
+    }
+
     // ---- scenes ----
     /// The scene change: the old scene's scenario modules save, the scene is cleared, then the new scene's scenario
     /// modules (OnAwake, OnLoad) and add-ons are created; the first frame runs and the UI (app launcher) gets ready.
@@ -307,14 +317,7 @@ public static class HighLogic
         EngineHost.ClearScene();
         LoadedScene = scene;
         Console.WriteLine("[Game] scene " + scene);
-        if (scene != GameScenes.LOADING && scene != GameScenes.MAINMENU)
-        {
-            FlightGlobals.CreateSystem();
-            if (Planetarium.fetch.Sun == null) Planetarium.fetch.Sun = FlightGlobals.GetBodyByName("Sun") ?? FlightGlobals.Bodies.FirstOrDefault();
-            if (Planetarium.fetch.Home == null) Planetarium.fetch.Home = FlightGlobals.GetHomeBody();
-            // The space centre's site (the coordinates the mod itself falls back to).
-            if (SpaceCenter.Instance == null) SpaceCenter.Instance = new SpaceCenter { Latitude = -0.0972, Longitude = -74.5577 };
-        }
+        BuildWorld();
         GameHost.BeforeSceneObjects?.Invoke(scene);
         CreateScenarios(scene);
         VesselHost.OnSceneObjects(scene);

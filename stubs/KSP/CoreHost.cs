@@ -46,6 +46,9 @@ public static class GameHost
         Console.WriteLine("[Game] GameData: " + string.Join(", ", dirs) + " (" + GameDatabase.Instance.root.AllConfigs.Count() + " configs, "
             + AssemblyLoader.loadedAssemblies.Count + " plugins: " + string.Join(", ", AssemblyLoader.loadedAssemblies.Select(a => a.name)) + ")");
 
+        Planetarium.fetch.Sun = null;
+        Planetarium.fetch.Home = null;
+        HighLogic.BuildWorld();
         HighLogic.CreateAddons(GameScenes.LOADING);
         Frame();
         Frame();
