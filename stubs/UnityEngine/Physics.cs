@@ -324,12 +324,14 @@ namespace UnityEngine
                 bool swept = !ra.isKinematic && ra.collisionDetectionMode != CollisionDetectionMode.Discrete
                     && prevPos.TryGetValue(ra, out from);
                 Vector3 move = swept ? ra.transform.position - from : Vector3.zero;
-                Bounds ba = a.WorldBounds();
-                if (swept) { ba.Encapsulate(new Bounds(ba.center - move, ba.size)); }
+                Vector3 amin = a.bmin, amax = a.bmax;
+                if (swept) { amin = Vector3.Min(amin, amin - move); amax = Vector3.Max(amax, amax - move); }
                 for (int j = 0; j < live.Count; j++)
                 {
                     if (i == j) continue;
                     Collider b = live[j];
+                    if (b.bmin.x > amax.x || b.bmax.x < amin.x || b.bmin.y > amax.y || b.bmax.y < amin.y
+                        || b.bmin.z > amax.z || b.bmax.z < amin.z) continue;
                     Rigidbody rb;
                     owner.TryGetValue(b, out rb);
                     if (rb != null && ReferenceEquals(rb, ra)) continue;
@@ -338,7 +340,6 @@ namespace UnityEngine
                     bool trigger = a.isTrigger || b.isTrigger;
                     bool dynamic = !ra.isKinematic || (rb != null && !rb.isKinematic);
                     if (!trigger && !dynamic) continue;
-                    if (!ba.Intersects(b.WorldBounds())) continue;
                     long key = PairKey(a, b);
                     if (ignoredPairs.Contains(key) || now.ContainsKey(key)) continue;
                     ContactPoint cp;
@@ -348,6 +349,8 @@ namespace UnityEngine
                         touch = PhysicsShapes.SweptTouch(a, b, move, out cp, out travelled);
                     if (!touch) continue;
                     if (!trigger && !ra.isKinematic && (rb == null || rb.isKinematic)) Respond(ra, cp, move, travelled);
+                    else if (!trigger && ra.isKinematic && rb != null && !rb.isKinematic)
+                        Respond(rb, new ContactPoint(cp.point, -cp.normal, b, a, cp.separation), Vector3.zero, -1f);
                     now[key] = trigger;
                     if (contacts.ContainsKey(key)) continue;
                     Vector3 va, vb;
@@ -357,6 +360,22 @@ namespace UnityEngine
                     found.Add(new Pending { a = a, b = b, trigger = trigger, cp = cp, va = va, vb = vb });
                     contactPairs[key] = new[] { a, b };
                 }
+
+                // The terrain (layer 15, through the hook) against a moving body's collider.
+                Vector3 pp;
+                if (terrainRaycaster == null || ra.isKinematic || !prevPos.TryGetValue(ra, out pp)) continue;
+                Collider tc; ContactPoint tcp; float tt; Vector3 tmove = ra.transform.position - pp;
+                if (!TerrainTouch(a, tmove, ra, out tc, out tcp, out tt)) continue;
+                if (!a.isTrigger) Respond(ra, tcp, tmove, tt);
+                if (tc == null || ReferenceEquals(tc, a)) continue;
+                long tkey = PairKey(a, tc);
+                if (ignoredPairs.Contains(tkey) || now.ContainsKey(tkey)) continue;
+                now[tkey] = a.isTrigger;
+                if (contacts.ContainsKey(tkey)) continue;
+                Vector3 tva;
+                if (!preVel.TryGetValue(ra, out tva)) tva = ra.velocity;
+                found.Add(new Pending { a = a, b = tc, trigger = a.isTrigger, cp = tcp, va = tva, vb = Vector3.zero });
+                contactPairs[tkey] = new[] { a, tc };
             }
 
             var gone = new List<KeyValuePair<long, bool>>();
@@ -385,6 +404,42 @@ namespace UnityEngine
             if (ignoredPairs.Count > 0 && bodies.Count == 0 && colliders.Count == 0) ignoredPairs.Clear();
         }
 
+        // Does collider `a` (as its sphere: a sphere collider itself, else the largest sphere in its bounds)
+        // meet the terrain during this step's motion, or rest on it? `travelled` >= 0 when it met it on the way.
+        static bool TerrainTouch(Collider a, Vector3 move, Rigidbody rb, out Collider tc, out ContactPoint cp, out float travelled)
+        {
+            Vector3 c; float R;
+            var sc = a as SphereCollider;
+            if (sc != null) { c = sc.wc; R = sc.wr; }
+            else { c = (a.bmin + a.bmax) * 0.5f; Vector3 e = (a.bmax - a.bmin) * 0.5f; R = Math.Min(e.x, Math.Min(e.y, e.z)); }
+            float dist = move.magnitude;
+            if (dist > 1e-5f && TerrainProbe(a, c, R, c - move, move / dist, dist, out tc, out cp, out travelled)) return true;
+            Vector3 g = gravityAt != null ? gravityAt(c) : gravity;
+            if (g.sqrMagnitude < 1e-12f) g = -move;
+            tc = null; cp = new ContactPoint(); travelled = -1f;
+            return g.sqrMagnitude > 1e-12f && TerrainProbe(a, c, R, c, g.normalized, 0f, out tc, out cp, out travelled);
+        }
+
+        static bool TerrainProbe(Collider a, Vector3 c, float R, Vector3 from, Vector3 dir, float dist,
+            out Collider tc, out ContactPoint cp, out float travelled)
+        {
+            tc = null; cp = new ContactPoint(); travelled = -1f;
+            RaycastHit th;
+            if (!terrainRaycaster(new Ray(from, dir), dist + R * 20f + 0.05f, out th)) return false;
+            Vector3 n = th.normal.normalized;
+            float cos = -Vector3.Dot(dir, n);
+            if (cos <= 0f) return false;
+            float ts = th.distance - R / Math.Max(0.05f, cos);
+            if (ts > dist + 1e-3f) return false;
+            // Met on the way (ts >= 0), or within reach of the surface (plane at the hit) at the end.
+            float depth = Vector3.Dot(c - th.point, n) - R;
+            if (ts >= 0f && dist > 0f) travelled = ts;
+            else if (depth > 1e-3f) return false;
+            tc = th.collider;
+            cp = new ContactPoint(th.point, n, a, tc, Math.Min(0f, depth));
+            return true;
+        }
+
         // A moving body meeting a fixed one stops at its surface: pushed out, inward speed removed.
         static void Respond(Rigidbody rb, ContactPoint cp, Vector3 move, float travelled)
         {
@@ -393,7 +448,6 @@ namespace UnityEngine
             Transform t = rb.transform;
             if (travelled >= 0f) t.position = t.position - move + move.normalized * travelled;
             else if (cp.separation < 0f) t.position = t.position - n * cp.separation;
-            else return;
             float vn = Vector3.Dot(rb.velocity, n);
             if (vn < 0f) rb.velocity = rb.velocity - n * vn;
         }

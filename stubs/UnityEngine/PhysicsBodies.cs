@@ -242,7 +242,7 @@ namespace UnityEngine
         public bool convex { get { return m_convex; } set { m_convex = value; } }
 
         internal override bool Unsettled { get { return !m_assigned; } }
-        bool HasTriangles { get { return tris != null && batch != null && batch.Length > 0; } }
+        internal bool HasTriangles { get { return tris != null && batch != null && batch.Length > 0; } }
 
         internal override void Refresh()
         {

@@ -191,10 +191,13 @@ namespace UnityEngine
             return false;
         }
 
+        static bool Empty(Collider c) { var m = c as MeshCollider; return m != null && !m.HasTriangles; }
+
         // Contact normal points from b towards a.
         public static bool Overlap(Collider a, Collider b, out ContactPoint cp)
         {
             cp = new ContactPoint();
+            if (Empty(a) || Empty(b)) return false;
             Vector3 p0, p1; float R;
             if (Round(a, out p0, out p1, out R)) return RoundVs(p0, p1, R, b, a, false, out cp);
             if (Round(b, out p0, out p1, out R)) return RoundVs(p0, p1, R, a, b, true, out cp);
