@@ -99,6 +99,7 @@ public class ProtoCrewMember
                 heldInventory = go.AddComponent<ModuleInventoryPart>();
                 heldInventory.InventorySlots = 3;
                 heldInventory.kerbalName = name;
+                heldInventory.kerbal = this;
                 heldInventory.LoadInventory(InventoryNode);
             }
             return heldInventory;
@@ -115,7 +116,8 @@ public class ProtoCrewMember
 
     public void Save(ConfigNode node)
     {
-        if (heldInventory != null) StoreInventory(heldInventory);
+        ModuleInventoryPart live = seat != null && seat.vessel != null && seat.vessel.isEVA ? seat.FindModuleImplementing<ModuleInventoryPart>() : null;
+        if (live != null) StoreInventory(live); else if (heldInventory != null) StoreInventory(heldInventory);
         node.AddValue("name", name);
         node.AddValue("gender", gender.ToString());
         node.AddValue("type", type.ToString());

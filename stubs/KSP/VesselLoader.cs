@@ -120,10 +120,6 @@ public static class PartLoader
             Add(new AvailablePart(node, uc.url));
         }
         Debug.Log("[PartLoader] compiled " + LoadedPartsList.Count + " parts");
-        GameHost.BeforeSceneObjects -= VesselHost.OnSceneObjects;
-        GameHost.BeforeSceneObjects += VesselHost.OnSceneObjects;
-        GameEvents.onGameSceneLoadRequested.Remove(VesselHost.OnSceneLeaving);
-        GameEvents.onGameSceneLoadRequested.Add(VesselHost.OnSceneLeaving);
     }
 
     static void EnsureEvaModules(ConfigNode node)
@@ -168,6 +164,7 @@ public static class VesselHost
             parts.Add(p);
         }
         Vessel v = Assemble(parts, parts[0].partInfo.title);
+        v.persistentId = parts[0].flightID;
         v.PlaceAt(body, lat, lon, alt);
         v.launchTime = Planetarium.GetUniversalTime();
         KerbalRoster roster = HighLogic.CurrentGame != null ? HighLogic.CurrentGame.CrewRoster as KerbalRoster : null;
@@ -194,8 +191,10 @@ public static class VesselHost
         Part eva = BuildPart(ap, null);
         eva.flightID = ShipConstruction.GetUniqueFlightID(FlightStateOrNull());
         eva.persistentId = eva.flightID;
+        MakeDynamic(eva);
         Vessel v = Assemble(new List<Part> { eva }, c.name);
         v.vesselType = VesselType.EVA;
+        v.persistentId = eva.flightID;
         v.isEVA = true;
         v.evaController = eva.FindModuleImplementing<KerbalEVA>();
         eva.AddCrewmember(c);
@@ -267,8 +266,17 @@ public static class VesselHost
         }
     }
 
-    internal static void OnSceneObjects(GameScenes scene) { if (scene == GameScenes.FLIGHT) LoadFlightState(); }
-    internal static void OnSceneLeaving(GameScenes scene) { RefreshAll(); all.Clear(); }
+    /// Host (HighLogic.LoadScene): after the scene is cleared - the flight scene builds the flight state's vessels.
+    public static void OnSceneObjects(GameScenes scene) { if (scene == GameScenes.FLIGHT) LoadFlightState(); }
+    /// Host (HighLogic.LoadScene): before the scene is cleared - vessels' state goes into their ProtoVessels.
+    public static void OnSceneLeaving(GameScenes scene)
+    {
+        RefreshAll();
+        FlightState fs = FlightStateOrNull();
+        Vessel a = FlightGlobals.ActiveVessel;
+        if (fs != null && a != null && a.protoVessel != null) fs.activeVesselIdx = fs.protoVessels.IndexOf(a.protoVessel);
+        all.Clear();
+    }
 
     /// Takes every live vessel's state into its ProtoVessel (before a scene change or a save).
     public static void RefreshAll() { foreach (Vessel v in All) if (v.protoVessel != null && v.state != Vessel.State.DEAD) v.protoVessel.Refresh(); }
@@ -378,12 +386,21 @@ public static class VesselHost
         v.launchTime = pv.launchTime; v.missionTime = pv.missionTime;
         v.isEVA = pv.vesselType == VesselType.EVA || v.rootPart.FindModuleImplementing<KerbalEVA>() != null;
         v.evaController = v.rootPart.FindModuleImplementing<KerbalEVA>();
+        if (v.isEVA) MakeDynamic(v.rootPart);
         v.protoVessel = pv; pv.vesselRef = v;
         CelestialBody body = pv.mainBody ?? FindBody(pv.bodyName, -1);
         if (body != null) v.PlaceAt(body, pv.latitude, pv.longitude, pv.altitude);
         Register(v);
         Start(v);
         return v;
+    }
+
+    /// An EVA kerbal's rigidbody moves by physics (gravity, buoyancy and ground from its Vessel), upright.
+    static void MakeDynamic(Part p)
+    {
+        p.rb.isKinematic = false;
+        p.rb.useGravity = false;
+        p.rb.freezeRotation = true;
     }
 
     static Vessel Assemble(List<Part> parts, string name, List<ProtoPartSnapshot> snaps = null)
@@ -464,6 +481,8 @@ public static class VesselHost
         if (old != null) old.state = Vessel.State.INACTIVE;
         v.state = Vessel.State.ACTIVE;
         FlightGlobals.ForceSetActiveVessel(v);
+        FlightState fs = FlightStateOrNull();
+        if (fs != null && v.protoVessel != null) fs.activeVesselIdx = fs.protoVessels.IndexOf(v.protoVessel);
         GameEvents.onVesselChange.Fire(v);
     }
 

@@ -95,6 +95,8 @@ public class ModuleInventoryPart : PartModule
     [KSPField] public float packedVolumeLimit = 0f, massLimit = 0f;
     [KSPField] public bool allowedKerbalEva = true;
     public string kerbalName;
+    /// The kerbal whose own inventory this is (kept aside while the kerbal is not on EVA).
+    public ProtoCrewMember kerbal;
     public DictionaryValueList<int, StoredPart> storedParts = new DictionaryValueList<int, StoredPart>();
 
     public List<string> InventoryPartsList
@@ -157,11 +159,9 @@ public class ModuleInventoryPart : PartModule
 
     void Changed()
     {
-        if (!string.IsNullOrEmpty(kerbalName) || (part != null && part.vessel != null && part.vessel.isEVA))
-        {
-            ProtoCrewMember c = part != null && part.protoModuleCrew.Count > 0 ? part.protoModuleCrew[0] : null;
-            if (c != null) c.StoreInventory(this);
-        }
+        ProtoCrewMember c = kerbal;
+        if (c == null && part != null && part.vessel != null && part.vessel.isEVA && part.protoModuleCrew.Count > 0) c = part.protoModuleCrew[0];
+        if (c != null) c.StoreInventory(this);
     }
 
     public void SaveInventory(ConfigNode node)
@@ -185,14 +185,14 @@ public class ModuleInventoryPart : PartModule
     public override void OnLoad(ConfigNode node) { if (node.HasNode("STOREDPARTS")) LoadInventory(node); }
 }
 
-public class ModuleScienceContainer : PartModule
+public class ModuleScienceContainer : PartModule, IScienceDataContainer
 {
     [KSPField] public bool allowRepeatedSubjects, evaOnlyStorage;
     [KSPField] public float storageRange = 2f;
     [KSPField] public int capacity;
     readonly List<ScienceData> storedData = new List<ScienceData>();
 
-    public bool HasData(ScienceData data) => data != null && storedData.Any(d => d == data);
+    public bool HasData(ScienceData data) => data != null && storedData.Any(d => d == data || d.subjectID == data.subjectID);
     public bool AddData(ScienceData data)
     {
         if (data == null || (capacity > 0 && storedData.Count >= capacity)) return false;
@@ -205,7 +205,17 @@ public class ModuleScienceContainer : PartModule
     public int GetScienceCount() => storedData.Count;
     public void DumpData(ScienceData data) { storedData.Remove(data); }
     public bool IsRerunnable() => true;
+    public void ReviewData() { }
+    public void ReviewDataItem(ScienceData data) { }
+    public void ReturnData(ScienceData data) { AddData(data); }
 
+    public override void OnSave(ConfigNode node) { foreach (ScienceData d in storedData) d.Save(node.AddNode("ScienceData")); }
+    public override void OnLoad(ConfigNode node)
+    {
+        if (!node.HasNode("ScienceData")) return;
+        storedData.Clear();
+        foreach (ConfigNode n in node.GetNodes("ScienceData")) storedData.Add(new ScienceData(n));
+    }
 }
 
 public class ModuleLight : PartModule

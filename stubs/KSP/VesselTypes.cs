@@ -116,6 +116,8 @@ public class Vessel : MonoBehaviour
         if (state == State.DEAD) return;
         try { GameEvents.onVesselWillDestroy.Fire(this); } catch (Exception e) { Debug.LogException(e); }
         state = State.DEAD;
+        foreach (Part p in parts)
+            if (p != null) { foreach (ProtoCrewMember c in p.protoModuleCrew) { c.rosterStatus = ProtoCrewMember.RosterStatus.Dead; c.seat = null; } p.protoModuleCrew.Clear(); }
         VesselHost.Unregister(this, true);
         foreach (Part p in parts.ToArray()) if (p != null && p.gameObject != gameObject) Destroy(p.gameObject);
         Destroy(gameObject);
@@ -133,14 +135,18 @@ public class Vessel : MonoBehaviour
         Vector3 up = (Vector3)(w - body.position).normalized;
         transform.rotation = Quaternion.FromToRotation(Vector3.up, up);
         lastWorld = w; placed = true;
+        if (Dynamic != null) Dynamic.velocity = Vector3.zero;
+        srf_velocity = new Vector3d(0, 0, 0); srfSpeed = 0;
         UpdateSituation();
     }
 
-    void ClampToGround()
+    bool ClampToGround()
     {
-        if (mainBody == null) return;
+        if (mainBody == null) return false;
         double t = mainBody.TerrainAltitude(latitude, longitude, true);
-        if (altitude < t) altitude = t;
+        if (altitude >= t) return false;
+        altitude = t;
+        return true;
     }
 
     internal void UpdateSituation()
@@ -161,7 +167,31 @@ public class Vessel : MonoBehaviour
 
     /// Follows the body's surface: a transform moved by someone else gives new coordinates, else the vessel is
     /// put back where its coordinates now are (the body may have turned). Speed over the surface is measured.
-    void FixedUpdate() { Follow(Time.fixedDeltaTime); }
+    void FixedUpdate() { Follow(Time.fixedDeltaTime); Dynamics(Time.fixedDeltaTime); }
+
+    Rigidbody Dynamic => rootPart != null && rootPart.rb != null && !rootPart.rb.isKinematic ? rootPart.rb : null;
+
+    /// A vessel whose root rigidbody is not kinematic (an EVA kerbal) feels the body's gravity, floats in the
+    /// sea by its buoyancy (with water drag) and has ground friction when landed.
+    void Dynamics(float dt)
+    {
+        Rigidbody rb = Dynamic;
+        if (rb == null || mainBody == null || dt <= 0 || state == State.DEAD) return;
+        Vector3d gee = FlightGlobals.getGeeForceAtPosition(GetWorldPos3D(), mainBody);
+        rb.AddForce((Vector3)gee, ForceMode.Acceleration);
+        Vector3 up = (Vector3)upAxis;
+        if (mainBody.ocean && altitude < 0.3)
+        {
+            float sub = Mathf.Clamp01((float)(0.3 - altitude) / 0.9f);
+            rb.AddForce(up * ((float)gee.magnitude * rootPart.buoyancy * 1.6f * sub), ForceMode.Acceleration);
+            rb.velocity = rb.velocity * (1f / (1f + 1.5f * dt * sub));
+        }
+        if (Landed)
+        {
+            Vector3 v = rb.velocity, vh = v - up * Vector3.Dot(v, up);
+            rb.velocity = v - vh * Mathf.Min(1f, 4f * dt);
+        }
+    }
     void LateUpdate() { Follow(0); }
 
     void Follow(float dt)
@@ -173,14 +203,26 @@ public class Vessel : MonoBehaviour
         if ((now - (Vector3d)(Vector3)lastWorld).magnitude > 1e-3)
         {
             latitude = mainBody.GetLatitude(now); longitude = mainBody.GetLongitude(now); altitude = mainBody.GetAltitude(now);
-            ClampToGround();
+            if (ClampToGround() && Dynamic != null)
+            {
+                Vector3 v = Dynamic.velocity, up = (Vector3)upAxis;
+                float d = Vector3.Dot(v, up);
+                if (d < 0) Dynamic.velocity = v - up * d;
+            }
         }
         Vector3d w = mainBody.GetWorldSurfacePosition(latitude, longitude, altitude);
         Vector3 oldUp = (Vector3)upAxis;
         UpdateSituation();
         if (oldUp != Vector3.zero) transform.rotation = Quaternion.FromToRotation(oldUp, (Vector3)upAxis) * transform.rotation;
         transform.position = (Vector3)w;
-        if (dt > 0)
+        if (Dynamic != null && altitude - terrainAltitude <= 0.01)
+        {
+            Vector3 v = Dynamic.velocity, up = (Vector3)upAxis;
+            float d = Vector3.Dot(v, up);
+            if (d < 0) Dynamic.velocity = v - up * d;
+        }
+        if (Dynamic != null) { srf_velocity = (Vector3d)Dynamic.velocity; srfSpeed = srf_velocity.magnitude; }
+        else if (dt > 0)
         {
             Vector3d before = mainBody.GetWorldSurfacePosition(oldLat, oldLon, oldAlt);
             srf_velocity = (w - before) * (1.0 / dt);
