@@ -177,6 +177,9 @@ public class ScenarioRunner : MonoBehaviour
         return Instance;
     }
 
+    /// The modules stop belonging to a game (a new or loaded game replaces it): nothing of them is saved any more.
+    internal static void Detach() { if (Instance != null) Instance.modules.Clear(); Instance = null; }
+
     internal ScenarioModule AddModule(Type t, ConfigNode node)
     {
         var m = (ScenarioModule)gameObject.AddComponent(t);
@@ -286,6 +289,13 @@ public static class HighLogic
         }
     }
 
+    /// Host: the running game is replaced (new or loaded game); the open scene's modules no longer save into it.
+    public static void SetGame(Game g)
+    {
+        ScenarioRunner.Detach();
+        CurrentGame = g;
+    }
+
     /// The solar system lives through every scene, as the game builds it while loading (K-WORLD; idempotent).
     public static void BuildWorld()
     {
@@ -306,7 +316,8 @@ public static class HighLogic
         if (CurrentGame != null)
         {
             Vessel active = FlightGlobals.ActiveVessel;
-            if (active != null && active.protoVessel != null) CurrentGame.flightState.activeVesselIdx = CurrentGame.flightState.protoVessels.IndexOf(active.protoVessel);
+            int i = active != null && active.protoVessel != null ? CurrentGame.flightState.protoVessels.IndexOf(active.protoVessel) : -1;
+            if (i >= 0) CurrentGame.flightState.activeVesselIdx = i;
         }
         VesselHost.OnSceneLeaving(LoadedScene);
         KSP.UI.Screens.ApplicationLauncher.Teardown();

@@ -63,7 +63,7 @@ public static class GameHost
         Planetarium.SetUniversalTime(0);
         var g = new Game { Title = name, Mode = Game.Modes.CAREER };
         g.CrewRoster = GamePersistence.NewRoster(g);
-        HighLogic.CurrentGame = g;
+        HighLogic.SetGame(g);
         GameEvents.onGameStateCreated.Fire(g);
         GameReady?.Invoke(g);
         HighLogic.LoadScene(GameScenes.SPACECENTER);
@@ -102,7 +102,7 @@ public static class GameHost
     {
         Game g = GamePersistence.LoadGame(file);
         if (g == null) return null;
-        HighLogic.CurrentGame = g;
+        HighLogic.SetGame(g);
         GameReady?.Invoke(g);
         HighLogic.LoadScene(GameScenes.SPACECENTER);
         return g;
