@@ -288,8 +288,8 @@ namespace UnityEngine
         {
             if (step <= 0f) return;
             Prune(bodies);
-            Prune(colliders);
-            pruneAt = colliders.Count * 2 + 64;
+            if (colliders.Count > pruneAt || bodies.Count > 0) { Prune(colliders); pruneAt = colliders.Count * 2 + 64; }
+            if (bodies.Count == 0 && contacts.Count == 0) return;
             var prevPos = new Dictionary<Rigidbody, Vector3>();
             var preVel = new Dictionary<Rigidbody, Vector3>();
             foreach (var rb in bodies)
@@ -470,10 +470,10 @@ namespace UnityEngine
 
         static void SendCollision(Collider a, Collider b, ContactPoint cp, Vector3 va, Vector3 vb, string message)
         {
-            Vector3 rel = va - vb;
-            Deliver(a, message, new Collision(b, rel, new[] { new ContactPoint(cp.point, cp.normal, a, b, cp.separation) }));
+            // Each side sees the other's velocity relative to its own.
+            Deliver(a, message, new Collision(b, vb - va, new[] { new ContactPoint(cp.point, cp.normal, a, b, cp.separation) }));
             if (a != null && b != null)
-                Deliver(b, message, new Collision(a, rel, new[] { new ContactPoint(cp.point, -cp.normal, b, a, cp.separation) }));
+                Deliver(b, message, new Collision(a, va - vb, new[] { new ContactPoint(cp.point, -cp.normal, b, a, cp.separation) }));
         }
     }
 }
