@@ -43,7 +43,9 @@ public class Game
     public ProtoVessel AddVessel(ConfigNode vesselNode)
     {
         ProtoVessel pv = GamePersistence.VesselFromNode(vesselNode, this);
-        if (pv != null) flightState.protoVessels.Add(pv);
+        if (pv == null) return null;
+        flightState.protoVessels.Add(pv);
+        if (HighLogic.LoadedSceneIsFlight && HighLogic.CurrentGame == this) pv.Load(flightState);
         return pv;
     }
 
