@@ -260,7 +260,8 @@ public class ConfigNode
                 if (seg.Length > 0)
                 {
                     int eq = seg.IndexOf('=');
-                    if (eq >= 0)
+                    if (eq == 0) pending = null;
+                    else if (eq > 0)
                     {
                         stack.Peek().values.Add(new Value(seg.Substring(0, eq).Trim(), seg.Substring(eq + 1).Trim().Replace("\\n", "\n")));
                         pending = null;
