@@ -364,6 +364,7 @@ namespace UnityEngine
                 // The terrain (layer 15, through the hook) against a moving body's collider.
                 Vector3 pp;
                 if (terrainRaycaster == null || ra.isKinematic || !prevPos.TryGetValue(ra, out pp)) continue;
+                if (!(a is SphereCollider) && !(a is CapsuleCollider)) continue;   // boxes and meshes: see TerrainTouch
                 Collider tc; ContactPoint tcp; float tt; Vector3 tmove = ra.transform.position - pp;
                 if (!TerrainTouch(a, tmove, ra, out tc, out tcp, out tt)) continue;
                 if (!a.isTrigger) Respond(ra, tcp, tmove, tt);
@@ -406,18 +407,29 @@ namespace UnityEngine
 
         // Does collider `a` (as its sphere: a sphere collider itself, else the largest sphere in its bounds)
         // meet the terrain during this step's motion, or rest on it? `travelled` >= 0 when it met it on the way.
+        // Only sphere and capsule colliders (thrown rocks and the like) meet the terrain here: vessels keep
+        // their parts (boxes) on the ground themselves, and a box sitting half in the ground must not be lifted.
         static bool TerrainTouch(Collider a, Vector3 move, Rigidbody rb, out Collider tc, out ContactPoint cp, out float travelled)
         {
-            Vector3 c; float R;
-            var sc = a as SphereCollider;
-            if (sc != null) { c = sc.wc; R = sc.wr; }
-            else { c = (a.bmin + a.bmax) * 0.5f; Vector3 e = (a.bmax - a.bmin) * 0.5f; R = Math.Min(e.x, Math.Min(e.y, e.z)); }
             float dist = move.magnitude;
-            if (dist > 1e-5f && TerrainProbe(a, c, R, c - move, move / dist, dist, out tc, out cp, out travelled)) return true;
-            Vector3 g = gravityAt != null ? gravityAt(c) : gravity;
+            Vector3 g = gravityAt != null ? gravityAt(a.bmin) : gravity;
             if (g.sqrMagnitude < 1e-12f) g = -move;
+            if (dist > 1e-5f && TerrainProbe(a, Ball(a, move, out float R), R, Ball(a, move, out R) - move, move / dist, dist, out tc, out cp, out travelled))
+                return true;
             tc = null; cp = new ContactPoint(); travelled = -1f;
-            return g.sqrMagnitude > 1e-12f && TerrainProbe(a, c, R, c, g.normalized, 0f, out tc, out cp, out travelled);
+            if (g.sqrMagnitude < 1e-12f) return false;
+            Vector3 c = Ball(a, g, out R);
+            return TerrainProbe(a, c, R, c, g.normalized, 0f, out tc, out cp, out travelled);
+        }
+
+        // The sphere of the collider that leads along `towards` (a capsule's foremost end).
+        static Vector3 Ball(Collider a, Vector3 towards, out float R)
+        {
+            var sc = a as SphereCollider;
+            if (sc != null) { R = sc.wr; return sc.wc; }
+            var k = (CapsuleCollider)a;
+            R = k.wr;
+            return Vector3.Dot(k.wb - k.wa, towards) >= 0f ? k.wb : k.wa;
         }
 
         static bool TerrainProbe(Collider a, Vector3 c, float R, Vector3 from, Vector3 dir, float dist,
