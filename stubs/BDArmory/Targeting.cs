@@ -186,6 +186,13 @@ namespace BDArmory.Radar
 
 namespace BDArmory.UI
 {
+    /// Forgets the rounds, explosions and GPS targets of an earlier start (in the same process).
+    [KSPAddon(KSPAddon.Startup.Instantly, false)]
+    public class BDArmoryStart : MonoBehaviour
+    {
+        void Awake() { PooledBullet.Fired.Clear(); BDArmory.FX.ExplosionFx.Made.Clear(); BDATargetManager.GPSTargets.Clear(); }
+    }
+
     public static class BDATargetManager
     {
         /// GPS targets per team.

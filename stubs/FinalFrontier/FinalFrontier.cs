@@ -63,6 +63,13 @@ namespace Nereid.FinalFrontier
         }
     }
 
+    /// Forgets the ribbons and records of an earlier start (in the same process).
+    [KSPAddon(KSPAddon.Startup.Instantly, false)]
+    public class FinalFrontierStart : MonoBehaviour
+    {
+        void Awake() { ExternalInterface.Ribbons.Clear(); ExternalInterface.Awarded.Clear(); }
+    }
+
     /// Keeps the award records in the save (SCENARIO FinalFrontierRecords, one KERBAL node per kerbal).
     [KSPScenario(ScenarioCreationOptions.AddToAllGames, GameScenes.SPACECENTER, GameScenes.FLIGHT, GameScenes.TRACKSTATION, GameScenes.EDITOR)]
     public class FinalFrontierRecords : ScenarioModule

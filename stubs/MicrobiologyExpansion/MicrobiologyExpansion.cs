@@ -50,6 +50,13 @@ public class MicrobiologyDatabase
     public void Clear() { discovered.Clear(); }
 }
 
+/// Forgets the microbes of an earlier start (in the same process).
+[KSPAddon(KSPAddon.Startup.Instantly, false)]
+public class MicrobiologyStart : MonoBehaviour
+{
+    void Awake() { MicrobiologyDatabase.Instance.Clear(); }
+}
+
 /// Keeps the database in the save (SCENARIO MicrobiologyScenario, one MICROBE node per microbe).
 [KSPScenario(ScenarioCreationOptions.AddToAllGames, GameScenes.SPACECENTER, GameScenes.FLIGHT, GameScenes.TRACKSTATION, GameScenes.EDITOR)]
 public class MicrobiologyScenario : ScenarioModule
