@@ -17,6 +17,10 @@ public static class GameHost
 
     public static List<string> GameDataDirs { get; private set; } = new List<string>();
 
+    /// Every line the game showed the player, in order: "[Screen] ...", "[Message] title: text", "[Popup] title: text [button]",
+    /// "[Launcher] ...", "[Waypoint] ..." (each also printed to Console).
+    public static readonly List<string> Shown = new List<string>();
+
     /// Starts the game: root path, GameData configs, plugin assemblies, the "Instantly" add-ons (ModuleManager stand-in),
     /// the parts (PartLoader), then the main menu.
     public static void Start(string gameDataDir, params string[] extraGameDataDirs)
@@ -31,6 +35,7 @@ public static class GameHost
         EngineHost.Reset();
         TimingManager.Reset();
         HighLogic.BeginLoading();
+        Shown.Clear();
         ScreenMessages.Clear();
         KSP.UI.Screens.MessageSystem.Reset();
         PopupDialog.ClearAll();
@@ -108,8 +113,8 @@ public static class GameHost
         return g;
     }
 
-    /// Host: every line the game showed (screen messages, message system, popups), in order of kind.
-    public static string ShownText()
+    /// Host: what is on screen now (screen messages not expired, the message list, open popups), one a line.
+    public static string OnScreen()
     {
         var lines = new List<string>();
         lines.AddRange(ScreenMessages.Active.Select(m => "[Screen] " + m.message));

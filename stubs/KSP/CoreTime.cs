@@ -168,7 +168,7 @@ namespace FinePrint
             if (m == null || w == null) return;
             w.index = m.Waypoints.Count;
             m.Waypoints.Add(w);
-            Console.WriteLine("[Waypoint] " + w.name + " on " + w.celestialName + " at " + w.latitude.ToString("F3", CultureInfo.InvariantCulture) + ", " + w.longitude.ToString("F3", CultureInfo.InvariantCulture));
+            ShownText.Print("Waypoint", w.name + " on " + w.celestialName + " at " + w.latitude.ToString("F3", CultureInfo.InvariantCulture) + ", " + w.longitude.ToString("F3", CultureInfo.InvariantCulture));
         }
 
         public static void RemoveWaypoint(Waypoint w) { if (instance != null) instance.Waypoints.Remove(w); }

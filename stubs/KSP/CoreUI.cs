@@ -18,6 +18,14 @@ static class ShownText
         s = s.Replace("\r", "").Replace("\n", " / ");
         return s.Trim();
     }
+
+    /// Prints "[kind] line" and adds it to GameHost.Shown.
+    public static void Print(string kind, string line)
+    {
+        string l = "[" + kind + "] " + line;
+        GameHost.Shown.Add(l);
+        Console.WriteLine(l);
+    }
 }
 
 public enum ScreenMessageStyle { UPPER_LEFT, UPPER_CENTER, UPPER_RIGHT, LOWER_CENTER, KERBAL_EVA }
@@ -80,7 +88,7 @@ public class ScreenMessages
         {
             msg.printed = key;
             Shown.Add(line);
-            Console.WriteLine("[Screen] " + line);
+            ShownText.Print("Screen", line);
         }
         return msg;
     }
@@ -133,7 +141,7 @@ namespace KSP.UI.Screens
             messages.Add(msg);
             string line = ShownText.Line(msg.messageTitle) + ": " + ShownText.Line(msg.message);
             Shown.Add(line);
-            Console.WriteLine("[Message] " + line);
+            ShownText.Print("Message", line);
         }
 
         public void DiscardMessage(Message msg) { messages.Remove(msg); }
@@ -172,7 +180,7 @@ namespace KSP.UI.Screens
         /// Host: a click flips the button.
         public void Click()
         {
-            Console.WriteLine("[Launcher] " + Owner + (isOn ? " off" : " on"));
+            ShownText.Print("Launcher", Owner + (isOn ? " off" : " on"));
             if (isOn) SetFalse(); else SetTrue();
         }
     }
@@ -284,7 +292,7 @@ public class PopupDialog
         Open.Add(d);
         string line = ShownText.Line(title) + ": " + ShownText.Line(message) + " [" + ShownText.Line(buttonMessage) + "]";
         Shown.Add(line);
-        Console.WriteLine("[Popup] " + line);
+        ShownText.Print("Popup", line);
         return d;
     }
 
