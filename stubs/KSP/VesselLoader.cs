@@ -274,7 +274,8 @@ public static class VesselHost
         RefreshAll();
         FlightState fs = FlightStateOrNull();
         Vessel a = FlightGlobals.ActiveVessel;
-        if (fs != null && a != null && a.protoVessel != null) fs.activeVesselIdx = fs.protoVessels.IndexOf(a.protoVessel);
+        int i = fs != null && a != null && a.protoVessel != null ? fs.protoVessels.IndexOf(a.protoVessel) : -1;
+        if (i >= 0) fs.activeVesselIdx = i;
         all.Clear();
     }
 
@@ -482,7 +483,8 @@ public static class VesselHost
         v.state = Vessel.State.ACTIVE;
         FlightGlobals.ForceSetActiveVessel(v);
         FlightState fs = FlightStateOrNull();
-        if (fs != null && v.protoVessel != null) fs.activeVesselIdx = fs.protoVessels.IndexOf(v.protoVessel);
+        int idx = fs != null && v.protoVessel != null ? fs.protoVessels.IndexOf(v.protoVessel) : -1;
+        if (idx >= 0) fs.activeVesselIdx = idx;
         GameEvents.onVesselChange.Fire(v);
     }
 
