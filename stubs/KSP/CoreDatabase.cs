@@ -74,9 +74,10 @@ public class GameDatabase
 
     static readonly string[] TexExt = { ".png", ".jpg", ".jpeg", ".tga", ".dds", ".mbm", ".truecolor" };
 
-    /// Host: forget everything and read every *.cfg under the given GameData folders (PluginData is skipped).
+    /// Host: an empty database.
     public static void Reset() { Instance = new GameDatabase(); }
 
+    /// Host: reads every *.cfg under the given GameData folders (PluginData is skipped); each top-level node is a UrlConfig.
     public void LoadConfigs(IEnumerable<string> dirs)
     {
         foreach (string d in dirs)
