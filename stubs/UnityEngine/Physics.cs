@@ -448,7 +448,7 @@ namespace UnityEngine
             if (ts >= 0f && dist > 0f) travelled = ts;
             else if (depth > 1e-3f) return false;
             tc = th.collider;
-            cp = new ContactPoint(th.point, n, a, tc, Math.Min(0f, depth));
+            cp = new ContactPoint(th.point, n, a, tc, Math.Min(-1e-6f, depth));
             return true;
         }
 
@@ -460,6 +460,7 @@ namespace UnityEngine
             Transform t = rb.transform;
             if (travelled >= 0f) t.position = t.position - move + move.normalized * travelled;
             else if (cp.separation < 0f) t.position = t.position - n * cp.separation;
+            else return;   // touching with no depth known: the motion is left alone
             float vn = Vector3.Dot(rb.velocity, n);
             if (vn < 0f) rb.velocity = rb.velocity - n * vn;
         }

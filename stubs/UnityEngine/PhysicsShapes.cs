@@ -203,13 +203,17 @@ namespace UnityEngine
             if (Round(b, out p0, out p1, out R)) return RoundVs(p0, p1, R, a, b, true, out cp);
             var ba = a as BoxCollider; var bb = b as BoxCollider;
             bool hit;
-            if (ba != null && bb != null) hit = BoxBox(ba, bb);
+            Vector3 axis = Vector3.zero; float depth = 0f;
+            if (ba != null && bb != null) hit = BoxBox(ba, bb, out axis, out depth);
             else if (ba != null && b is MeshCollider) hit = BoxMesh(ba, (MeshCollider)b);
             else if (bb != null && a is MeshCollider) hit = BoxMesh(bb, (MeshCollider)a);
             else return false;   // two mesh colliders never touch (as for non-convex meshes in Unity)
             if (!hit) return false;
             Vector3 ca = a.WorldBounds().center, q = b.Closest(a.Closest(b.WorldBounds().center));
-            cp = new ContactPoint(q, (ca - q).normalized, a, b, 0f);
+            // Two boxes: the face axis of least overlap is the normal and the overlap the depth; a box on a
+            // mesh only touches (no depth known, so nothing is pushed).
+            if (depth > 0f) cp = new ContactPoint(q, axis, a, b, -depth);
+            else cp = new ContactPoint(q, (ca - q).normalized, a, b, 0f);
             return true;
         }
 
@@ -234,8 +238,11 @@ namespace UnityEngine
             return true;
         }
 
-        static bool BoxBox(BoxCollider p, BoxCollider q)
+        // Separating-axis test of two boxes; on overlap, the face axis (of either box) of least overlap,
+        // pointing from q towards p, and that overlap.
+        static bool BoxBox(BoxCollider p, BoxCollider q, out Vector3 axis, out float depth)
         {
+            axis = Vector3.zero; depth = 0f;
             Vector3 ca = p.wc, cb = q.wc, ea = p.wh, eb = q.wh;
             Vector3[] A = { p.ax, p.ay, p.az }, B = { q.ax, q.ay, q.az };
             var Rm = new float[3, 3]; var AR = new float[3, 3];
@@ -243,10 +250,20 @@ namespace UnityEngine
                 for (int j = 0; j < 3; j++) { Rm[i, j] = Vector3.Dot(A[i], B[j]); AR[i, j] = Math.Abs(Rm[i, j]) + 1e-6f; }
             Vector3 tw = cb - ca;
             var tl = new Vector3(Vector3.Dot(tw, A[0]), Vector3.Dot(tw, A[1]), Vector3.Dot(tw, A[2]));
+            float best = float.PositiveInfinity;
             for (int i = 0; i < 3; i++)
-                if (Math.Abs(tl[i]) > ea[i] + eb[0] * AR[i, 0] + eb[1] * AR[i, 1] + eb[2] * AR[i, 2]) return false;
+            {
+                float o = ea[i] + eb[0] * AR[i, 0] + eb[1] * AR[i, 1] + eb[2] * AR[i, 2] - Math.Abs(tl[i]);
+                if (o < 0f) return false;
+                if (o < best) { best = o; axis = tl[i] > 0f ? -A[i] : A[i]; }
+            }
             for (int j = 0; j < 3; j++)
-                if (Math.Abs(tl[0] * Rm[0, j] + tl[1] * Rm[1, j] + tl[2] * Rm[2, j]) > ea[0] * AR[0, j] + ea[1] * AR[1, j] + ea[2] * AR[2, j] + eb[j]) return false;
+            {
+                float tj = tl[0] * Rm[0, j] + tl[1] * Rm[1, j] + tl[2] * Rm[2, j];
+                float o = ea[0] * AR[0, j] + ea[1] * AR[1, j] + ea[2] * AR[2, j] + eb[j] - Math.Abs(tj);
+                if (o < 0f) return false;
+                if (o < best) { best = o; axis = tj > 0f ? -B[j] : B[j]; }
+            }
             for (int i = 0; i < 3; i++)
                 for (int j = 0; j < 3; j++)
                 {
@@ -255,6 +272,7 @@ namespace UnityEngine
                     float rb = eb[j1] * AR[i, j2] + eb[j2] * AR[i, j1];
                     if (Math.Abs(tl[i2] * Rm[i1, j] - tl[i1] * Rm[i2, j]) > ra + rb) return false;
                 }
+            depth = best;
             return true;
         }
 
