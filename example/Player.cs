@@ -142,7 +142,7 @@ public static class Player
                     foreach (BaseEvent e in m.Events.Where(e => e.active && e.guiActive))
                         lines.Add("(" + m.moduleName + ") <" + e.guiName + ">");
                 }
-        lines.Add(GameHost.ShownText());
+        lines.Add(GameHost.OnScreen());
         return string.Join("\n", lines.Where(l => l.Length > 0));
     }
 }

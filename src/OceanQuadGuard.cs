@@ -40,6 +40,9 @@ namespace Daltarex
 
         void Update()
         {
+            // Destroy in Start takes effect at the end of the frame, so this can still run once
+            // without Scatterer.
+            if (fakeOcean == null) return;
             // Unscaled time keeps the half-second pace independent of time warp and pause.
             if (Time.unscaledTime < next) return;
             next = Time.unscaledTime + 0.5f;

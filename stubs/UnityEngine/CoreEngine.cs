@@ -33,21 +33,21 @@ namespace UnityEngine
             {
                 Time.BeginFixed();
                 RunStarts();
-                foreach (var mb in behaviours.ToArray()) if (mb.started && !mb.destroyQueued && mb.isActiveAndEnabled) Call(mb, "FixedUpdate", null, false);
+                foreach (var mb in behaviours.ToArray()) if (mb.started && mb.isActiveAndEnabled) Call(mb, "FixedUpdate", null, false);
                 physicsSimulate?.Invoke(Time.fixedDeltaTime);
                 ResumeRoutines(c => c.waitFor is WaitForFixedUpdate);
                 Time.EndFixed();
             }
             RunStarts();
-            foreach (var mb in behaviours.ToArray()) if (mb.started && !mb.destroyQueued && mb.isActiveAndEnabled) Call(mb, "Update", null, false);
+            foreach (var mb in behaviours.ToArray()) if (mb.started && mb.isActiveAndEnabled) Call(mb, "Update", null, false);
             RunInvokes();
             int frame = Time.frameCount;
             ResumeRoutines(c => c.waitFrame < frame && (c.waitFor == null
                 || (c.waitFor is WaitForSeconds && Time.time >= c.resumeAt - 1e-5f)
                 || (c.waitFor is Coroutine other && other.done)));
-            foreach (var mb in behaviours.ToArray()) if (mb.started && !mb.destroyQueued && mb.isActiveAndEnabled) Call(mb, "LateUpdate", null, false);
+            foreach (var mb in behaviours.ToArray()) if (mb.started && mb.isActiveAndEnabled) Call(mb, "LateUpdate", null, false);
             guiBegin?.Invoke();
-            try { foreach (var mb in behaviours.ToArray()) if (mb.awoken && !mb.destroyQueued && mb.isActiveAndEnabled) Call(mb, "OnGUI", null, false); }
+            try { foreach (var mb in behaviours.ToArray()) if (mb.awoken && mb.isActiveAndEnabled) Call(mb, "OnGUI", null, false); }
             finally { guiEnd?.Invoke(); }
             ResumeRoutines(c => c.waitFor is WaitForEndOfFrame);
             FlushDestroyQueue();
