@@ -53,11 +53,20 @@ public class Vessel : MonoBehaviour
     public string landedAt = "";
     public double launchTime, missionTime;
 
-    Vector3d lastWorld;
-    bool placed;
+    Vector3d lastWorld, prevFixed;
+    bool placed, hasPrev, velocitySet;
     int ignoreG;
 
-    public Vector3 CoM => rootPart != null ? rootPart.transform.position : transform.position;
+    /// Mass-weighted centre of the parts.
+    public Vector3 CoM
+    {
+        get
+        {
+            Vector3 sum = Vector3.zero; float m = 0;
+            foreach (Part p in parts) if (p != null) { float pm = Mathf.Max(1e-4f, p.mass); sum += p.transform.position * pm; m += pm; }
+            return m > 0 ? sum / m : transform.position;
+        }
+    }
     public Vector3d CoMD => (Vector3d)CoM;
     public float totalMass { get { float m = 0; foreach (Part p in parts) if (p != null) m += p.mass + p.GetResourceMass(); return m; } }
 
@@ -105,7 +114,7 @@ public class Vessel : MonoBehaviour
 
     public void SetWorldVelocity(Vector3d velocity)
     {
-        srf_velocity = velocity; srfSpeed = velocity.magnitude;
+        srf_velocity = velocity; srfSpeed = velocity.magnitude; velocitySet = true;
         foreach (Part p in parts) if (p != null && p.rb != null && !p.rb.isKinematic) p.rb.velocity = (Vector3)velocity;
     }
 
@@ -136,7 +145,7 @@ public class Vessel : MonoBehaviour
         transform.rotation = Quaternion.FromToRotation(Vector3.up, up);
         lastWorld = w; placed = true;
         if (Dynamic != null) Dynamic.velocity = Vector3.zero;
-        srf_velocity = new Vector3d(0, 0, 0); srfSpeed = 0;
+        srf_velocity = new Vector3d(0, 0, 0); srfSpeed = 0; hasPrev = false;
         UpdateSituation();
     }
 
@@ -199,7 +208,6 @@ public class Vessel : MonoBehaviour
         if (mainBody == null || state == State.DEAD || !placed) return;
         if (ignoreG > 0 && dt > 0) ignoreG--;
         Vector3d now = (Vector3d)transform.position;
-        double oldLat = latitude, oldLon = longitude, oldAlt = altitude;
         if ((now - (Vector3d)(Vector3)lastWorld).magnitude > 1e-3)
         {
             latitude = mainBody.GetLatitude(now); longitude = mainBody.GetLongitude(now); altitude = mainBody.GetAltitude(now);
@@ -224,10 +232,11 @@ public class Vessel : MonoBehaviour
         if (Dynamic != null) { srf_velocity = (Vector3d)Dynamic.velocity; srfSpeed = srf_velocity.magnitude; }
         else if (dt > 0)
         {
-            Vector3d before = mainBody.GetWorldSurfacePosition(oldLat, oldLon, oldAlt);
-            srf_velocity = (w - before) * (1.0 / dt);
+            if (!velocitySet) srf_velocity = hasPrev ? (w - prevFixed) * (1.0 / dt) : new Vector3d(0, 0, 0);
             srfSpeed = srf_velocity.magnitude;
+            velocitySet = false;
         }
+        if (dt > 0) { prevFixed = w; hasPrev = true; }
         lastWorld = w;
     }
 
