@@ -10,15 +10,6 @@ namespace UnityEngine
     public enum QueryTriggerInteraction { UseGlobal = 0, Ignore = 1, Collide = 2 }
     public enum CollisionDetectionMode { Discrete = 0, Continuous = 1, ContinuousDynamic = 2, ContinuousSpeculative = 3 }
     public enum RigidbodyInterpolation { None = 0, Interpolate = 1, Extrapolate = 2 }
-    public enum PhysicMaterialCombine { Average = 0, Multiply = 1, Minimum = 2, Maximum = 3 }
-
-    public class PhysicMaterial : Object
-    {
-        public float dynamicFriction = 0.6f, staticFriction = 0.6f, bounciness;
-        public PhysicMaterialCombine frictionCombine, bounceCombine;
-        public PhysicMaterial() { }
-        public PhysicMaterial(string name) { this.name = name; }
-    }
 
     public struct LayerMask
     {
@@ -39,8 +30,6 @@ namespace UnityEngine
         public Vector3 normal { get { return m_normal; } set { m_normal = value; } }
         public float distance { get { return m_distance; } set { m_distance = value; } }
         public Collider collider { get { return m_collider; } }
-        public Transform transform { get { return m_collider == null ? null : m_collider.transform; } }
-        public Rigidbody rigidbody { get { return m_collider == null ? null : m_collider.attachedRigidbody; } }
     }
 
     public struct ContactPoint
@@ -65,13 +54,8 @@ namespace UnityEngine
         public Collision(Collider other, Vector3 relativeVelocity, ContactPoint[] contacts)
         { m_collider = other; m_relVel = relativeVelocity; m_contacts = contacts ?? new ContactPoint[0]; }
         public Collider collider { get { return m_collider; } }
-        public Rigidbody rigidbody { get { return m_collider == null ? null : m_collider.attachedRigidbody; } }
-        public GameObject gameObject { get { return m_collider == null ? null : m_collider.gameObject; } }
-        public Transform transform { get { return m_collider == null ? null : m_collider.transform; } }
         public Vector3 relativeVelocity { get { return m_relVel; } }
         public ContactPoint[] contacts { get { return m_contacts; } }
-        public int contactCount { get { return m_contacts.Length; } }
-        public ContactPoint GetContact(int index) { return m_contacts[index]; }
     }
 
     public static class Physics
@@ -250,32 +234,11 @@ namespace UnityEngine
             return SphereCast(ray.origin, radius, ray.direction, out hitInfo, maxDistance, layerMask, queryTriggerInteraction);
         }
 
-        public static RaycastHit[] SphereCastAll(Vector3 origin, float radius, Vector3 direction, float maxDistance = float.PositiveInfinity,
-            int layerMask = DefaultRaycastLayers, QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            return CastAll(origin, direction, Math.Max(0f, radius), maxDistance, layerMask, queryTriggerInteraction, false).ToArray();
-        }
-
-        public static Collider[] OverlapSphere(Vector3 position, float radius, int layerMask = AllLayers,
-            QueryTriggerInteraction queryTriggerInteraction = QueryTriggerInteraction.UseGlobal)
-        {
-            var l = new List<Collider>();
-            foreach (var c in colliders)
-                if (Wanted(c, layerMask, queryTriggerInteraction) && (c.Closest(position) - position).sqrMagnitude <= radius * radius)
-                    l.Add(c);
-            return l.ToArray();
-        }
-
         public static void IgnoreCollision(Collider collider1, Collider collider2, bool ignore = true)
         {
             if (collider1 == null || collider2 == null) return;
             long k = PairKey(collider1, collider2);
             if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k);
-        }
-
-        public static bool GetIgnoreCollision(Collider collider1, Collider collider2)
-        {
-            return collider1 != null && collider2 != null && ignoredPairs.Contains(PairKey(collider1, collider2));
         }
 
         // ---------------- simulation ----------------

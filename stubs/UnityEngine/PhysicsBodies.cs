@@ -19,9 +19,7 @@ namespace UnityEngine
 
         public bool enabled { get { return m_enabled; } set { m_enabled = value; } }
         public bool isTrigger { get { return m_trigger; } set { m_trigger = value; } }
-        public PhysicMaterial sharedMaterial { get; set; }
-        public PhysicMaterial material { get { return sharedMaterial; } set { sharedMaterial = value; } }
-        public Rigidbody attachedRigidbody { get { return gameObject == null ? null : GetComponentInParent<Rigidbody>(); } }
+        internal Rigidbody attachedRigidbody { get { return gameObject == null ? null : GetComponentInParent<Rigidbody>(); } }
 
         // World-space axis-aligned box around the collider; empty while the collider is off.
         public Bounds bounds
@@ -32,20 +30,6 @@ namespace UnityEngine
                 Prepare();
                 return WorldBounds();
             }
-        }
-
-        // Nearest point of the collider to `position` (the position itself when inside a solid shape).
-        public Vector3 ClosestPoint(Vector3 position) { Prepare(); return Closest(position); }
-        public Vector3 ClosestPointOnBounds(Vector3 position) { return bounds.ClosestPoint(position); }
-
-        public bool Raycast(Ray ray, out RaycastHit hitInfo, float maxDistance)
-        {
-            hitInfo = default(RaycastHit);
-            float t; Vector3 p, n;
-            Vector3 d = ray.direction.normalized;
-            if (!Physics.Usable(this) || d.sqrMagnitude == 0f || !Prepare() || !Cast(ray.origin, d, 0f, maxDistance, out t, out p, out n)) return false;
-            hitInfo = new RaycastHit(p, n, t, this);
-            return true;
         }
 
         static bool Same(Vector3 a, Vector3 b) { return a.x == b.x && a.y == b.y && a.z == b.z; }
@@ -341,17 +325,15 @@ namespace UnityEngine
         public float mass { get; set; } = 1f;
         public float drag { get; set; }
         public float angularDrag { get; set; } = 0.05f;
-        public float maxAngularVelocity { get; set; } = 7f;
+        const float maxAngularVelocity = 7f;   // Unity's default cap (rad/s)
         public bool useGravity { get; set; } = true;
         public bool isKinematic { get; set; }
         public bool detectCollisions { get; set; } = true;
         public bool freezeRotation { get; set; }
         public RigidbodyInterpolation interpolation { get; set; }
         public CollisionDetectionMode collisionDetectionMode { get; set; }
-        public Vector3 centerOfMass { get; set; }
-        public Vector3 worldCenterOfMass { get { return transform.TransformPoint(centerOfMass); } }
+        public Vector3 worldCenterOfMass { get { return transform.position; } }
         public Vector3 position { get { return transform.position; } set { transform.position = value; } }
-        public Quaternion rotation { get { return transform.rotation; } set { transform.rotation = value; } }
 
         // Forces are gathered and applied at the next physics step, as in Unity.
         public void AddForce(Vector3 force, ForceMode mode = ForceMode.Force)
@@ -365,7 +347,6 @@ namespace UnityEngine
                 default: deltaV += force; break;
             }
         }
-        public void AddForce(float x, float y, float z, ForceMode mode = ForceMode.Force) { AddForce(new Vector3(x, y, z), mode); }
 
         internal void Integrate(float dt)
         {
