@@ -46,6 +46,7 @@ namespace UnityEngine
                 || (c.waitFor is WaitForSeconds && Time.time >= c.resumeAt - 1e-5f)
                 || (c.waitFor is Coroutine other && other.done)));
             foreach (var mb in behaviours.ToArray()) if (mb.started && mb.isActiveAndEnabled) Call(mb, "LateUpdate", null, false);
+            try { Camera.RenderAll(); } catch (Exception e) { Debug.LogException(e); }
             guiBegin?.Invoke();
             try { foreach (var mb in behaviours.ToArray()) if (mb.awoken && mb.isActiveAndEnabled) Call(mb, "OnGUI", null, false); }
             finally { guiEnd?.Invoke(); }
