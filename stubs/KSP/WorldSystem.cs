@@ -38,6 +38,7 @@ public static class WorldSystem
         if (root != null && list.Count > 0 && list[0] != null)
         {
             Physics.terrainRaycaster = TerrainRay;
+            Physics.gravityAt = p => (Vector3)FlightGlobals.getGeeForceAtPosition(p);
             return;
         }
         if (building) return;
@@ -93,6 +94,7 @@ public static class WorldSystem
         FlightCamera.fetch = fc;
 
         Physics.terrainRaycaster = TerrainRay;
+        Physics.gravityAt = p => (Vector3)FlightGlobals.getGeeForceAtPosition(p);
     }
 
     // The sun circles the home body's axis once a solar day, westward; at UT 0 it stands 45 deg east of the site.
