@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using KSP.UI.Screens;
 using UnityEngine;
 
@@ -73,6 +74,8 @@ public static class Player
             case "save": Console.WriteLine("[Host] saved " + GameHost.Save(a.Length > 1 ? a[1] : "persistent")); break;
             case "load": GameHost.Load(a.Length > 1 ? a[1] : "persistent"); break;
             case "show": Console.WriteLine(Show()); break;
+            case "bda": Bda(a); break;
+            case "microbe": Microbe(a); break;
             default: Console.WriteLine("[Host] unknown command: " + a[0]); return false;
         }
         return true;
@@ -125,6 +128,74 @@ public static class Player
         Input.SetMousePosition(cam.WorldToScreenPoint(at));
         Input.PressMouse(0);
         GameHost.Frame();
+        GameHost.Frame();
+    }
+
+    // A type of an installed (stand-in) mod, reached as the game reaches it; null when the mod is not installed.
+    static Type ModType(string assembly, string type)
+    {
+        AssemblyLoader.LoadedAssembly la = AssemblyLoader.loadedAssemblies.FirstOrDefault(x => x.name == assembly);
+        return la != null ? la.assembly.GetType(type) : null;
+    }
+
+    // Calls a stand-in mod's method with the given leading arguments, the rest at their defaults.
+    static object Call(Type t, string method, object target, params object[] args)
+    {
+        MethodInfo m = t.GetMethod(method);
+        object[] all = m.GetParameters().Select((p, i) => i < args.Length ? args[i] : p.DefaultValue).ToArray();
+        return m.Invoke(target, all);
+    }
+
+    // BDArmory: `bda fire <object>` fires a round from the active vessel at the nearest object of that name (or
+    // name start), `bda blast <object> <kg>` sets off an explosion at it, `bda scan` reads the radar, heat and flight
+    // state of every other loaded vessel and the GPS targets of the active vessel's team.
+    static void Bda(string[] a)
+    {
+        Type bullet = ModType("BDArmory", "BDArmory.Bullets.PooledBullet");
+        if (bullet == null) { Console.WriteLine("[Host] BDArmory is not installed"); return; }
+        Vessel v = FlightGlobals.ActiveVessel;
+        Vector3 from = v.transform.position + (Vector3)(v.GetWorldPos3D() - v.mainBody.position).normalized * 1.5f;
+        if (a[1] == "scan")
+        {
+            Type radar = ModType("BDArmory", "BDArmory.Radar.RadarUtils"), tm = ModType("BDArmory", "BDArmory.UI.BDATargetManager");
+            Type ti = ModType("BDArmory", "BDArmory.Targeting.TargetInfo");
+            foreach (Vessel x in FlightGlobals.VesselsLoaded.Where(x => x != v))
+            {
+                object info = Call(ti, "For", null, x);
+                Console.WriteLine(string.Format(Inv, "[BDArmory] radar: {0} at {1:F0} m: {2:F1} m², {3:F0} K, {4}", x.vesselName,
+                    (x.transform.position - from).magnitude, Call(radar, "Scan", null, x, from), Call(tm, "GetVesselHeatTarget", null, x, from),
+                    (bool)ti.GetProperty("isFlying").GetValue(info) ? "flying" : (bool)ti.GetProperty("isLandedOrSurfaceSplashed").GetValue(info) ? "landed" : "?"));
+            }
+            PartModule wm = v.parts.SelectMany(p => p.Modules.Cast<PartModule>()).FirstOrDefault(m => m.moduleName == "MissileFire");
+            string team = wm != null ? wm.GetType().GetProperty("Team").GetValue(wm).ToString() : "Neutral";
+            foreach (object g in (System.Collections.IEnumerable)Call(tm, "GPSTargetList", null, team))
+                Console.WriteLine("[BDArmory] GPS target of team " + team + ": " + g);
+            return;
+        }
+        GameObject go = EngineHost.AllGameObjects().Where(g => g != null && g.activeInHierarchy && g.name.StartsWith(a[2]))
+            .OrderBy(g => (g.transform.position - from).sqrMagnitude).FirstOrDefault();
+        if (go == null) { Console.WriteLine("[Host] nothing called " + a[2]); return; }
+        Collider c = go.GetComponentInChildren<Collider>();
+        Vector3 at = c != null ? c.bounds.center : go.transform.position;
+        if (a[1] == "fire")
+        {
+            object round = Call(bullet, "FireAt", null, from, at - from, v);
+            GameHost.Wait(0.2);
+            var hits = (List<string>)bullet.GetField("hits").GetValue(round);
+            Console.WriteLine("[Host] the round hit " + (hits.Count > 0 ? string.Join(", ", hits) : "nothing"));
+        }
+        else if (a[1] == "blast") { Call(ModType("BDArmory", "BDArmory.FX.ExplosionFx"), "CreateExplosion", null, at, (float)D(a[3])); GameHost.Frame(); }
+    }
+
+    // MicrobiologyExpansion: `microbe discover <name>` (on the active vessel's body) or `microbe process <name>`.
+    static void Microbe(string[] a)
+    {
+        Type db = ModType("MicrobiologyExpansion", "MicrobiologyDatabase");
+        if (db == null) { Console.WriteLine("[Host] MicrobiologyExpansion is not installed"); return; }
+        object inst = db.GetProperty("Instance").GetValue(null);
+        Vessel v = FlightGlobals.ActiveVessel;
+        if (a[1] == "discover") Call(db, "Discover", inst, a[2], v != null ? v.mainBody.name : null);
+        else Call(db, "Process", inst, a[2]);
         GameHost.Frame();
     }
 

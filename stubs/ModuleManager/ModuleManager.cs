@@ -1,7 +1,7 @@
 // Stand-in (game mod ModuleManager): applies the cfg patches in GameData (`@PART[a,b*]:NEEDS[..]:FOR[..] { ... }` and
 // the like) to the database's nodes at start-up, before the parts are compiled, then drops the patch nodes.
 // Supported: root ops @ (edit), + or $ (copy), ! (delete) on any node type, with [name patterns] (',' or '|', * and ?),
-// :HAS[@NODE[n],!NODE[n],#key[v],~key[]], :NEEDS[a,b&c,d|e,!f], passes :FIRST, (none), :BEFORE/:FOR/:AFTER[mod], :FINAL.
+// :HAS[@NODE[n],!NODE[n],#key[v],~key[]], :NEEDS[a,b&c,d|e,!f] (also on plain root nodes, e.g. PART:NEEDS[..]), passes :FIRST, (none), :BEFORE/:FOR/:AFTER[mod], :FINAL.
 // Inside: `key = v` (add), `@key = v` / `@key,* = v` (edit; += -= *= /= on numbers), `%key = v` (set), `!key = x` (delete),
 // `NODE { }` (add), `@NODE[n] { }` (edit), `%NODE[n] { }` (edit or add), `+NODE[n] { }` (copy), `!NODE[n] { }` (delete).
 using System;
@@ -52,6 +52,14 @@ namespace ModuleManager
                 foreach (UrlDir.UrlConfig uc in f.configs.ToList())
                 {
                     string n = uc.config.name ?? "";
+                    if (n.Length > 0 && "@+$!%".IndexOf(n[0]) < 0 && n.Contains(":NEEDS["))
+                    {
+                        // a plain node with :NEEDS: kept (under its bare type) only when the mods are there
+                        int at = n.IndexOf(":NEEDS["), j = at + 6;
+                        if (Needs(Bracket(n, ref j), mods)) uc.config.name = n.Substring(0, at);
+                        else { f.configs.Remove(uc); Log.Add("skipped (needs not met): " + n); }
+                        continue;
+                    }
                     if (n.Length == 0 || "@+$!%".IndexOf(n[0]) < 0) continue;
                     f.configs.Remove(uc);
                     Patch p = ParseHeader(n, mods);
