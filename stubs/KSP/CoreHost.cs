@@ -44,6 +44,7 @@ public static class GameHost
         Planetarium.SetUniversalTime(0);
         TimeWarp.SetRate(0, true, false);
 
+        UnpatchAll();
         GameDatabase.Reset();
         GameDatabase.Instance.LoadConfigs(dirs);
         AssemblyLoader.loadedAssemblies.Clear();
@@ -59,6 +60,14 @@ public static class GameHost
         Frame();
         PartLoader.CompileAll();
         HighLogic.LoadScene(GameScenes.MAINMENU);
+    }
+
+    // A start is a fresh process: Harmony patches made by the plug-ins of an earlier start in this process are undone.
+    static void UnpatchAll()
+    {
+        Type harmony = AppDomain.CurrentDomain.GetAssemblies().Where(a => a.GetName().Name == "0Harmony")
+            .Select(a => a.GetType("HarmonyLib.Harmony")).FirstOrDefault(t => t != null);
+        if (harmony != null) harmony.GetMethod("UnpatchAll").Invoke(Activator.CreateInstance(harmony, "GameHost"), new object[] { null });
     }
 
     /// A new game (career, with the starting crew) that opens at the space centre.

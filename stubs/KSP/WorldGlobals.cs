@@ -44,6 +44,7 @@ public class FlightGlobals : MonoBehaviour
         if (isLoaded) { AddVessel(v); if (!loaded.Contains(v)) loaded.Add(v); }
         else loaded.Remove(v);
     }
+    [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
     public static bool SetActiveVessel(Vessel v)
     {
         if (v == null) return false;
