@@ -33,7 +33,12 @@ namespace Daltarex.Tests
             Game.Start();
             Land("key F8 LeftAlt", SpawnQueen);
             string kerbal = FlightGlobals.ActiveVessel.GetVesselCrew()[0].name;
+            var events = new System.Collections.Generic.List<XenoAchievementEvent>();
+            System.Action<XenoAchievementEvent> listen = events.Add;
+            XenoEvents.OnAchievement += listen;
             XenoScenario.Instance.RecordObservation(XenoDatabase.Lifeforms["hiveDrone"], kerbal, "Midlands");
+            XenoEvents.OnAchievement -= listen;
+            Assert.Contains(events, e => e.kind == XenoAchievement.Discover && e.firstEver && e.crew[0].name == kerbal);
             KillQueen();
             Blast(HiveField.Active[Hive].Centre);
             Game.Run("save knowledge", "scene TRACKSTATION", "load knowledge");
@@ -60,6 +65,8 @@ namespace Daltarex.Tests
             Assert.Contains("Xenozoo research", species);
             Game.Run("click Fossils", "click #1");
             Assert.Contains("Evidence for: Hive Builders, Seeded by ejecta", Player.Show());
+            Game.Run("key G");
+            Assert.DoesNotContain("Daltarex Field Guide", Player.Show());
         }
 
         [Fact]
