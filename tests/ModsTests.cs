@@ -79,13 +79,15 @@ namespace Daltarex.Tests
     
 
         // MicrobeBridge looks for the mod once per process, as the game starts once per process; the tests start it many
-        // times in one, so its lookup and throttle are made fresh around a test that loads the mod.
+        // times in one, so its lookup, throttle and mirrored microbes are made fresh around a test that loads the mod.
         static void FreshMicrobeBridge()
         {
             const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic;
             typeof(MicrobeBridge).GetField("searched", S).SetValue(null, false);
             typeof(MicrobeBridge).GetField("dbType", S).SetValue(null, null);
             typeof(MicrobeBridge).GetField("nextPoll", S).SetValue(null, 0f);
+            foreach (string set in new[] { "discovered", "processed" })
+                ((System.Collections.Generic.HashSet<string>)typeof(MicrobeBridge).GetField(set, S).GetValue(null)).Clear();
         }
 
         [Fact]
@@ -105,6 +107,39 @@ namespace Daltarex.Tests
                 Assert.Contains("frostMat µ psychrophile · lab ✓", GUIHost.LastPassText);
             }
             finally { FreshMicrobeBridge(); }
+        }
+    
+
+        // A kerbal of a field pod on Kerbin's north ice cap observes an Ironback brought near by the debug window.
+        static void ObserveIronback()
+        {
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Kerbin 75 -74.5", "eva", "key F8 LeftAlt", "click Ironback  [Ground, Quadruped]",
+                "key F8 LeftAlt", "wait 1", "event ModuleXenoFieldKit ObserveLifeform");
+        }
+
+        [Fact]
+        public void FinalFrontierRibbonsAreAwardedForAchievements()
+        {
+            Game.Start("FinalFrontier");
+            ObserveIronback();
+            string kerbal = FlightGlobals.ActiveVessel.GetVesselCrew()[0].name;
+            var ribbons = (System.Collections.Generic.List<string>)Call(Mod("FinalFrontier", "Nereid.FinalFrontier.ExternalInterface"), "RibbonsOf", null, kerbal);
+            Assert.Equal(new[] { "DaltarexFirstContact", "DaltarexLineage" }, ribbons);
+        }
+
+        [Fact]
+        public void WithoutTheOtherModsTheGameRunsQuietly()
+        {
+            FreshMicrobeBridge();
+            Game.Start();
+            ObserveIronback();
+            Game.Run("wait 3", "bda fire Xeno_ironback", "microbe discover frostMat", "wait 3");
+            Assert.Null(PartLoader.getPartInfoByName("xenoBDATarget"));
+            Assert.DoesNotContain(FlightGlobals.Vessels, v => v.vesselName.StartsWith("Xeno: "));
+            Assert.Equal(120f, XenoCombat.Living.First(h => h.creature.def.name == "ironback").hp);
+            Assert.False(MicrobeBridge.Installed);
+            Assert.Equal(RevealState.Hinted, XenoScenario.Instance.CladeState(XenoDatabase.Clades["iceDwellers"]));
+            Assert.DoesNotContain(GameHost.Shown, l => l.Contains("ribbon"));
         }
     }
 }
