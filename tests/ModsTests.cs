@@ -104,7 +104,9 @@ namespace Daltarex.Tests
                 Assert.Equal(RevealState.Revealed, XenoScenario.Instance.CladeState(ice));
                 Assert.Contains("[Screen] Lineage resolved: Ice Dwellers", GameHost.Shown);
                 Game.Run("key G", "click Tree");
-                Assert.Contains("frostMat µ psychrophile · lab ✓", GUIHost.LastPassText);
+                string tree = GUIHost.LastPassText;
+                Game.Run("key G"); // closed again: the guide stays open or shut for the whole process
+                Assert.Contains("frostMat µ psychrophile · lab ✓", tree);
             }
             finally { FreshMicrobeBridge(); }
         }
