@@ -130,6 +130,19 @@ namespace Daltarex.Tests
         }
 
         [Fact]
+        public void RibbonsEarnedBeforeFinalFrontierWasInstalledAreAwardedOnTheNextScene()
+        {
+            Game.Start();
+            ObserveIronback();
+            string kerbal = FlightGlobals.ActiveVessel.GetVesselCrew()[0].name;
+            Game.Run("save modjobs-catchup");
+            Game.Start("FinalFrontier");
+            Game.Run("load modjobs-catchup", "wait 3");
+            var ribbons = (System.Collections.Generic.List<string>)Call(Mod("FinalFrontier", "Nereid.FinalFrontier.ExternalInterface"), "RibbonsOf", null, kerbal);
+            Assert.Equal(new[] { "DaltarexLineage" }, ribbons); // a world first is earned only at the event
+        }
+
+        [Fact]
         public void WithoutTheOtherModsTheGameRunsQuietly()
         {
             FreshMicrobeBridge();
