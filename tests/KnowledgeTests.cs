@@ -101,7 +101,9 @@ namespace Daltarex.Tests
             float science = ResearchAndDevelopment.Instance.Science;
             Blast(h.Centre);
             Blast(h.Centre);
-            Assert.Equal(science + 20f, ResearchAndDevelopment.Instance.Science);
+            // (drones caught in the blasts may add their first-kill science)
+            Assert.True(ResearchAndDevelopment.Instance.Science >= science + 20f);
+            Assert.Contains("[Screen] +20 science (hive destroyed)", GameHost.Shown);
             Assert.False(HiveField.Active.ContainsKey(Hive));
 
             Game.Run("save hive", "load hive", "scene FLIGHT", "wait 2");
