@@ -194,7 +194,7 @@ namespace Daltarex
             if (v == null) return;
             // A body change clears everything, including landmark and lair-owned sites that never
             // despawn by distance.
-            if (v.mainBody != lastBody) { ClearAll(); lastBody = v.mainBody; }
+            if (v.mainBody != lastBody) { if (lastBody != null) ClearAll(); lastBody = v.mainBody; }
 
             timer -= Time.deltaTime;
             if (timer > 0f) return;

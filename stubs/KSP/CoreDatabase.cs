@@ -153,14 +153,27 @@ public class GameDatabase
         return t;
     }
 
-    /// Models (.mu) cannot be read here: a model file that exists gives an empty, inactive placeholder; a missing one null.
+    /// Models (.mu) cannot be read here: a model file that exists gives an inactive placeholder; a missing one null.
+    /// The placeholder has no meshes; its named child transforms are read from the file as text, one a line:
+    /// `name x y z` (local metres: x right, y up, z forward). An empty file gives an empty placeholder.
     public GameObject GetModelPrefab(string url)
     {
         if (string.IsNullOrEmpty(url)) return null;
         GameObject g;
         if (models.TryGetValue(url, out g) && g != null) return g;
-        if (FindFile(url, ".mu") == null) return null;
+        string file = FindFile(url, ".mu");
+        if (file == null) return null;
         g = new GameObject(url);
+        foreach (string line in File.ReadAllLines(file))
+        {
+            string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
+            if (f.Length != 4 || !float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
+                || !float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) continue;
+            var c = new GameObject(f[0]);
+            c.transform.SetParent(g.transform, false);
+            c.transform.localPosition = new Vector3(x, y, z);
+        }
         g.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(g);
         models[url] = g;
