@@ -447,6 +447,22 @@ namespace Contracts
             if (generatePending || SciText.UT() - lastGenerate >= GenerateInterval) GenerateContracts();
         }
 
+        // Mission Control at the space centre: the offered contracts, each with an "Accept: <title>" button.
+        void OnGUI()
+        {
+            if (Instance != this || HighLogic.LoadedScene != GameScenes.SPACECENTER) return;
+            var offered = Contracts.Where(c => c.ContractState == Contract.State.Offered).ToList();
+            if (offered.Count == 0) return;
+            GUILayout.Window(0x4D43, new Rect(40, 40, 420, 300), id =>
+            {
+                foreach (Contract c in offered)
+                {
+                    GUILayout.Label(c.Title);
+                    if (GUILayout.Button("Accept: " + c.Title)) c.Accept();
+                }
+            }, "Mission Control");
+        }
+
         public override void OnLoad(ConfigNode node)
         {
             Contracts.Clear(); ContractsFinished.Clear();
