@@ -98,7 +98,9 @@ namespace Daltarex.Tests
             Assert.Equal(3, XenoTrade.Count(Pack, "hillGoldCoin"));
             Assert.Equal(-15f, Reputation.Instance.reputation);
             Assert.True(XenoTradeState.Instance.Angry("hillTown"));
-            Assert.All(XenoSpawner.Instance.Creatures.Where(c => c != null && c.variant == "warden"), c => Assert.True(c.Provoked));
+            var wardens = XenoSpawner.Instance.Creatures.Where(c => c != null && c.variant == "warden").ToList();
+            Assert.Equal(2, wardens.Count);
+            Assert.All(wardens, c => Assert.True(c.Provoked));
             Game.Run("move 0 -65", "wait 2", "event ModuleXenoSettlement Trade");
             Assert.True(Shown("nobody here trades with thieves"));
         }
