@@ -221,7 +221,7 @@ namespace Parallax
 
 namespace Parallax.PQS_Mods
 {
-    /// A decal that removes the named scatters from the terrain under a disc (its colour map is the mask: white = clear).
+    /// A decal that removes the named scatters from the terrain under a disc (its colour map is the mask: black = clear, as the mod's mask writes 0 inside the site disc).
     public class PQSMod_MapDecalVertexRemoveScatter : PQSMod
     {
         /// Which mask each quad reads (Parallax allows one per quad: the first that claims it).
@@ -255,7 +255,7 @@ namespace Parallax.PQS_Mods
             else if (has && cur == this) maskedScattersPerQuad.Remove(quad);
         }
 
-        /// The share of a quad's objects that fall under the cleared (white) part of the mask: sampled on a 5×5 grid
+        /// The share of a quad's objects that fall under the cleared (black) part of the mask: sampled on a 5×5 grid
         /// over a square of the quad's angular size around its centre.
         public float CoveredFraction(PQ quad)
         {
@@ -272,7 +272,7 @@ namespace Parallax.PQS_Mods
                     double ang = Math.Acos(Math.Max(-1.0, Math.Min(1.0, Vector3d.Dot(p, normalisedPosition))));
                     double r = ang * sphere.radius / Math.Max(1.0, radius);   // 0 at the centre, 1 at the rim
                     total++;
-                    if (r < 1 && MaskValue((float)r) >= 0.5f) cleared++;
+                    if (r < 1 && MaskValue((float)r) < 0.5f) cleared++;
                 }
             return total > 0 ? (float)cleared / total : 0f;
         }
@@ -281,8 +281,8 @@ namespace Parallax.PQS_Mods
         float MaskValue(float r)
         {
             Texture2D t = colorMapT2D != null ? colorMapT2D : (colorMap != null ? colorMap.Map : null);
-            if (t == null) return 0f;
-            try { return t.GetPixelBilinear(0.5f + r * 0.5f, 0.5f).r; } catch { return 0f; }
+            if (t == null) return 1f;
+            try { return t.GetPixelBilinear(0.5f + r * 0.5f, 0.5f).r; } catch { return 1f; }
         }
 
         static double QuadAngle(PQ q)
