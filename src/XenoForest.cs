@@ -1689,7 +1689,6 @@ namespace Daltarex
             }
             foreach (GameObject go in overlays)
                 if (go != null) { MeshFilter mf = go.GetComponent<MeshFilter>(); if (mf != null) Destroy(mf.sharedMesh); }
-            foreach (KitMesh km in kit.Values) if (km.mesh != null) Destroy(km.mesh);
             foreach (Material m in new Material[] { pathMat, bedMat, waterMat, pondMat })
                 if (m != null) Destroy(m);
         }

@@ -12,6 +12,34 @@ namespace Daltarex.Tests
     {
         static CelestialBody Kerbin => FlightGlobals.Bodies.First(b => b.name == "Kerbin");
         static LairInstance Lair(string name) => Object.FindObjectsOfType<LairInstance>().FirstOrDefault(l => l.def.name == name);
+        // The mod keeps some findings for the whole game session (whether Parallax or Scatterer is installed, the roads
+        // read); each test here is a new session, with or without those mods.
+        static void Start(params string[] mods)
+        {
+            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
+            foreach (var t in new[] { typeof(ParallaxCompat), typeof(OceanQuadGuard), typeof(XenoRoads) })
+                foreach (var f in t.GetFields(flags))
+                {
+                    object v = f.GetValue(null);
+                    if (f.FieldType == typeof(bool)) f.SetValue(null, false);
+                    else if (f.FieldType == typeof(System.Type)) f.SetValue(null, null);
+                    else if (v is System.Collections.IDictionary d) d.Clear();
+                    else if (v is System.Collections.IList l) l.Clear();
+                    else if (v != null && v.GetType().Name.StartsWith("HashSet")) v.GetType().GetMethod("Clear").Invoke(v, null);
+                }
+            Game.Start(mods);
+        }
+
+        // Lets game frames pass until the lair's forest is ready (its layout is made on a worker thread, in real time).
+        static XenoForest ReadyForest(string lair)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            XenoForest forest = null;
+            while (clock.Elapsed.TotalSeconds < 30 && (forest == null || !forest.Ready))
+            { Game.Run("wait 0.2"); System.Threading.Thread.Sleep(20); forest = Lair(lair)?.forest; }
+            return forest;
+        }
+
         static bool Saw(string text) => GameHost.Shown.Any(s => s.Contains(text));
 
         // Test-only art: the blank model placeholder gets the child transforms or meshes a modeller would have put in it.
@@ -29,7 +57,7 @@ namespace Daltarex.Tests
         [Fact]
         public void LairIsSitedDiscoveredBuiltWithItsCreaturesSavedAndTakenDown()
         {
-            Game.Start();
+            Start();
             Child(Model("duneDen"), "den", new Vector3(0, 0, -20));
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.03 -63.03", "wait 3");
 
@@ -58,7 +86,7 @@ namespace Daltarex.Tests
         [Fact]
         public void FossilSitesStandAroundTheKerbalAtLairMarkersAndAtTheLandmark()
         {
-            Game.Start();
+            Start();
             Child(Model("duneDen"), "fossil_denBones_a", new Vector3(5, 0, 5));
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 4.43 -62.75", "wait 2");
 
@@ -73,6 +101,97 @@ namespace Daltarex.Tests
             FossilSite bones = sites["lairfossil:duneDen:fossil_denBones_a"];
             Assert.True(bones.lairOwned);
             Assert.True(bones.DistanceTo(FlightGlobals.ActiveVessel.GetWorldPos3D()) < 2000);
+        }
+        [Fact]
+        public void ForestIsLaidOutOnAWorkerCachedBuiltFromItsKitAndBuiltAgain()
+        {
+            Start();
+            string dir = Path.Combine(Player.Root(), "GameData", "Daltarex", "PluginData", "ForestCache");
+            foreach (string f in Directory.Exists(dir) ? Directory.GetFiles(dir, "glassGrove_*") : new string[0]) File.Delete(f);
+            GameObject kit = Model("forestKit");
+            Mesh cube = Object.Instantiate(GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh);
+            Child(kit, "t_glassPine_0_0", Vector3.zero, cube, "forest_leaves");
+            Child(kit, "elder_0", Vector3.zero, cube, "forest_leaves");
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 6.0 -62.3", "wait 1", "goto 6.0 -62.995");
+
+            XenoForest forest = ReadyForest("glassGrove");
+            Assert.True(forest.Ready);
+            Assert.Single(Directory.GetFiles(dir, "glassGrove_*.bin"));
+            Assert.NotNull(forest.GetComponent<ForestAmbience>());
+            Assert.Contains(forest.GetComponentsInChildren<MeshFilter>(), mf => mf.sharedMesh != null && mf.sharedMesh.vertexCount > 100);
+            Assert.True(XenoSpawner.Instance.Sites.ContainsKey("lairfossil:glassGrove:fossil_denBones_00"));
+            Game.Run("wait 2");
+            Assert.Contains(XenoSpawner.Instance.Creatures, c => c != null && c.def.name == "duneHopper" && c.homeLair == forest.GetComponent<LairInstance>());
+
+            // Out of range and back: the forest is built again, from the cache and the same kit.
+            Game.Run("goto 6.0 -62.3", "wait 2", "goto 6.0 -62.995");
+            Assert.True(ReadyForest("glassGrove").Ready);
+        }
+
+        [Fact]
+        public void ReefSnowFallsAroundASwimmerAtTheUnderwaterLair()
+        {
+            Start();
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.0149 -66.9", "wait 1", "goto 3.0149 -67.0187", "wait 1");
+            FlightCamera.fetch.camPitch = -30;   // the player turns the camera to look up from under the swimmer
+            Game.Run("wait 1");
+            Assert.NotNull(Lair("brineReef").GetComponent<ReefAmbience>());
+            ParticleSystem snow = Object.FindObjectsOfType<ParticleSystem>().First(p => p.gameObject.name == "xeno_marinesnow");
+            Assert.Equal(70f, snow.emission.rateOverTime.constant);
+        }
+
+        [Fact]
+        public void RoadIsFoundBuiltNearAndTheCaravanWalksIt()
+        {
+            Start();
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.97", "wait 4");
+
+            Assert.True(Saw("The Salt Track: a trodden road between Dune Den and Glass Grove"));
+            Assert.Equal(1, XenoTradeState.Instance.Get("road:saltTrack", 0));
+            Assert.Contains(Object.FindObjectsOfType<RoadPiece>(), p => p.span != null && p.span.kind == 1);
+            Assert.Contains(Object.FindObjectsOfType<RoadPiece>(), p => p.portal);
+            Assert.True(File.Exists(Path.Combine(Player.Root(), "GameData", "Daltarex", "PluginData", "XenoRoads.cache")));
+
+            Assert.True(Saw("The salt caravan is on The Salt Track, heading for Glass Grove."));
+            var party = XenoSpawner.Instance.Creatures.Where(c => c != null && c.caravan != null).ToList();
+            Assert.Contains(party, c => c.def.name == "duneTrader" && c.VariantName == "merchant" && c.caravanLeader == null);
+            Assert.Equal(2, party.Count(c => c.def.name == "sandOx" && c.caravanLeader != null));
+        }
+
+        [Fact]
+        public void ParallaxScattersAreMaskedOffAroundTheLair()
+        {
+            Start("Parallax");
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.0 -63.0", "wait 3");
+
+            // The stand-in mod is loaded from its GameData folder, not referenced by the tests: read it by reflection.
+            var asm = AssemblyLoader.loadedAssemblies.First(a => a.name == "Parallax").assembly;
+            GameObject go = EngineHost.AllGameObjects().Single(g => g != null && g.name == "XenoScatterMask_duneDen");
+            dynamic mask = go.GetComponent(asm.GetType("Parallax.PQS_Mods.PQSMod_MapDecalVertexRemoveScatter"));
+            Assert.Contains("Kerbin-Rocks", (System.Collections.Generic.List<string>)mask.blockedScatters);
+            var quads = (System.Collections.IDictionary)asm.GetType("Parallax.ScatterComponent").GetField("scatterQuadData").GetValue(null);
+            var here = quads.Values.Cast<dynamic>().Where(q => q.blockMapPQSMod == (object)mask).ToList();
+            Assert.NotEmpty(here);
+            foreach (dynamic q in here) foreach (dynamic sc in q.quadScatters) Assert.True((bool)sc.readBlockMap);
+        }
+
+        [Fact]
+        public void ScattererOceanHidesTheStockOceanQuads()
+        {
+            Start("Scatterer");
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin -0.0972 -74.5577", "wait 1");
+            PQS ocean = Kerbin.pqsController.ChildSpheres[0];
+            Assert.All(ocean.quads, q => Assert.False(q.meshRenderer.enabled));
+        }
+
+        [Fact]
+        public void WithoutParallaxAndScattererNothingIsMaskedOrHidden()
+        {
+            Start();
+            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.0 -63.0", "wait 2");
+            Assert.NotNull(Lair("duneDen"));
+            Assert.DoesNotContain(EngineHost.AllGameObjects(), g => g != null && g.name.StartsWith("XenoScatterMask_"));
+            Assert.All(Kerbin.pqsController.ChildSpheres[0].quads, q => Assert.True(q.meshRenderer.enabled));
         }
     }
 }
