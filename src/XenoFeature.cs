@@ -141,6 +141,7 @@ namespace Daltarex
             sgo.transform.localPosition = new Vector3(0f, def.moundHeight * 0.6f, 0f);
             steam = CreatureEffects.Build(sgo, def.steam);
             baseRate = def.steam.rate;
+            if (steam != null) { var sem = steam.emission; sem.rateOverTime = baseRate; }
 
             if (def.kind == FeatureKind.Geyser)
             {
