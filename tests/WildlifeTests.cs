@@ -123,7 +123,7 @@ namespace Daltarex.Tests
         public void J10_SpireTreesLaunchTheirMitesAndGrubsTurnIntoMoths()
         {
             Game.Start();
-            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "wait 1");
+            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "wait 3");
             Assert.NotEmpty(Of("spireTree"));
             Assert.True(Of("spireMite").Count >= 3);
             Game.Run("wait 15");
@@ -136,7 +136,9 @@ namespace Daltarex.Tests
             Assert.NotEmpty(Of("duneMoth"));
 
             DebugSpawn("Glass Cap  [Ground, Blob]");
-            Game.Run("move 22 0", "wait 1");
+            var cap = Of("glassCap")[0];
+            Game.Run(string.Format(System.Globalization.CultureInfo.InvariantCulture, "goto {0} {1}", cap.lat, cap.lon), "wait 1");
+            Assert.Equal(CreatureState.Burst, cap.state);
             Assert.True(Shown("The glass cap bursts in a cloud of dust!"));
         }
 
