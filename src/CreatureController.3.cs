@@ -375,7 +375,7 @@ namespace Daltarex
             Vector3d me = WorldPos;
             Vector3 up = Geo.Up(body, me);
 
-            foreach (Vessel v in FlightGlobals.VesselsLoaded)
+            foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
             {
                 if (v == null || v == rider || MountController.IsRiding(v) || v.mainBody != body) continue;
                 // Jaws that damage parts bite first; a bitten vessel takes no knockback.

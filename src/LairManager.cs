@@ -115,7 +115,7 @@ namespace Daltarex
                 {
                     rec.discovered = true;
                     string msg = string.IsNullOrEmpty(d.discoverMessage) ? "Something enormous has been moving boulders around" : d.discoverMessage;
-                    ScreenMessages.PostScreenMessage(string.Format("<color=#C8B08A>{3} {0:F0} km {1} of here...</color>", dist / 1000.0, Geo.CompassName(Geo.Bearing(v.mainBody, v.latitude, v.longitude, rec.lat, rec.lon)), msg), 8f, ScreenMessageStyle.UPPER_LEFT);
+                    ScreenMessages.PostScreenMessage(string.Format("<color=#C8B08A>{2} {0:F0} km {1} of here...</color>", dist / 1000.0, Geo.CompassName(Geo.Bearing(v.mainBody, v.latitude, v.longitude, rec.lat, rec.lon)), msg), 8f, ScreenMessageStyle.UPPER_LEFT);
                 }
                 if (rec.discovered && d.waypoint && XenoSettings.LairWaypoints) EnsureWaypoint(d, rec);
 
