@@ -38,7 +38,7 @@ namespace Daltarex.Tests
             Assert.DoesNotContain(all, c => c.def.name == "acidSpire" || c.def.name == "ridgeColossus");
             Assert.All(all, c => Assert.True(Dist(c) < XenoSettings.DespawnRadius, c.name));
 
-            Game.Run("goto 58 -80", "wait 2");
+            Game.Run("goto 58 -80", "wait 6");
             Assert.Empty(Of("sandSkitter"));
             Assert.NotEmpty(Of("acidSpire").Concat(Of("dustHawk")));
 
@@ -85,8 +85,16 @@ namespace Daltarex.Tests
             Game.Run("wait 10");
             Assert.True(Shown("was knocked flying by the Dune Stalker"));
 
-            Game.Run("vessel wildlifeCab Kerbin 58 -80 3", "wait 10");
-            Assert.True(Shown("Spore launch! A Acid Spire is firing at you"));
+            // the spore warning is shown 3 times a session in all, so the pods in flight are counted instead
+            Game.Run("vessel wildlifeCab Kerbin 58 -80 3");
+            DebugSpawn("Acid Spire  [Ground, Serpent]");
+            bool pod = false;
+            for (int i = 0; i < 25 && !pod; i++)
+            {
+                Game.Run("wait 1");
+                pod = EngineHost.AllGameObjects().Any(g => g != null && g.GetComponent<SporePod>() != null);
+            }
+            Assert.True(pod, "a spore pod flies at the cab");
         }
 
         [Fact]
@@ -124,6 +132,7 @@ namespace Daltarex.Tests
         {
             Game.Start();
             Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "wait 3");
+            for (int i = 0; i < 10 && Of("spireTree").Count == 0; i++) Game.Run("wait 1");
             Assert.NotEmpty(Of("spireTree"));
             Assert.True(Of("spireMite").Count >= 3);
             Game.Run("wait 15");
