@@ -137,6 +137,12 @@ namespace Daltarex.Tests
             Game.Run("click Xeno Communicator");
             Assert.Contains("Language sessions 3x faster", GUIHost.LastPassText);
             Assert.DoesNotContain("Lab analysis", GUIHost.LastPassText);
+            foreach (string part in new[] { "XL-1 Xeno Lab", "TC-3 Wildlife Tracking Camera", "HP-4 Hydrophone", "BH-8 Bait Hopper",
+                "DT-12 Dart Turret", "NL-6 Net Launcher", "GA-25 Specimen Grapple" })
+            {
+                Game.Run("click " + part);
+                Assert.Matches(@"\[ModuleXeno\w+\] \S", GUIHost.LastPassText);
+            }
         }
 
         // ---- rules and refusals the jobs rest on
@@ -165,16 +171,22 @@ namespace Daltarex.Tests
         }
 
         [Fact]
-        public void DartSentryFiresOnItsOwnAndAKerbalWithoutAPackCannotReload()
+        public void DartSentryFiresOnItsOwnAndIsReloadedOnEva()
         {
             Start();
             Game.Run("scene FLIGHT", "vessel xenoLab,xenoDartSentry " + Ksc);
             StridersNearby();
             Game.Run("wait 9");
-            Assert.True(Module<ModuleXenoTranq>().darts < 12);
+            var tranq = Module<ModuleXenoTranq>();
+            Assert.True(tranq.darts < 12);
             Assert.Contains(Striders(), c => c.Sedated);
-            Game.Run("eva", "event ModuleXenoTranq Reload Darts");
-            Assert.Contains(GameHost.Shown, l => l.Contains("No Tranquilizer Dart Pack to reload from."));
+            // A pack in Jeb's own inventory (as packed in the editor) reloads the magazine from EVA.
+            var jeb = HighLogic.CurrentGame.CrewRoster["Jebediah Kerman"];
+            Assert.True(jeb.KerbalInventoryModule.StoreCargoPartAtSlot("xenoDartPack", 0));
+            Game.Run("eva Jebediah Kerman", "event ModuleXenoTranq Reload Darts");
+            Assert.Equal(12, tranq.darts);
+            Assert.Equal(0, FlightGlobals.ActiveVessel.FindPartModuleImplementing<ModuleInventoryPart>().TotalAmountOfPartStored("xenoDartPack"));
+            Assert.Contains(GameHost.Shown, l => l.Contains("reloaded from a dart pack (Jebediah Kerman)"));
         }
 
         [Fact]
