@@ -121,7 +121,13 @@ public static class Player
         if (go == null || cam == null) { Console.WriteLine("[Host] nothing called " + name + " to pick"); return; }
         Collider c = go.GetComponentInChildren<Collider>();
         Vector3 at = c != null ? c.bounds.center : go.transform.position;
-        cam.transform.LookAt(at);
+        // The camera is brought over the object (up from the nearest body) so nothing else stands in the way.
+        CelestialBody b = FlightGlobals.Bodies.OrderBy(x => (x.position - (Vector3d)at).magnitude - x.Radius).FirstOrDefault();
+        Vector3 up = b != null ? ((Vector3)((Vector3d)at - b.position)).normalized : Vector3.up;
+        float r = c != null ? c.bounds.extents.magnitude : 1f;
+        cam.transform.position = at + up * (r + 20f);
+        cam.transform.rotation = Quaternion.LookRotation(-up, Vector3.ProjectOnPlane(Vector3.forward, up).sqrMagnitude > 0.01f
+            ? Vector3.ProjectOnPlane(Vector3.forward, up) : Vector3.right);
         Input.SetMousePosition(cam.WorldToScreenPoint(at));
         Input.PressMouse(0);
         GameHost.Frame();
