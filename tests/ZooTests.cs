@@ -209,6 +209,27 @@ namespace Daltarex.Tests
             Assert.All(lights, l => Assert.True(l.enabled));
         }
 
+        [Fact]
+        public void TheSeaPenTunnelKeepsAKerbalDry()
+        {
+            Game.Start();
+            Game.Run("pick plateau", "click Upgrade (20,000 funds)", "click x");
+            ZooFacility zoo = ZooFacility.Instance;
+            ZooSite site = zoo.site;
+            // The deepest point of the ramp tube within 550 m of the zoo's centre.
+            Vector3 p = zoo.tubes[0].path.Where(q => new Vector2(q.x, q.z).magnitude < 550f).OrderBy(q => q.y).First();
+            site.FromLocal(p.x, p.z, out double lat, out double lon);
+            double alt = site.alt + p.y;
+            Geo.Offset(site.body, ref lat, ref lon, 0, -2);   // the pod 2 m west, the kerbal steps out 2 m east
+            Game.Run("scene FLIGHT");
+            Game.Run(string.Format(System.Globalization.CultureInfo.InvariantCulture, "vessel xenoFieldPod,xenoContainmentUnit Kerbin {0} {1} {2}", lat, lon, alt));
+            Game.Run("eva", "wait 3");
+            Vessel kerbal = FlightGlobals.ActiveVessel;
+            Assert.True(kerbal.altitude < -2);   // it does not float up out of the tube
+            Assert.True(ZooFacility.InTunnel(kerbal.rootPart));
+            Assert.False(kerbal.rootPart.partBuoyancy.enabled);
+        }
+
         // ---- J50: the zoo window
 
         [Fact]

@@ -181,7 +181,8 @@ public class Vessel : MonoBehaviour
     Rigidbody Dynamic => rootPart != null && rootPart.rb != null && !rootPart.rb.isKinematic ? rootPart.rb : null;
 
     /// A vessel whose root rigidbody is not kinematic (an EVA kerbal) feels the body's gravity, floats in the
-    /// sea by its buoyancy (with water drag) and has ground friction when landed.
+    /// sea by its buoyancy (with water drag; not while its part's buoyancy is switched off) and has ground
+    /// friction when landed.
     void Dynamics(float dt)
     {
         Rigidbody rb = Dynamic;
@@ -189,7 +190,7 @@ public class Vessel : MonoBehaviour
         Vector3d gee = FlightGlobals.getGeeForceAtPosition(GetWorldPos3D(), mainBody);
         rb.AddForce((Vector3)gee, ForceMode.Acceleration);
         Vector3 up = (Vector3)upAxis;
-        if (mainBody.ocean && altitude < 0.3)
+        if (mainBody.ocean && altitude < 0.3 && (rootPart.partBuoyancy == null || rootPart.partBuoyancy.enabled))
         {
             float sub = Mathf.Clamp01((float)(0.3 - altitude) / 0.9f);
             rb.AddForce(up * ((float)gee.magnitude * rootPart.buoyancy * 1.6f * sub), ForceMode.Acceleration);
