@@ -52,5 +52,69 @@ namespace Daltarex.Tests
             Game.Run("event ModuleXenoFieldKit CaptureSpecimen");
             Assert.Equal("craterStalker", Assert.Single(Unit().specimens).species);
         }
+
+        [Fact]
+        public void TheDartPistolReloadsFromADartPackInTheKerbalsInventory()
+        {
+            Game.Start();
+            Game.Run(OnTheMun);
+            ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
+            XenoTrade.Add(inv, XenoDartPacks.PartName, 1);
+            Game.Run("wait 1", "event ModuleXenoFieldKit ReloadPistol");
+            Assert.Equal("12 darts", FlightGlobals.ActiveVessel.rootPart.FindModuleImplementing<ModuleXenoFieldKit>().pistolStatus);
+            Assert.Equal(0, XenoTrade.Count(inv, XenoDartPacks.PartName));
+        }
+
+        [Fact]
+        public void SpecimensStarveInAUnitWithoutPower()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel xenoContainmentUnit Mun 0 0.001", "vessel xenoFieldPod Mun 0 0", "eva");
+            Spawn("Dust Hopper  [Ground, Quadruped]");
+            Game.Run("event ModuleXenoFieldKit CaptureSpecimen", "wait 21");
+            Assert.False(Assert.Single(Unit().specimens).alive);
+        }
+
+        [Fact]
+        public void SpecimensLeftUnattendedTooLongDieExceptFrozenOnes()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod,xenoContainmentUnit,xenoCryoPod Mun 0 0", "eva");
+            Spawn("Dust Hopper  [Ground, Quadruped]");
+            Game.Run("event ModuleXenoFieldKit CaptureSpecimen", "wait 1", "event ModuleXenoContainment Transfer Specimens");
+            Spawn("Dust Hopper  [Ground, Quadruped]");
+            Game.Run("event ModuleXenoFieldKit CaptureSpecimen", "scene SPACECENTER", "warp 240000", "scene FLIGHT");
+            var units = FlightGlobals.VesselsLoaded.SelectMany(v => v.FindPartModulesImplementing<ModuleXenoContainment>()).ToList();
+            Assert.False(Assert.Single(units.Single(u => !u.cryo).specimens).alive);
+            Assert.True(Assert.Single(units.Single(u => u.cryo).specimens).alive);
+        }
+
+        [Fact]
+        public void ReleasedSpecimensReturnToTheWorldAndTheAquaTankFillsAtSea()
+        {
+            Game.Start();
+            Game.Run(OnTheMun);
+            Spawn("Dust Hopper  [Ground, Quadruped]");
+            Game.Run("event ModuleXenoFieldKit CaptureSpecimen");
+            Assert.DoesNotContain(XenoSpawner.Instance.Creatures, c => c != null);
+            Game.Run("event ModuleXenoContainment Release Specimens");
+            Assert.Empty(Unit().specimens);
+            Assert.Equal("dustHopper", XenoSpawner.Instance.Creatures.Single(c => c != null).def.name);
+            Game.Run("vessel xenoAquaTank Laythe 0 0 0", "wait 2", "event ModuleXenoContainment Fill Tank");
+            PartResource water = FlightGlobals.ActiveVessel.rootPart.Resources["HabitatWater"];
+            Assert.Equal(water.maxAmount, water.amount);
+        }
+
+        [Fact]
+        public void RecoveringAVesselWithALiveSpecimenCreditsItsScience()
+        {
+            Game.Start();
+            Game.Run(OnTheMun);
+            Spawn("Dust Hopper  [Ground, Quadruped]");
+            Game.Run("event ModuleXenoFieldKit CaptureSpecimen", "recover");
+            float before = ResearchAndDevelopment.Instance.Science;
+            Game.Run("recover");
+            Assert.Equal(before + 10 * 3 * 0.6f, ResearchAndDevelopment.Instance.Science, 3);
+        }
     }
 }
