@@ -116,5 +116,79 @@ namespace Daltarex.Tests
             Game.Run("recover");
             Assert.Equal(before + 10 * 3 * 0.6f, ResearchAndDevelopment.Instance.Science, 3);
         }
+
+        [Fact]
+        public void AScientistStudiesAFossilOutcropOverTime()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Mun 0 0", "eva Bob Kerman", "key F8 LeftAlt", "click Fossil: Regolith Shell Bed",
+                "key F8 LeftAlt", "move 0 5", "wait 1", "event ModuleXenoFieldKit Study Fossil", "wait 5");
+            Assert.False(XenoScenario.Instance.Fossils.ContainsKey("munShellBed"));
+            Game.Run("wait 6");
+            Assert.Equal("Bob Kerman", XenoScenario.Instance.Fossils["munShellBed"].studiedBy);
+            Assert.True(ResearchAndDevelopment.Instance.Science > 0);
+        }
+
+        [Fact]
+        public void OnlyTheRequiredTraitMayStudyAFossil()
+        {
+            Game.Start();
+            Game.Run(OnTheMun);
+            Game.Run("key F8 LeftAlt", "click Fossil: Regolith Shell Bed", "key F8 LeftAlt", "move 0 5", "wait 1",
+                "event ModuleXenoFieldKit Study Fossil", "wait 11");
+            Assert.Contains("[Screen] Only a Scientist can interpret these fossils.", GameHost.Shown);
+            Assert.Empty(XenoScenario.Instance.Fossils);
+        }
+
+        [Fact]
+        public void SurveyingALairFromInsideRecordsItAndEarnsScience()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Mun 1.0003 1", "eva", "wait 2", "event ModuleXenoFieldKit Survey Lair");
+            Assert.Equal("Jebediah Kerman", LairManager.Site(XenoDatabase.Lairs["wyrmDen"]).surveyedBy);
+            Assert.Contains("[Message] Lair surveyed: Wyrm Den", GameHost.OnScreen().Split('\n'));
+            Assert.True(ResearchAndDevelopment.Instance.Science > 0);
+        }
+
+        [Fact]
+        public void TakingFromTheHoardFillsThePocketsSavesTheLootAndWakesTheWyrm()
+        {
+            Game.Start();
+            // The den model's chest, a "hoard_*" transform: the stand-in's placeholder for the model file is empty.
+            new UnityEngine.GameObject("hoard_chest").transform.SetParent(GameDatabase.Instance.GetModelPrefab("Daltarex/FieldWork/wyrmDen").transform, false);
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Mun 1.0003 1", "eva", "wait 2", "event ModuleXenoFieldKit TakeFromHoard");
+            LairInstance den = LairManager.Instance.NearestLoaded(FlightGlobals.ActiveVessel, 900);
+            ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
+            LairRecord rec = LairManager.Site(den.def);
+            Assert.InRange(XenoTrade.Count(inv, "xenoWyrmGold"), 3, 5);
+            Assert.Equal(XenoTrade.Count(inv, "xenoWyrmGold"), rec.goldTaken);
+            Assert.Equal(XenoTrade.Count(inv, "xenoWyrmSilver"), rec.silverTaken);
+            Assert.True(den.resident.Provoked);
+            Game.Run("save fieldwork-hoard");
+            Assert.Equal(rec.goldTaken.ToString(), System.IO.File.ReadAllText(System.IO.Path.Combine(Player.Root(), "saves", "fieldwork-hoard.sfs"))
+                .Split('\n').Select(l => l.Trim()).First(l => l.StartsWith("goldTaken")).Split('=')[1].Trim());
+        }
+
+        [Fact]
+        public void AKerbalRidesASleepingMountAndStowsGoodsInItsSaddlebags()
+        {
+            Game.Start();
+            Game.Run(OnTheMun);
+            Game.Run("key F8 LeftAlt", "click Regolith Loper  [Ground, Quadruped]", "click Put all to sleep", "key F8 LeftAlt", "move 0 21", "wait 1", "key Y");
+            CreatureController loper = MountController.Instance.Mount;
+            Assert.Equal("regolithLoper", loper.def.name);
+            Vector3d from = loper.WorldPos;
+            Game.Run("hold W", "wait 3", "hold W off");
+            Assert.True((loper.WorldPos - from).magnitude > 4, "rode on");
+            Game.Run("key T", "wait 1", "key Y");
+            Assert.Null(MountController.Instance.Mount);
+            ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
+            XenoTrade.Add(inv, "xenoWyrmGold", 4);
+            Game.Run("wait 1", "event ModuleXenoSettlement Bags", "click Stow all");
+            Assert.Equal(0, XenoTrade.Count(inv, "xenoWyrmGold"));
+            Assert.Equal(4, Saddlebags.Contents(FlightGlobals.ActiveVessel)["xenoWyrmGold"]);
+            Game.Run("click Take all");
+            Assert.Equal(4, XenoTrade.Count(inv, "xenoWyrmGold"));
+        }
     }
 }
