@@ -144,7 +144,7 @@ namespace Daltarex.Tests
         public void SurveyingALairFromInsideRecordsItAndEarnsScience()
         {
             Game.Start();
-            Game.Run("scene FLIGHT", "vessel xenoFieldPod Mun 1.0003 1", "eva", "wait 2", "event ModuleXenoFieldKit Survey Lair");
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Laythe -9.9999 30", "eva", "wait 2", "event ModuleXenoFieldKit Survey Lair");
             Assert.Equal("Jebediah Kerman", LairManager.Site(XenoDatabase.Lairs["wyrmDen"]).surveyedBy);
             Assert.Contains("[Message] Lair surveyed: Wyrm Den", GameHost.OnScreen().Split('\n'));
             Assert.True(ResearchAndDevelopment.Instance.Science > 0);
@@ -156,7 +156,7 @@ namespace Daltarex.Tests
             Game.Start();
             // The den model's chest, a "hoard_*" transform: the stand-in's placeholder for the model file is empty.
             new UnityEngine.GameObject("hoard_chest").transform.SetParent(GameDatabase.Instance.GetModelPrefab("Daltarex/FieldWork/wyrmDen").transform, false);
-            Game.Run("scene FLIGHT", "vessel xenoFieldPod Mun 1.0003 1", "eva", "wait 2", "event ModuleXenoFieldKit TakeFromHoard");
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Laythe -9.9999 30", "eva", "wait 2", "event ModuleXenoFieldKit TakeFromHoard");
             LairInstance den = LairManager.Instance.NearestLoaded(FlightGlobals.ActiveVessel, 900);
             ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
             LairRecord rec = LairManager.Site(den.def);
