@@ -71,6 +71,17 @@ public static class Player
             case "wait": GameHost.Wait(D(a[1])); break;
             case "warp": GameHost.Warp(D(a[1])); break;
             case "recover": VesselHost.Recover(v); GameHost.Frame(); break;
+            case "stow":
+                ModuleInventoryPart inv = v.parts.Select(p => p.FindModuleImplementing<ModuleInventoryPart>()).FirstOrDefault(m => m != null);
+                for (int i = a.Length > 2 ? int.Parse(a[2]) : 1; i > 0 && inv != null; i--)
+                {
+                    StoredPart stack = Enumerable.Range(0, inv.storedParts.Count).Select(k => inv.storedParts.At(k))
+                        .FirstOrDefault(sp => sp.partName == a[1] && sp.quantity < sp.stackCapacity);
+                    if (stack != null ? !inv.UpdateStackAmountAtSlot(stack.slotIndex, stack.quantity + 1) : !inv.StoreCargoPartAtSlot(a[1], inv.FirstEmptySlot()))
+                    { Console.WriteLine("[Host] no room for " + a[1]); break; }
+                }
+                GameHost.Frame();
+                break;
             case "save": Console.WriteLine("[Host] saved " + GameHost.Save(a.Length > 1 ? a[1] : "persistent")); break;
             case "load": GameHost.Load(a.Length > 1 ? a[1] : "persistent"); break;
             case "show": Console.WriteLine(Show()); break;

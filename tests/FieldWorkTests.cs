@@ -59,8 +59,7 @@ namespace Daltarex.Tests
             Game.Start();
             Game.Run(OnTheMun);
             ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
-            XenoTrade.Add(inv, XenoDartPacks.PartName, 1);
-            Game.Run("wait 1", "event ModuleXenoFieldKit ReloadPistol");
+            Game.Run("stow xenoDartPack", "wait 1", "event ModuleXenoFieldKit ReloadPistol");
             Assert.Equal("12 darts", FlightGlobals.ActiveVessel.rootPart.FindModuleImplementing<ModuleXenoFieldKit>().pistolStatus);
             Assert.Equal(0, XenoTrade.Count(inv, XenoDartPacks.PartName));
         }
@@ -154,8 +153,6 @@ namespace Daltarex.Tests
         public void TakingFromTheHoardFillsThePocketsSavesTheLootAndWakesTheWyrm()
         {
             Game.Start();
-            // The den model's chest, a "hoard_*" transform: the stand-in's placeholder for the model file is empty.
-            new UnityEngine.GameObject("hoard_chest").transform.SetParent(GameDatabase.Instance.GetModelPrefab("Daltarex/FieldWork/wyrmDen").transform, false);
             Game.Run("scene FLIGHT", "vessel xenoFieldPod Laythe -9.9999 30", "eva", "wait 2", "event ModuleXenoFieldKit TakeFromHoard");
             LairInstance den = LairManager.Instance.NearestLoaded(FlightGlobals.ActiveVessel, 900);
             ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
@@ -183,8 +180,7 @@ namespace Daltarex.Tests
             Game.Run("key T", "wait 1", "key Y");
             Assert.Null(MountController.Instance.Mount);
             ModuleInventoryPart inv = XenoTrade.Inventory(FlightGlobals.ActiveVessel.rootPart);
-            XenoTrade.Add(inv, "xenoWyrmGold", 4);
-            Game.Run("wait 1", "event ModuleXenoSettlement Bags", "click Stow all");
+            Game.Run("stow xenoWyrmGold 4", "wait 1", "event ModuleXenoSettlement Bags", "click Stow all");
             Assert.Equal(0, XenoTrade.Count(inv, "xenoWyrmGold"));
             Assert.Equal(4, Saddlebags.Contents(FlightGlobals.ActiveVessel)["xenoWyrmGold"]);
             Game.Run("click Take all");

@@ -180,10 +180,8 @@ namespace Daltarex.Tests
             var tranq = Module<ModuleXenoTranq>();
             Assert.True(tranq.darts < 12);
             Assert.Contains(Striders(), c => c.Sedated);
-            // A pack in Jeb's own inventory (as packed in the editor) reloads the magazine from EVA.
-            var jeb = HighLogic.CurrentGame.CrewRoster["Jebediah Kerman"];
-            Assert.True(jeb.KerbalInventoryModule.StoreCargoPartAtSlot("xenoDartPack", 0));
-            Game.Run("eva Jebediah Kerman", "event ModuleXenoTranq Reload Darts");
+            // A pack in Jeb's own inventory reloads the magazine from EVA.
+            Game.Run("eva Jebediah Kerman", "stow xenoDartPack", "event ModuleXenoTranq Reload Darts");
             Assert.Equal(12, tranq.darts);
             Assert.Equal(0, FlightGlobals.ActiveVessel.FindPartModuleImplementing<ModuleInventoryPart>().TotalAmountOfPartStored("xenoDartPack"));
             Assert.Contains(GameHost.Shown, l => l.Contains("reloaded from a dart pack (Jebediah Kerman)"));

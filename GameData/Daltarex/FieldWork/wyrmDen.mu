@@ -1,0 +1,1 @@
+hoard_chest 0 0 6
