@@ -15,9 +15,11 @@ namespace Daltarex.Tests
 
         static double Dist(CreatureController c) => (c.WorldPos - FlightGlobals.ActiveVessel.GetWorldPos3D()).magnitude;
 
+        static readonly System.Globalization.CultureInfo Inv = System.Globalization.CultureInfo.InvariantCulture;
+
         static bool Shown(string text) => GameHost.Shown.Any(s => s.Contains(text));
 
-        // The debug window (Alt+F8, opened once a test) spawns a group 25 m east of the active vessel.
+        // The debug window (Alt+F8, opened once a test) spawns a group 25 m north of the active vessel.
         static void DebugSpawn(string label) => Game.Run("click Despawn all", "click " + label);
 
         [Fact]
@@ -81,6 +83,8 @@ namespace Daltarex.Tests
             Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin 0 -58", "eva", "key F8 LeftAlt");
             DebugSpawn("Dune Stalker  [Ground, Quadruped]");
             Game.Run("wait 0.2");
+            // the first to sense the kerbal or its cab calls the whole pack on it
+            Assert.All(Of("duneStalker"), c => Assert.True(c.Provoked, c.name));
             Assert.Contains(Of("duneStalker"), c => c.state == CreatureState.Roar);
             Game.Run("wait 10");
             Assert.True(Shown("was knocked flying by the Dune Stalker"));
@@ -95,6 +99,98 @@ namespace Daltarex.Tests
                 pod = EngineHost.AllGameObjects().Any(g => g != null && g.GetComponent<SporePod>() != null);
             }
             Assert.True(pod, "a spore pod flies at the cab");
+        }
+
+        [Fact]
+        public void J7_StalkersHuntSkittersByDayAndComeToTheCabsLightsAtNight()
+        {
+            Game.Start();
+            var kerbin = FlightGlobals.Bodies.First(b => b.name == "Kerbin");
+            // the cab hovers 120 m up: too high to rouse the pack, near enough to watch
+            Game.Run("scene FLIGHT", string.Format(Inv, "vessel wildlifeCab Kerbin 0 -58 {0}", kerbin.TerrainAltitude(0, -58, true) + 120), "key F8 LeftAlt");
+            DebugSpawn("Sand Skitter  [Ground, Hexapod]");
+            Game.Run("click Dune Stalker  [Ground, Quadruped]", "click Dune Stalker  [Ground, Quadruped]");
+            for (int i = 0; i < 60 && !Shown("A dune stalker runs down a sand skitter."); i++) Game.Run("wait 1");
+            Assert.True(Shown("A dune stalker runs down a sand skitter."));
+            Assert.DoesNotContain(Of("duneStalker"), c => c.Provoked);
+
+            Game.Run("warp 10800", "wait 1");
+            Assert.DoesNotContain(Of("duneStalker"), c => c.Provoked);
+            Game.Run("event ModuleLight LightsOn", "wait 1");
+            Assert.True(Shown("Something is drawn to your lights..."));
+            var near = Of("duneStalker").Where(c => Dist(c) < 250).ToList();
+            Assert.NotEmpty(near);
+            Assert.All(near, c => Assert.True(c.Provoked, c.name));
+        }
+
+        [Fact]
+        public void J7_TheColossusSeizesAndHurlsAKerbalAndItsFootfallsShakeTheCamera()
+        {
+            Game.Start();
+            float shake = 0;
+            // how far the flight camera stands off its place behind the kerbal while it renders
+            Camera.CameraCallback watch = c =>
+            {
+                Vessel v = FlightGlobals.ActiveVessel;
+                if (FlightCamera.fetch != null && c == FlightCamera.fetch.mainCamera && v != null)
+                    shake = Mathf.Max(shake, (c.transform.position - (v.transform.position - c.transform.forward * FlightCamera.fetch.Distance)).magnitude);
+            };
+            Camera.onPreRender += watch;
+            try
+            {
+                // the kerbal walks 100 m from the cab, so it is the one in reach
+                Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin 55 -26", "eva", "move 0 -100", "key F8 LeftAlt");
+                DebugSpawn("Ridge Colossus  [Ground, Quadruped]");
+                for (int i = 0; i < 30 && !Shown("hurls Jebediah Kerman away!"); i++) Game.Run("wait 1");
+                Assert.True(Shown("The colossus snatches your craft!"), string.Join("\n", GameHost.Shown));
+                Assert.True(Shown("The Ridge Colossus hurls Jebediah Kerman away!"));
+                Assert.True(shake > 0.05f, "camera shake " + shake);
+            }
+            finally { Camera.onPreRender -= watch; }
+        }
+
+        [Fact]
+        public void J7_TheCragHurlerThrowsBouldersAndDustHawksDiveAtAKerbal()
+        {
+            Game.Start();
+            // the crag's resident comes out and lobs boulders at a kerbal 120 m off
+            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -40 -100", "wait 2");
+            LairInstance crag = Object.FindObjectsOfType<LairInstance>().First(l => l.def.name == "hurlerCrag");
+            Game.Run(string.Format(Inv, "goto {0} {1}", crag.penLat, crag.penLon), "move 0 120", "eva");
+            Vessel k = FlightGlobals.ActiveVessel;
+            float closest = float.MaxValue;
+            for (int i = 0; i < 200 && closest > 8; i++)
+            {
+                Game.Run("wait 0.1");
+                foreach (GameObject g in EngineHost.AllGameObjects().Where(g => g != null && g.name == "XenoBoulder"))
+                    closest = Mathf.Min(closest, (g.transform.position - k.transform.position).magnitude);
+            }
+            Assert.Equal("cragHurler", crag.resident.def.name);
+            Assert.True(closest <= 8, "the nearest boulder passed " + closest + " m from the kerbal");
+
+            // a dust hawk dives from the ground, screeches over the kerbal's head and climbs away
+            Game.Run("vessel wildlifeCab Kerbin 58 -80", "eva", "key F8 LeftAlt");
+            DebugSpawn("Dust Hawk  [Flyer, Avian]");
+            CreatureController hawk = Of("dustHawk").Single();
+            bool screeched = false;
+            for (int i = 0; i < 20 && !screeched; i++) { Game.Run("wait 0.25"); screeched = hawk.state == CreatureState.Screech && Dist(hawk) < 30; }
+            Assert.True(screeched);
+            Game.Run("wait 6");
+            Assert.Equal(CreatureState.Flee, hawk.state);
+            Assert.True(hawk.GroundGap > 15, "climbed to " + hawk.GroundGap);
+        }
+
+        [Fact]
+        public void J8_ACabDrivenIntoACreatureHurtsIt()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin 0 -58", "key F8 LeftAlt");
+            DebugSpawn("Crag Hurler  [Ground, Quadruped]");
+            CreatureController hurler = Of("cragHurler").Single();
+            // 24 m in a second: 0.5 x 1.2 t x (24 m/s)^2 = 345.6 kJ
+            Game.Run("move 0 24");
+            Assert.Equal(400 - 345.6, hurler.health.hp, 1);
+            Assert.True(Dist(hurler) < 8, "the cab stopped against it");
         }
 
         [Fact]
@@ -125,6 +221,47 @@ namespace Daltarex.Tests
             Game.Run("wait 10");
             Assert.True(dragon.airborne);
             Assert.True(dragon.alt > dragon.GroundGap + 50 || dragon.GroundGap > 50);
+        }
+
+        [Fact]
+        public void J9_TheDragonBurnsACabAtItsMouthThroughASpireTreeAndSetsTheGroundAlight()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "wait 1", "key F8 LeftAlt");
+            LairInstance roost = Object.FindObjectsOfType<LairInstance>().First(l => l.def.name == "dragonRoost");
+            // a spire tree 25 m out from the mouth, the cab 70 m out behind it
+            Game.Run(string.Format(Inv, "goto {0} {1}", roost.entranceLat, roost.entranceLon), "click Spire Tree  [Ground, Floater]",
+                "move 6 0", "move 0 70", "move -6 0");
+            CreatureController tree = Of("spireTree").OrderBy(Dist).First();
+            Part cab = FlightGlobals.ActiveVessel.rootPart;
+            double skin = cab.skinTemperature;
+            for (int i = 0; i < 60 && cab.skinTemperature < skin + 100; i++) Game.Run("wait 1");
+            Assert.True(cab.skinTemperature > skin + 100, "the cab is scorched");
+            Assert.True(tree.health.hp < tree.health.info.hp, "the tree in the flame took " + (tree.health.info.hp - tree.health.hp));
+            Assert.Contains(EngineHost.AllGameObjects(), g => g != null && g.GetComponent<DragonGroundFire>() != null);
+        }
+
+        [Fact]
+        public void J9_TheDragonPatrolsByDaySleepsInItsDenAtNightAndFliesOutInTheMorning()
+        {
+            Game.Start();
+            // the cab watches from 2.4 km, outside the dragon's territory
+            Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "move 0 2400", "wait 3");
+            LairInstance roost = Object.FindObjectsOfType<LairInstance>().First(l => l.def.name == "dragonRoost");
+            CreatureController dragon = Of("roostDragon").Single();
+            System.Func<bool> patrolling = () => dragon.airborne && dragon.GroundGap > 80 && roost.DistFromEntrance(dragon.lat, dragon.lon) > 300;
+            System.Func<bool> perched = () => !dragon.airborne && roost.DistFromEntrance(dragon.lat, dragon.lon) < 10;
+            Assert.True(patrolling() || perched());
+
+            Game.Run("warp 10800");
+            for (int i = 0; i < 60 && dragon.state != CreatureState.Sleep; i++) Game.Run("wait 1");
+            Assert.Equal(CreatureState.Sleep, dragon.state);
+            Assert.True(perched(), "asleep in the den");
+
+            Game.Run("warp 10800");
+            for (int i = 0; i < 30 && !patrolling(); i++) Game.Run("wait 1");
+            Assert.True(patrolling());
+            Assert.False(Shown("A dragon has seen you!"));
         }
 
         [Fact]

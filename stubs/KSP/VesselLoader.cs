@@ -211,7 +211,19 @@ public static class VesselHost
     public static void Move(Vessel v, double east, double north, double up)
     {
         Offset(v, east, north, up, out double lat, out double lon, out double alt);
+        Vector3 from = v.transform.position;
         v.PlaceAt(v.mainBody, lat, lon, alt);
+        // The move counts as a second's travel: a part (kinematic here, a physical body in the game) that meets another
+        // body on the way, such as a creature's hitbox, strikes it at that speed, and the vessel stops there.
+        Vector3 d = v.transform.position - from;
+        foreach (Part p in v.parts)
+        {
+            float t = p.rb != null && p.rb.isKinematic ? Physics.Carry(p.GetComponent<Collider>(), d, d) : -1f;
+            if (t < 0) continue;
+            Vector3d at = (Vector3d)(from + d.normalized * t);
+            v.PlaceAt(v.mainBody, v.mainBody.GetLatitude(at), v.mainBody.GetLongitude(at), v.mainBody.GetAltitude(at));
+            break;
+        }
     }
 
     /// Puts a vessel at another latitude/longitude, keeping its height above the surface.

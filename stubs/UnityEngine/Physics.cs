@@ -241,6 +241,24 @@ namespace UnityEngine
             if (ignore) ignoredPairs.Add(k); else ignoredPairs.Remove(k);
         }
 
+        // Host: collider `a` was just carried `move` by its kinematic body (a vessel the host moved, which in the game
+        // is a physical body): the first other body's collider it met on the way gets OnCollisionEnter on both sides at
+        // relative velocity `velocity`, as a moving body's contact would. Returns how far along it met it, or -1.
+        public static float Carry(Collider a, Vector3 move, Vector3 velocity)
+        {
+            if (a == null || !a.Prepare() || move.sqrMagnitude < 1e-10f) return -1f;
+            Collider best = null; ContactPoint bcp = new ContactPoint(); float bt = float.PositiveInfinity;
+            foreach (Collider b in colliders)
+            {
+                if (b == null || !b.enabled || b.isTrigger || b.attachedRigidbody == null || b.transform.root == a.transform.root) continue;
+                if (ignoredPairs.Contains(PairKey(a, b)) || !b.Prepare()) continue;
+                if (PhysicsShapes.SweptTouch(a, b, move, out ContactPoint cp, out float t) && t < bt) { best = b; bcp = cp; bt = t; }
+            }
+            if (best == null) return -1f;
+            SendCollision(a, best, bcp, velocity, Vector3.zero, "OnCollisionEnter");
+            return bt;
+        }
+
         // ---------------- simulation ----------------
         struct Pending { public Collider a, b; public bool trigger; public ContactPoint cp; public Vector3 va, vb; }
 
