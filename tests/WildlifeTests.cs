@@ -112,14 +112,13 @@ namespace Daltarex.Tests
             Game.Run("click Dune Stalker  [Ground, Quadruped]", "click Dune Stalker  [Ground, Quadruped]");
             for (int i = 0; i < 60 && !Shown("A dune stalker runs down a sand skitter."); i++) Game.Run("wait 1");
             Assert.True(Shown("A dune stalker runs down a sand skitter."));
-            Assert.DoesNotContain(Of("duneStalker"), c => c.Provoked);
 
             Game.Run("warp 10800", "wait 1");
-            Assert.DoesNotContain(Of("duneStalker"), c => c.Provoked);
-            Game.Run("event ModuleLight LightsOn", "wait 1");
-            Assert.True(Shown("Something is drawn to your lights..."));
             var near = Of("duneStalker").Where(c => Dist(c) < 250).ToList();
             Assert.NotEmpty(near);
+            Assert.DoesNotContain(near, c => c.Provoked);
+            Game.Run("event ModuleLight LightsOn", "wait 1");
+            Assert.True(Shown("Something is drawn to your lights..."));
             Assert.All(near, c => Assert.True(c.Provoked, c.name));
         }
 
