@@ -78,37 +78,18 @@ namespace Daltarex.Tests
         }
     
 
-        // MicrobeBridge looks for the mod once per process, as the game starts once per process; the tests start it many
-        // times in one, so its lookup, throttle and mirrored microbes are made fresh around a test that loads the mod.
-        static void FreshMicrobeBridge()
-        {
-            const BindingFlags S = BindingFlags.Static | BindingFlags.NonPublic;
-            typeof(MicrobeBridge).GetField("searched", S).SetValue(null, false);
-            typeof(MicrobeBridge).GetField("dbType", S).SetValue(null, null);
-            typeof(MicrobeBridge).GetField("nextPoll", S).SetValue(null, 0f);
-            foreach (string set in new[] { "discovered", "processed" })
-                ((System.Collections.Generic.HashSet<string>)typeof(MicrobeBridge).GetField(set, S).GetValue(null)).Clear();
-        }
-
         [Fact]
         public void MicrobesCountAsEvidenceInTheTreeOfLife()
         {
-            FreshMicrobeBridge();
-            try
-            {
-                Game.Start("MicrobiologyExpansion");
-                CladeDef ice = XenoDatabase.Clades["iceDwellers"];
-                Game.Run("microbe discover frostMat", "wait 3");
-                Assert.Equal(RevealState.Hinted, XenoScenario.Instance.CladeState(ice));
-                Game.Run("microbe process frostMat", "wait 3");
-                Assert.Equal(RevealState.Revealed, XenoScenario.Instance.CladeState(ice));
-                Assert.Contains("[Screen] Lineage resolved: Ice Dwellers", GameHost.Shown);
-                Game.Run("key G", "click Tree");
-                string tree = GUIHost.LastPassText;
-                Game.Run("key G"); // closed again: the guide stays open or shut for the whole process
-                Assert.Contains("frostMat µ psychrophile · lab ✓", tree);
-            }
-            finally { FreshMicrobeBridge(); }
+            Game.Start("MicrobiologyExpansion");
+            CladeDef ice = XenoDatabase.Clades["iceDwellers"];
+            Game.Run("microbe discover frostMat", "wait 3");
+            Assert.Equal(RevealState.Hinted, XenoScenario.Instance.CladeState(ice));
+            Game.Run("microbe process frostMat", "wait 3");
+            Assert.Equal(RevealState.Revealed, XenoScenario.Instance.CladeState(ice));
+            Assert.Contains("[Screen] Lineage resolved: Ice Dwellers", GameHost.Shown);
+            Game.Run("key G", "click Tree");
+            Assert.Contains("frostMat µ psychrophile · lab ✓", GUIHost.LastPassText);
         }
     
 
@@ -145,7 +126,6 @@ namespace Daltarex.Tests
         [Fact]
         public void WithoutTheOtherModsTheGameRunsQuietly()
         {
-            FreshMicrobeBridge();
             Game.Start();
             ObserveIronback();
             Game.Run("wait 3", "bda fire Xeno_ironback", "microbe discover frostMat", "wait 3");

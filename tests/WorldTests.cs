@@ -12,24 +12,6 @@ namespace Daltarex.Tests
     {
         static CelestialBody Kerbin => FlightGlobals.Bodies.First(b => b.name == "Kerbin");
         static LairInstance Lair(string name) => Object.FindObjectsOfType<LairInstance>().FirstOrDefault(l => l.def.name == name);
-        // The mod keeps some findings for the whole game session (whether Parallax or Scatterer is installed, the roads
-        // read); each test here is a new session, with or without those mods.
-        static void Start(params string[] mods)
-        {
-            var flags = System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.Static;
-            foreach (var t in new[] { typeof(ParallaxCompat), typeof(OceanQuadGuard), typeof(XenoRoads) })
-                foreach (var f in t.GetFields(flags))
-                {
-                    object v = f.GetValue(null);
-                    if (f.FieldType == typeof(bool)) f.SetValue(null, false);
-                    else if (f.FieldType == typeof(System.Type)) f.SetValue(null, null);
-                    else if (v is System.Collections.IDictionary d) d.Clear();
-                    else if (v is System.Collections.IList l) l.Clear();
-                    else if (v != null && v.GetType().Name.StartsWith("HashSet")) v.GetType().GetMethod("Clear").Invoke(v, null);
-                }
-            Game.Start(mods);
-        }
-
         // Lets game frames pass until the lair's forest is ready (its layout is made on a worker thread, in real time).
         static XenoForest ReadyForest(string lair)
         {
@@ -57,7 +39,7 @@ namespace Daltarex.Tests
         [Fact]
         public void LairIsSitedDiscoveredBuiltWithItsCreaturesSavedAndTakenDown()
         {
-            Start();
+            Game.Start();
             Child(Model("duneDen"), "den", new Vector3(0, 0, -20));
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.03 -63.03", "wait 3");
 
@@ -86,7 +68,7 @@ namespace Daltarex.Tests
         [Fact]
         public void FossilSitesStandAroundTheKerbalAtLairMarkersAndAtTheLandmark()
         {
-            Start();
+            Game.Start();
             Child(Model("duneDen"), "fossil_denBones_a", new Vector3(5, 0, 5));
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 4.43 -62.75", "wait 2");
 
@@ -105,7 +87,7 @@ namespace Daltarex.Tests
         [Fact]
         public void ForestIsLaidOutOnAWorkerCachedBuiltFromItsKitAndBuiltAgain()
         {
-            Start();
+            Game.Start();
             string dir = Path.Combine(Player.Root(), "GameData", "Daltarex", "PluginData", "ForestCache");
             foreach (string f in Directory.Exists(dir) ? Directory.GetFiles(dir, "glassGrove_*") : new string[0]) File.Delete(f);
             GameObject kit = Model("forestKit");
@@ -131,7 +113,7 @@ namespace Daltarex.Tests
         [Fact]
         public void ReefSnowFallsAroundASwimmerAtTheUnderwaterLair()
         {
-            Start();
+            Game.Start();
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.0149 -66.9", "wait 1", "goto 3.0149 -67.0187", "wait 1");
             FlightCamera.fetch.camPitch = -30;   // the player turns the camera to look up from under the swimmer
             Game.Run("wait 1");
@@ -143,7 +125,7 @@ namespace Daltarex.Tests
         [Fact]
         public void RoadIsFoundBuiltNearAndTheCaravanWalksIt()
         {
-            Start();
+            Game.Start();
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.97", "wait 4");
 
             Assert.True(Saw("The Salt Track: a trodden road between Dune Den and Glass Grove"));
@@ -161,7 +143,7 @@ namespace Daltarex.Tests
         [Fact]
         public void ParallaxScattersAreMaskedOffAroundTheLair()
         {
-            Start("Parallax");
+            Game.Start("Parallax");
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.0 -63.0", "wait 3");
 
             // The stand-in mod is loaded from its GameData folder, not referenced by the tests: read it by reflection.
@@ -178,7 +160,7 @@ namespace Daltarex.Tests
         [Fact]
         public void ScattererOceanHidesTheStockOceanQuads()
         {
-            Start("Scatterer");
+            Game.Start("Scatterer");
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin -0.0972 -74.5577", "wait 1");
             PQS ocean = Kerbin.pqsController.ChildSpheres[0];
             Assert.All(ocean.quads, q => Assert.False(q.meshRenderer.enabled));
@@ -187,7 +169,7 @@ namespace Daltarex.Tests
         [Fact]
         public void WithoutParallaxAndScattererNothingIsMaskedOrHidden()
         {
-            Start();
+            Game.Start();
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.0 -63.0", "wait 2");
             Assert.NotNull(Lair("duneDen"));
             Assert.DoesNotContain(EngineHost.AllGameObjects(), g => g != null && g.name.StartsWith("XenoScatterMask_"));

@@ -23,11 +23,7 @@ namespace Daltarex.Tests
             Game.Run("key F8 LeftAlt", "pick plateau", "click Sandbox");
         }
 
-        static void Close()
-        {
-            Game.Run("click x");
-            XenoSettings.DebugMode = false;
-        }
+        static void Close() => Game.Run("click x");
 
         static void Catch(string button) =>
             Game.Run("key F8 LeftAlt", "click " + button, "key F8 LeftAlt", "wait 1", "event ModuleXenoFieldKit CaptureSpecimen");
