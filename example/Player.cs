@@ -230,6 +230,15 @@ public static class Player
                     foreach (BaseEvent e in m.Events.Where(e => e.active && e.guiActive))
                         lines.Add("(" + m.moduleName + ") <" + e.guiName + ">");
                 }
+        // The creatures in sight (within 1 km of the active vessel).
+        if (v != null && HighLogic.LoadedSceneIsFlight)
+            foreach (var c in UnityEngine.Object.FindObjectsOfType<Daltarex.CreatureController>())
+            {
+                double d = (c.WorldPos - v.GetWorldPos3D()).magnitude;
+                var h = c.GetComponent<Daltarex.CreatureHealth>();
+                if (d <= 1000) lines.Add("(creature) " + c.def.displayName + " " + d.ToString("F0", Inv) + " m " + c.state
+                    + (h != null ? " hp " + h.hp.ToString("F0", Inv) + "/" + h.info.hp.ToString("F0", Inv) : ""));
+            }
         lines.Add(GameHost.OnScreen());
         return string.Join("\n", lines.Where(l => l.Length > 0));
     }
