@@ -43,6 +43,18 @@ namespace Daltarex.Tests
             Assert.True(h.Dead);
             Assert.Equal(1, XenoScenario.KillCount("ironback"));
         }
+
+        [Fact]
+        public void CreatureDamageToPartsGoesThroughBdaHitPoints()
+        {
+            Game.Start("BDArmory");
+            ArmedVesselAndIronback();
+            Part cab = FlightGlobals.ActiveVessel.rootPart;
+            Type ext = Mod("BDArmory", "BDArmory.Extensions.PartExtensions");
+            float full = (float)Call(ext, "Damage", null, cab);
+            XenoCombat.DamagePart(cab, 40f, "Ironback");
+            Assert.Equal(full - 40f, (float)Call(ext, "Damage", null, cab), 2);
+        }
     
 
         [Fact]
