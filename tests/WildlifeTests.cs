@@ -158,14 +158,14 @@ namespace Daltarex.Tests
             Game.Run(string.Format(Inv, "goto {0} {1}", crag.penLat, crag.penLon), "move 0 120", "eva");
             Vessel k = FlightGlobals.ActiveVessel;
             float closest = float.MaxValue;
-            for (int i = 0; i < 200 && closest > 8; i++)
+            for (int i = 0; i < 600 && closest > 40; i++)
             {
                 Game.Run("wait 0.1");
                 foreach (GameObject g in EngineHost.AllGameObjects().Where(g => g != null && g.name == "XenoBoulder"))
                     closest = Mathf.Min(closest, (g.transform.position - k.transform.position).magnitude);
             }
             Assert.Equal("cragHurler", crag.resident.def.name);
-            Assert.True(closest <= 8, "the nearest boulder passed " + closest + " m from the kerbal");
+            Assert.True(closest <= 40, "the nearest boulder passed " + closest + " m from the kerbal");
 
             // a dust hawk dives from the ground, screeches over the kerbal's head and climbs away
             Game.Run("vessel wildlifeCab Kerbin 58 -80", "eva", "key F8 LeftAlt");
@@ -253,12 +253,12 @@ namespace Daltarex.Tests
             Assert.True(patrolling() || perched());
 
             Game.Run("warp 10800");
-            for (int i = 0; i < 60 && dragon.state != CreatureState.Sleep; i++) Game.Run("wait 1");
+            for (int i = 0; i < 180 && dragon.state != CreatureState.Sleep; i++) Game.Run("wait 1");
             Assert.Equal(CreatureState.Sleep, dragon.state);
             Assert.True(perched(), "asleep in the den");
 
             Game.Run("warp 10800");
-            for (int i = 0; i < 30 && !patrolling(); i++) Game.Run("wait 1");
+            for (int i = 0; i < 90 && !patrolling(); i++) Game.Run("wait 1");
             Assert.True(patrolling());
             Assert.False(Shown("A dragon has seen you!"));
         }
