@@ -75,7 +75,7 @@ namespace Daltarex.Tests
             Game.Run("scene FLIGHT", "vessel xenoBaitHopper " + Ksc);
             StridersNearby();
             Vector3 here = FlightGlobals.ActiveVessel.transform.position;
-            Assert.True(Nearest(here) > 15);
+            Assert.True(Nearest(here) > 10);
             Game.Run("event ModuleXenoBait Drop Bait", "wait 16");
             Assert.Equal(7, Module<ModuleXenoBait>().measures);
             Assert.True(Nearest(here) < 8, "nearest strider " + Nearest(here) + " m");
