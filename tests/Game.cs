@@ -25,6 +25,7 @@ namespace Daltarex.Tests
                 dirs.Add(Directory.Exists(Path.Combine(root, "stubs", e)) ? Path.Combine(root, "stubs", e, "GameData") : Data(e));
             GameHost.Start(Path.Combine(root, "GameData"), dirs.ToArray());
             GameHost.NewGame("test");
+            UnityEngine.Random.InitState(7);
         }
 
         // The game runs once per process; each test starts it anew, so the mod's static state is put back to what it
@@ -58,6 +59,20 @@ namespace Daltarex.Tests
             }
         }
 
-        public static void Run(params string[] lines) { foreach (string l in lines) Assert.True(Player.Run(l), l); }
+        public static void Run(params string[] lines)
+        {
+            foreach (string l in lines) { Assert.True(Player.Run(l), l); SeedSpawner(); }
+        }
+
+        // Chance is made repeatable: each flight scene's spawner draws from a seeded generator (a new process would
+        // draw from an unseeded one), so a test sees the same creatures do the same things on every run.
+        static XenoSpawner seeded;
+        static void SeedSpawner()
+        {
+            XenoSpawner s = XenoSpawner.Instance;
+            if (s == null || s == seeded) return;
+            typeof(XenoSpawner).GetField("rng", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(s, new System.Random(7));
+            seeded = s;
+        }
     }
 }

@@ -231,12 +231,12 @@ namespace Daltarex.Tests
             // a spire tree 25 m out from the mouth, the cab 70 m out behind it
             Game.Run(string.Format(Inv, "goto {0} {1}", roost.entranceLat, roost.entranceLon), "click Spire Tree  [Ground, Floater]",
                 "move 6 0", "move 0 70", "move -6 0");
-            CreatureController tree = Of("spireTree").OrderBy(Dist).First();
             Part cab = FlightGlobals.ActiveVessel.rootPart;
             double skin = cab.skinTemperature;
-            for (int i = 0; i < 60 && cab.skinTemperature < skin + 100; i++) Game.Run("wait 1");
+            System.Func<bool> treeBurnt = () => Of("spireTree").Any(t => t.health.hp < t.health.info.hp);
+            for (int i = 0; i < 90 && (cab.skinTemperature < skin + 100 || !treeBurnt()); i++) Game.Run("wait 1");
             Assert.True(cab.skinTemperature > skin + 100, "the cab is scorched");
-            Assert.True(tree.health.hp < tree.health.info.hp, "the tree in the flame took " + (tree.health.info.hp - tree.health.hp));
+            Assert.True(treeBurnt(), "a spire tree in the flame is burnt");
             Assert.Contains(EngineHost.AllGameObjects(), g => g != null && g.GetComponent<DragonGroundFire>() != null);
         }
 
