@@ -343,8 +343,10 @@ namespace Daltarex
 
                 case CreatureState.Throw:
                     targetSpeed = 0;
-                    UpdateThrow(t);
-                    if (t >= 1f)
+                    // A throw whose target is gone (a kerbal killed meanwhile) ends at once.
+                    bool targetGone = throwTarget == null && sporeTarget == null;
+                    if (!targetGone) UpdateThrow(t);
+                    if (t >= 1f || targetGone)
                     {
                         EndThrow();
                         Enter(CreatureState.Alert);
@@ -900,8 +902,9 @@ namespace Daltarex
             // Gliding settles down; any flapping climbs or levels off
             bool gliding = glideTimer <= 0;
             float target;
-            // Terrain within 10 of the flight altitude ahead forces a climb.
-            if (aheadTerrain > alt - 10)
+            // Terrain ahead that rises above the ground here to within 10 of the flight altitude
+            // forces a climb; over level ground a glide goes on down to its landing.
+            if (aheadTerrain > alt - 10 && aheadTerrain > alt - aheadHeight)
             {
                 target = fl.climbRate;
                 targetHeading = heading + 40;   // fly up a ridge instead of flying headfirst into one

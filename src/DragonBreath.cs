@@ -487,13 +487,13 @@ public class DragonBreath : MonoBehaviour
         }
         string killer = owner.def.displayName + "'s fire";
 
-        foreach (var v in FlightGlobals.VesselsLoaded)
+        foreach (var v in FlightGlobals.VesselsLoaded.ToArray())
         {
             if (v == null || v.mainBody != owner.body || v.parts == null) continue;
             // This is a coarse per-vessel rejection. The 40 m slack keeps large craft in play when
             // their CoM lies past the cap but some parts are inside it.
             if ((v.CoM - origin).magnitude > cap + 40f) continue;
-            foreach (var part in v.parts)
+            foreach (var part in v.parts.ToArray())
             {
                 if (part == null) continue;
                 Vector3 to = part.transform.position - origin;

@@ -145,13 +145,13 @@ namespace Daltarex
             tick = 0f;
 
             // Burn anything standing in the patch.
-            foreach (Vessel v in FlightGlobals.VesselsLoaded)
+            foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
             {
                 if (v == null || v.parts == null) continue;
                 // A coarse cull by centre of mass (radius plus 30 m) comes before the per-part
                 // distance checks.
                 if ((v.CoM - transform.position).magnitude > info.groundFireRadius + 30f) continue;
-                foreach (Part p in v.parts)
+                foreach (Part p in v.parts.ToArray())
                 {
                     if (p == null) continue;
                     if ((p.transform.position - transform.position).magnitude < info.groundFireRadius)

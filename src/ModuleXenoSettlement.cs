@@ -392,7 +392,11 @@ namespace Daltarex
             { XenoTrade.Add(inv, W.input, W.inputCount); Msg("You cannot pay the fee."); return; }
             int made = XenoTrade.Add(inv, W.output, W.outputCount);
             if (made <= 0)
-            { XenoTrade.Add(inv, W.input, W.inputCount); Msg("You have nowhere to put it."); return; }
+            {
+                XenoTrade.Add(inv, W.input, W.inputCount);
+                if (W.fee > 0) XenoTrade.GiveCoins(inv, Mathf.RoundToInt(W.fee));
+                Msg("You have nowhere to put it."); return;
+            }
 
             rep.Set(key, rep.Get(key, 0) + 1);
             rep.Set("made:" + W.output, rep.Get("made:" + W.output, 0) + made);

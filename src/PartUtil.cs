@@ -21,8 +21,8 @@ namespace Daltarex
 
         public static string Biome(CelestialBody b, double lat, double lon) => Geo.Biome(b, lat, lon);
 
-        // whether the creature is under water
+        // whether the creature is under water; there is no water below the datum on a body without an ocean
         public static bool Underwater(CreatureController c)
-            => c.def.habitat == Habitat.Underwater || (c.def.habitat == Habitat.Water && c.alt < -0.3) || c.alt < -0.5;
+            => c.def.habitat == Habitat.Underwater || (c.body.ocean && ((c.def.habitat == Habitat.Water && c.alt < -0.3) || c.alt < -0.5));
     }
 }

@@ -75,10 +75,10 @@ namespace Daltarex
         {
             XenoFx.Burst(at, info.color, 80, 3f, 12f, 0.4f, 1.4f, 0.1f);
             // shrapnel damage
-            foreach (Vessel v in FlightGlobals.VesselsLoaded)
+            foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
             {
                 if (v == null) continue;
-                foreach (Part p in v.parts)
+                foreach (Part p in v.parts.ToArray())
                 {
                     if (p == null) continue;
                     float d = (p.transform.position - at).magnitude;
@@ -153,10 +153,10 @@ namespace Daltarex
             // frames the real rate is about 83% of acidDps.
             if (tick < 0.5f) return;
             tick = 0f;
-            foreach (Vessel v in FlightGlobals.VesselsLoaded)
+            foreach (Vessel v in FlightGlobals.VesselsLoaded.ToArray())
             {
                 if (v == null) continue;
-                foreach (Part p in v.parts)
+                foreach (Part p in v.parts.ToArray())
                 {
                     if (p == null) continue;
                     if ((p.transform.position - transform.position).magnitude >= info.acidRadius) continue;

@@ -1461,15 +1461,14 @@ namespace Daltarex
                 var v = vessels[vi];
                 if (v == null || !v.isEVA || v.rootPart == null || v.mainBody != site.body) continue;
                 var p = v.rootPart;
-                var pos = p.transform.position;
-                // EVA kerbals more than 600 m from the site skip the tube test. Any that were
-                // dried are released.
-                if ((pos - root.transform.position).sqrMagnitude > 600f * 600f)
+                var lp = SiteLocal(p.transform.position);
+                // EVA kerbals more than 600 m from every point of the tubes skip the tube test.
+                // Any that were dried are released.
+                if (!tubes.Any(tube => tube.path.Any(q => (q - lp).sqrMagnitude < 600f * 600f)))
                 {
                     if (dryKerbals.Contains(p)) { RestoreBuoyancy(p); dryKerbals.Remove(p); }
                     continue;
                 }
-                var lp = SiteLocal(pos);
                 bool inside = false;
                 foreach (var tube in tubes)
                     if (tube.Inside(lp, 0.1f)) { inside = true; break; }

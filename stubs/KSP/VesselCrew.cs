@@ -75,7 +75,7 @@ public class ProtoCrewMember
     public FlightLog careerLog = new FlightLog(), flightLog = new FlightLog();
     public Part seat;
     public int seatIdx = -1;
-    /// The kerbal's own inventory as saved (STOREDPARTS inside); the EVA part loads it and writes it back.
+    /// The kerbal's own inventory as saved (STOREDPARTS inside); on EVA it is in the EVA part, and comes back on recovery.
     public ConfigNode InventoryNode = new ConfigNode("INVENTORY");
     ModuleInventoryPart heldInventory;
 
@@ -116,8 +116,6 @@ public class ProtoCrewMember
 
     public void Save(ConfigNode node)
     {
-        ModuleInventoryPart live = seat != null && seat.vessel != null && seat.vessel.isEVA ? seat.FindModuleImplementing<ModuleInventoryPart>() : null;
-        if (live != null) StoreInventory(live); else if (heldInventory != null) StoreInventory(heldInventory);
         node.AddValue("name", name);
         node.AddValue("gender", gender.ToString());
         node.AddValue("type", type.ToString());

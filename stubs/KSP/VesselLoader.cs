@@ -191,15 +191,11 @@ public static class VesselHost
         Part eva = BuildPart(ap, null);
         eva.flightID = ShipConstruction.GetUniqueFlightID(FlightStateOrNull());
         eva.persistentId = eva.flightID;
-        MakeDynamic(eva);
         Vessel v = Assemble(new List<Part> { eva }, c.name);
-        v.vesselType = VesselType.EVA;
         v.persistentId = eva.flightID;
-        v.isEVA = true;
-        v.evaController = eva.FindModuleImplementing<KerbalEVA>();
         eva.AddCrewmember(c);
         ModuleInventoryPart inv = eva.FindModuleImplementing<ModuleInventoryPart>();
-        if (inv != null) inv.LoadInventory(c.InventoryNode);
+        if (inv != null) { inv.LoadInventory(c.InventoryNode); c.InventoryNode = new ConfigNode("INVENTORY"); }
         Offset(from, 2, 0, 0, out double lat, out double lon, out double alt);
         v.PlaceAt(from.mainBody, lat, lon, from.Landed || from.Splashed ? Math.Min(alt, from.altitude) : alt);
         v.launchTime = Planetarium.GetUniversalTime();
@@ -241,13 +237,15 @@ public static class VesselHost
     {
         if (v.protoVessel == null) v.protoVessel = new ProtoVessel(v); else v.protoVessel.Refresh();
         ProtoVessel pv = v.protoVessel;
-        foreach (ProtoCrewMember c in v.GetVesselCrew())
+        List<ProtoCrewMember> crew = v.GetVesselCrew();
+        foreach (ProtoCrewMember c in crew) c.rosterStatus = ProtoCrewMember.RosterStatus.Available;
+        GameEvents.onVesselRecovered.Fire(pv, false);
+        // An EVA kerbal's gear is in the EVA part during the event, and goes back to the crew record after it.
+        foreach (ProtoCrewMember c in crew)
         {
             if (c.seat != null && v.isEVA) { var inv = c.seat.FindModuleImplementing<ModuleInventoryPart>(); if (inv != null) c.StoreInventory(inv); }
-            c.rosterStatus = ProtoCrewMember.RosterStatus.Available;
             c.seat = null;
         }
-        GameEvents.onVesselRecovered.Fire(pv, false);
         foreach (Part p in v.parts) p.protoModuleCrew.Clear();
         v.Die();
     }
@@ -397,8 +395,7 @@ public static class VesselHost
         Vessel v = Assemble(parts, pv.vesselName, pv.protoPartSnapshots);
         v.id = pv.vesselID; v.persistentId = pv.persistentId; v.vesselType = pv.vesselType;
         v.launchTime = pv.launchTime; v.missionTime = pv.missionTime;
-        v.isEVA = pv.vesselType == VesselType.EVA || v.rootPart.FindModuleImplementing<KerbalEVA>() != null;
-        v.evaController = v.rootPart.FindModuleImplementing<KerbalEVA>();
+        v.isEVA |= pv.vesselType == VesselType.EVA;
         if (v.isEVA) MakeDynamic(v.rootPart);
         v.protoVessel = pv; pv.vesselRef = v;
         CelestialBody body = pv.mainBody ?? FindBody(pv.bodyName, -1);
@@ -435,7 +432,10 @@ public static class VesselHost
             else { h += 1.25f; p.transform.localPosition = new Vector3(0, h, 0); }
             p.parent = root; root.children.Add(p);
         }
-        v.vesselType = root.FindModuleImplementing<KerbalEVA>() != null ? VesselType.EVA : VesselType.Ship;
+        v.evaController = root.FindModuleImplementing<KerbalEVA>();
+        v.isEVA = v.evaController != null;
+        v.vesselType = v.isEVA ? VesselType.EVA : VesselType.Ship;
+        if (v.isEVA) MakeDynamic(root);
         return v;
     }
 

@@ -157,12 +157,7 @@ public class ModuleInventoryPart : PartModule
         return left <= 0;
     }
 
-    void Changed()
-    {
-        ProtoCrewMember c = kerbal;
-        if (c == null && part != null && part.vessel != null && part.vessel.isEVA && part.protoModuleCrew.Count > 0) c = part.protoModuleCrew[0];
-        if (c != null) c.StoreInventory(this);
-    }
+    void Changed() { if (kerbal != null) kerbal.StoreInventory(this); }
 
     public void SaveInventory(ConfigNode node)
     {
