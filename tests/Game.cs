@@ -19,6 +19,7 @@ namespace Daltarex.Tests
         public static void Start(params string[] extra)
         {
             FreshProcess();
+            Exceptions.Clear();
             string root = Player.Root();
             var dirs = new System.Collections.Generic.List<string> { Path.Combine(root, "stubs", "ModuleManager", "GameData") };
             foreach (string e in extra)
@@ -26,6 +27,13 @@ namespace Daltarex.Tests
             GameHost.Start(Path.Combine(root, "GameData"), dirs.ToArray());
             GameHost.NewGame("test");
             UnityEngine.Random.InitState(7);
+        }
+
+        // The exceptions the game logged since the test's start.
+        public static readonly List<string> Exceptions = new List<string>();
+        static Game()
+        {
+            UnityEngine.Application.logMessageReceived += (msg, stack, type) => { if (type == UnityEngine.LogType.Exception) Exceptions.Add(msg + "\n" + stack); };
         }
 
         // The game runs once per process; each test starts it anew, so the mod's static state is put back to what it

@@ -108,6 +108,10 @@ namespace Daltarex.Tests
             FireUntil("event ModuleXenoNet Fire Net", 6.2, () => Striders().Any(c => c.Subdued));
             Assert.True(Module<ModuleXenoNet>().nets < 6);
             Assert.Contains(Striders(), c => c.Subdued && !c.Sedated);
+
+            // on the Mun's low ground, below its datum, a loper is on dry land: the net takes aim at it
+            Game.Run("vessel xenoNetLauncher Mun 3.1 10.1", "key F8 LeftAlt", "click Despawn all", "click Regolith Loper  [Ground, Quadruped]", "key F8 LeftAlt", "wait 2");
+            Assert.StartsWith("lifeform", Module<ModuleXenoNet>().status);
         }
 
         [Fact]

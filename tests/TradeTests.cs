@@ -77,12 +77,20 @@ namespace Daltarex.Tests
         {
             Game.Start();
             Game.Run(AtMerchant); Game.Run(Converse); Game.Run(Converse);
-            Game.Run("move 0 37", "wait 1", "event ModuleXenoSettlement Gather", "wait 5");
-            Assert.Equal(2, XenoTrade.Count(Pack, "hillOre"));
+            Game.Run("move 0 37", "wait 1", "event ModuleXenoSettlement Gather", "wait 5", "event ModuleXenoSettlement Gather", "wait 5");
+            Assert.Equal(4, XenoTrade.Count(Pack, "hillOre"));
+            // primer, silver and ore fill the three slots: no idol, and the ore and the fee come back
             Game.Run("move 0 12", "wait 6", "event ModuleXenoSettlement Work", "wait 1");
+            Assert.True(Shown("You have nowhere to put it."));
+            Assert.Equal(4, XenoTrade.Count(Pack, "hillOre"));
+            Assert.Equal(8, XenoTrade.Count(Pack, "hillSilverCoin"));
+            // two ore sold at the market (3 silver each) leave a slot for the idol
+            Game.Run("move 0 -49", "wait 1", "event ModuleXenoSettlement Trade", "wait 1", "click Sell (1)", "click Sell 1", "click Sell 1", "click Close");
+            Assert.Equal(2, XenoTrade.Count(Pack, "hillOre"));
+            Game.Run("move 0 49", "wait 6", "event ModuleXenoSettlement Work", "wait 1");
             Assert.Equal(1, XenoTrade.Count(Pack, "hillIdol"));
             Assert.Equal(0, XenoTrade.Count(Pack, "hillOre"));
-            Assert.Equal(6, XenoTrade.Count(Pack, "hillSilverCoin"));
+            Assert.Equal(12, XenoTrade.Count(Pack, "hillSilverCoin"));
             Assert.Equal(1, Num("made:hillIdol"));
             Game.Run("move 0 -24", "wait 1", "event ModuleXenoSettlement Study", "wait 1");
             Assert.Equal(1, Num("study:hillTown:tablet:done"));
@@ -126,10 +134,11 @@ namespace Daltarex.Tests
             Game.Run("move 0 37", "wait 1", "event ModuleXenoSettlement Gather", "wait 5", "move 0 12", "wait 6", "event ModuleXenoSettlement Work", "wait 1");
             float sci = ResearchAndDevelopment.Instance.Science;
             Game.Run("recover");
-            Assert.True(Num("recovered:hillIdol") >= 1);
+            // Bob is recovered on foot: the idol he carries is paid once
+            Assert.Equal(1, Num("recovered:hillIdol"));
             Assert.True(Reputation.Instance.reputation > 0);
             Assert.True(ResearchAndDevelopment.Instance.Science > sci);
-            Assert.True(Shown("[Message] Alien artifacts recovered") && Shown("hill idol x"));
+            Assert.True(Shown("[Message] Alien artifacts recovered") && Shown("hill idol x1"));
         }
 
         [Fact]

@@ -67,7 +67,10 @@ namespace Daltarex.Tests
             Assert.NotEmpty(moth);
             double ground = moth[0].alt;
             Game.Run("wait 6");
-            Assert.Contains(moth, c => c.airborne && c.alt > ground + 3);
+            var flyer = moth.First(c => c.airborne && c.alt > ground + 3);
+            // and comes down again over the level desert
+            for (int i = 0; i < 60 && flyer.airborne; i++) Game.Run("wait 1");
+            Assert.False(flyer.airborne, "the moth lands");
 
             // at night the herd sleeps
             Game.Run("vessel wildlifeCab Kerbin 0 -58");
@@ -77,7 +80,7 @@ namespace Daltarex.Tests
         }
 
         [Fact]
-        public void J7_StalkersKnockAKerbalFlyingAndSpiresFireSporesAtTheCab()
+        public void J7_StalkersKnockAKerbalFlyingAndSpiresFireSporesAtTheCabAndKillAKerbal()
         {
             Game.Start();
             Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin 0 -58", "eva", "key F8 LeftAlt");
@@ -99,6 +102,13 @@ namespace Daltarex.Tests
                 pod = EngineHost.AllGameObjects().Any(g => g != null && g.GetComponent<SporePod>() != null);
             }
             Assert.True(pod, "a spore pod flies at the cab");
+
+            // a kerbal who steps out dies of the spores, and nothing breaks when he goes
+            Game.Run("eva");
+            Vessel kerbal = FlightGlobals.ActiveVessel;
+            for (int i = 0; i < 60 && kerbal != null; i++) Game.Run("wait 1");
+            Assert.True(kerbal == null, "the spores kill the kerbal");
+            Assert.Empty(Game.Exceptions);
         }
 
         [Fact]
@@ -223,7 +233,7 @@ namespace Daltarex.Tests
         }
 
         [Fact]
-        public void J9_TheDragonBurnsACabAtItsMouthThroughASpireTreeAndSetsTheGroundAlight()
+        public void J9_TheDragonBurnsACabAtItsMouthThroughASpireTreeAndSetsTheGroundAlightTillTheCabIsGone()
         {
             Game.Start();
             Game.Run("scene FLIGHT", "vessel wildlifeCab Kerbin -0.09 -42.99", "wait 1", "key F8 LeftAlt");
@@ -238,6 +248,11 @@ namespace Daltarex.Tests
             Assert.True(cab.skinTemperature > skin + 100, "the cab is scorched");
             Assert.True(treeBurnt(), "a spire tree in the flame is burnt");
             Assert.Contains(EngineHost.AllGameObjects(), g => g != null && g.GetComponent<DragonGroundFire>() != null);
+            // the cab set down 60 m south of the mouth burns till it is destroyed, and nothing breaks when it goes
+            Game.Run(string.Format(Inv, "goto {0} {1}", roost.entranceLat - 0.0055, roost.entranceLon));
+            for (int i = 0; i < 90 && cab != null; i++) Game.Run("wait 1");
+            Assert.True(cab == null, "the cab burns");
+            Assert.Empty(Game.Exceptions);
         }
 
         [Fact]

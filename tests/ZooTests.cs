@@ -212,8 +212,8 @@ namespace Daltarex.Tests
             Game.Run("pick plateau", "click Upgrade (20,000 funds)", "click x");
             ZooFacility zoo = ZooFacility.Instance;
             ZooSite site = zoo.site;
-            // The deepest point of the ramp tube within 550 m of the zoo's centre.
-            Vector3 p = zoo.tubes[0].path.Where(q => new Vector2(q.x, q.z).magnitude < 550f).OrderBy(q => q.y).First();
+            // The point of the ring tube round the sea pen farthest from the zoo's centre.
+            Vector3 p = zoo.tubes[1].path.OrderBy(q => new Vector2(q.x, q.z).magnitude).Last();
             site.FromLocal(p.x, p.z, out double lat, out double lon);
             double alt = site.alt + p.y;
             Geo.Offset(site.body, ref lat, ref lon, 0, -2);   // the pod 2 m west, the kerbal steps out 2 m east
