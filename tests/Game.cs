@@ -19,7 +19,7 @@ namespace Daltarex.Tests
         public static void Start(params string[] extra)
         {
             FreshProcess();
-            Exceptions.Clear();
+            Errors.Clear();
             string root = Player.Root();
             var dirs = new System.Collections.Generic.List<string> { Path.Combine(root, "stubs", "ModuleManager", "GameData") };
             foreach (string e in extra)
@@ -29,11 +29,12 @@ namespace Daltarex.Tests
             UnityEngine.Random.InitState(7);
         }
 
-        // The exceptions the game logged since the test's start.
-        public static readonly List<string> Exceptions = new List<string>();
+        // The errors and exceptions the game logged since the test's start.
+        public static readonly List<string> Errors = new List<string>();
         static Game()
         {
-            UnityEngine.Application.logMessageReceived += (msg, stack, type) => { if (type == UnityEngine.LogType.Exception) Exceptions.Add(msg + "\n" + stack); };
+            UnityEngine.Application.logMessageReceived += (msg, stack, type) =>
+            { if (type == UnityEngine.LogType.Exception || type == UnityEngine.LogType.Error) Errors.Add(msg + "\n" + stack); };
         }
 
         // The game runs once per process; each test starts it anew, so the mod's static state is put back to what it

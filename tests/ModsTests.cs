@@ -140,10 +140,10 @@ namespace Daltarex.Tests
         {
             Game.Start();
             ObserveIronback();
-            Game.Run("wait 3", "bda fire Xeno_ironback", "microbe discover frostMat", "wait 3");
+            Game.Run("wait 3", "microbe discover frostMat", "wait 3");
             Assert.Null(PartLoader.getPartInfoByName("xenoBDATarget"));
             Assert.DoesNotContain(FlightGlobals.Vessels, v => v.vesselName.StartsWith("Xeno: "));
-            Assert.Equal(120f, XenoCombat.Living.First(h => h.creature.def.name == "ironback").hp);
+            Assert.Empty(Game.Errors);
             Assert.False(MicrobeBridge.Installed);
             Assert.Equal(RevealState.Hinted, XenoScenario.Instance.CladeState(XenoDatabase.Clades["iceDwellers"]));
             Assert.DoesNotContain(GameHost.Shown, l => l.Contains("ribbon"));

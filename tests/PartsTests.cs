@@ -141,11 +141,17 @@ namespace Daltarex.Tests
             Game.Run("click Xeno Communicator");
             Assert.Contains("Language sessions 3x faster", GUIHost.LastPassText);
             Assert.DoesNotContain("Lab analysis", GUIHost.LastPassText);
-            foreach (string part in new[] { "XL-1 Xeno Lab", "TC-3 Wildlife Tracking Camera", "HP-4 Hydrophone", "BH-8 Bait Hopper",
-                "DT-12 Dart Turret", "NL-6 Net Launcher", "GA-25 Specimen Grapple" })
+            // the hoard's coin is treasure: it pays reputation when recovered
+            Game.Run("click Wyrm Gold");
+            Assert.Contains("reputation each", GUIHost.LastPassText);
+            // each science part describes itself with its own figures from its part's cfg
+            var info = new (string part, string text)[] { ("XL-1 Xeno Lab", "Time: 3 h per item"), ("TC-3 Wildlife Tracking Camera", "Range: 1500 m"),
+                ("HP-4 Hydrophone", "Minimum depth: 1.5 m"), ("BH-8 Bait Hopper", "Measures: 8"), ("DT-12 Dart Turret", "Darts: 12"),
+                ("NL-6 Net Launcher", "animals up to 4.5 m for 35 s"), ("GA-25 Specimen Grapple", "Reach: 25 m") };
+            foreach (var (part, text) in info)
             {
                 Game.Run("click " + part);
-                Assert.Matches(@"\[ModuleXeno\w+\] \S", GUIHost.LastPassText);
+                Assert.Contains(text, GUIHost.LastPassText);
             }
         }
 

@@ -73,6 +73,18 @@ namespace Daltarex.Tests
         }
 
         [Fact]
+        public void TheSaltCaravansMerchantSellsOnTheRoadAsItPasses()
+        {
+            Game.Start();
+            Game.Run("scene FLIGHT", "vessel hillTraderPod Kerbin 3.0743 -62.9257", "eva Bob Kerman", "stow hillSilverCoin 10");
+            var settlement = FlightGlobals.ActiveVessel.FindPartModuleImplementing<ModuleXenoSettlement>();
+            for (int i = 0; i < 40 && !settlement.Events["Trade"].active; i++) Game.Run("wait 3");
+            Game.Run("event ModuleXenoSettlement Trade", "wait 1", "click Buy");
+            Assert.Equal(1, XenoTrade.Count(Pack, "hillOre"));
+            Assert.Equal(6, XenoTrade.Count(Pack, "hillSilverCoin"));
+        }
+
+        [Fact]
         public void SettlementWorkDigsOreCastsAnIdolForAFeeAndStudyTeachesTheLanguage()
         {
             Game.Start();

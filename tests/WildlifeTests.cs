@@ -56,10 +56,13 @@ namespace Daltarex.Tests
             var herd = Of("sandSkitter");
             Assert.True(herd.Count >= 3);
             var before = herd.Select(Dist).ToList();
+            var holes = herd.Select(c => c.transform.position).ToList();
             Game.Run("wait 3");
             Assert.All(herd, c => Assert.Equal(CreatureState.Underground, c.state));
             Assert.True(herd.Select(Dist).Sum() > before.Sum() + 5, "the herd moved away underground");
-            Assert.Contains(EngineHost.AllGameObjects(), g => g != null && g.GetComponent<SurfaceProp>() != null);
+            // each left a mound where it went down
+            var mounds = EngineHost.AllGameObjects().Where(g => g != null && g.GetComponent<SurfaceProp>() != null).Select(g => g.transform.position).ToList();
+            Assert.All(holes, h => Assert.Contains(mounds, m => (m - h).magnitude < 5));
 
             // a flyer takes off and glides
             DebugSpawn("Dune Moth  [Flyer, Avian]");
@@ -108,7 +111,7 @@ namespace Daltarex.Tests
             Vessel kerbal = FlightGlobals.ActiveVessel;
             for (int i = 0; i < 60 && kerbal != null; i++) Game.Run("wait 1");
             Assert.True(kerbal == null, "the spores kill the kerbal");
-            Assert.Empty(Game.Exceptions);
+            Assert.Empty(Game.Errors);
         }
 
         [Fact]
@@ -229,7 +232,7 @@ namespace Daltarex.Tests
             Assert.NotNull(dragon.lair);
             Game.Run("wait 10");
             Assert.True(dragon.airborne);
-            Assert.True(dragon.alt > dragon.GroundGap + 50 || dragon.GroundGap > 50);
+            Assert.True(dragon.GroundGap > 50, "high over its roost");
         }
 
         [Fact]
@@ -252,7 +255,7 @@ namespace Daltarex.Tests
             Game.Run(string.Format(Inv, "goto {0} {1}", roost.entranceLat - 0.0055, roost.entranceLon));
             for (int i = 0; i < 90 && cab != null; i++) Game.Run("wait 1");
             Assert.True(cab == null, "the cab burns");
-            Assert.Empty(Game.Exceptions);
+            Assert.Empty(Game.Errors);
         }
 
         [Fact]
@@ -265,7 +268,8 @@ namespace Daltarex.Tests
             CreatureController dragon = Of("roostDragon").Single();
             System.Func<bool> patrolling = () => dragon.airborne && dragon.GroundGap > 80 && roost.DistFromEntrance(dragon.lat, dragon.lon) > 300;
             System.Func<bool> perched = () => !dragon.airborne && roost.DistFromEntrance(dragon.lat, dragon.lon) < 10;
-            Assert.True(patrolling() || perched());
+            for (int i = 0; i < 60 && !patrolling(); i++) Game.Run("wait 1");
+            Assert.True(patrolling(), "it patrols by day");
 
             Game.Run("warp 10800");
             for (int i = 0; i < 180 && dragon.state != CreatureState.Sleep; i++) Game.Run("wait 1");

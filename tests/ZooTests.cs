@@ -43,11 +43,13 @@ namespace Daltarex.Tests
             Game.Start();
             OpenSandbox();
             Game.Run("type Tuft", "click Add", "click Add", "click Keepers", "click Appoint");
-            double funds = Funding.Instance.Funds;
+            double funds = Funding.Instance.Funds, tickets = Zoo.ticketsTotal, upkeep = Zoo.upkeepTotal;
             Game.Run("warp 21600");
             Assert.Contains(GameHost.Shown, l => l.StartsWith("[Screen] Xenozoo: ") && l.Contains("visitors yesterday"));
             Assert.True(Zoo.visitorsPerDay > 0);
-            Assert.NotEqual(funds, Funding.Instance.Funds);
+            // the day's tickets come in and its upkeep goes out
+            Assert.True(Zoo.ticketsTotal > tickets && Zoo.upkeepTotal > upkeep);
+            Assert.Equal(funds + Zoo.ticketsTotal - tickets - (Zoo.upkeepTotal - upkeep), Funding.Instance.Funds, 3);
             Assert.True(Reputation.CurrentRep > 0);
             Game.Run("warp 345600");   // 16 days of service: the keeper's first experience tier
             ProtoCrewMember bob = HighLogic.CurrentGame.CrewRoster["Bob Kerman"];
