@@ -239,6 +239,18 @@ public static class Player
                 if (d <= 1000) lines.Add("(creature) " + c.def.displayName + " " + d.ToString("F0", Inv) + " m " + c.state
                     + (h != null ? " hp " + h.hp.ToString("F0", Inv) + "/" + h.info.hp.ToString("F0", Inv) : ""));
             }
+        // Lamps that are lit and clips that play (doors, gates) within 1 km, and the zoo's holograms.
+        if (v != null && HighLogic.LoadedSceneIsFlight)
+        {
+            Func<Component, double> far = c => ((Vector3d)c.transform.position - v.GetWorldPos3D()).magnitude;
+            foreach (var l in UnityEngine.Object.FindObjectsOfType<Light>().Where(l => l.enabled && far(l) <= 1000))
+                lines.Add("(light) " + l.name + " " + far(l).ToString("F0", Inv) + " m on");
+            foreach (var a in UnityEngine.Object.FindObjectsOfType<Animation>().Where(a => far(a) <= 1000))
+                foreach (AnimationState s in a)
+                    if (s.enabled) lines.Add("(animation) " + a.name + " " + far(a).ToString("F0", Inv) + " m plays " + s.name);
+        }
+        foreach (var h in UnityEngine.Object.FindObjectsOfType<Daltarex.ZooHolo>())
+            lines.Add("(hologram) " + h.transform.parent.name + ": " + h.transform.GetChild(0).GetChild(0).name);
         lines.Add(GameHost.OnScreen());
         return string.Join("\n", lines.Where(l => l.Length > 0));
     }

@@ -154,8 +154,13 @@ public class GameDatabase
     }
 
     /// Models (.mu) cannot be read here: a model file that exists gives an inactive placeholder; a missing one null.
-    /// The placeholder has no meshes; its named child transforms are read from the file as text, one a line:
-    /// `name x y z` (local metres: x right, y up, z forward). An empty file gives an empty placeholder.
+    /// The placeholder holds what the file lists as text, one a line (local metres: x right, y up, z forward):
+    ///   `name x y z`             a named child transform (a point)
+    ///   `mesh name x y z`        a named child with a blank mesh: a MeshFilter with a readable 1 m cube and a
+    ///                            MeshRenderer with one plain material
+    ///   `light name x y z`       a named child holding a Light
+    ///   `animation clip [...]`   an Animation on the placeholder's root holding these clips (empty: no keys)
+    /// An empty file gives an empty placeholder.
     public GameObject GetModelPrefab(string url)
     {
         if (string.IsNullOrEmpty(url)) return null;
@@ -167,17 +172,39 @@ public class GameDatabase
         foreach (string line in File.ReadAllLines(file))
         {
             string[] f = line.Split((char[])null, StringSplitOptions.RemoveEmptyEntries);
-            if (f.Length != 4 || !float.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
-                || !float.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
-                || !float.TryParse(f[3], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) continue;
-            var c = new GameObject(f[0]);
+            if (f.Length > 1 && f[0] == "animation")
+            {
+                var a = g.GetComponent<Animation>() ?? g.AddComponent<Animation>();
+                for (int i = 1; i < f.Length; i++) a.AddClip(new AnimationClip { name = f[i] }, f[i]);
+                continue;
+            }
+            int k = f.Length == 5 && (f[0] == "mesh" || f[0] == "light") ? 1 : 0;
+            if (f.Length != 4 + k || !float.TryParse(f[k + 1], NumberStyles.Float, CultureInfo.InvariantCulture, out float x)
+                || !float.TryParse(f[k + 2], NumberStyles.Float, CultureInfo.InvariantCulture, out float y)
+                || !float.TryParse(f[k + 3], NumberStyles.Float, CultureInfo.InvariantCulture, out float z)) continue;
+            var c = new GameObject(f[k]);
             c.transform.SetParent(g.transform, false);
             c.transform.localPosition = new Vector3(x, y, z);
+            if (k == 0) continue;
+            if (f[0] == "light") { c.AddComponent<Light>(); continue; }
+            c.AddComponent<MeshFilter>().sharedMesh = BlankMesh();
+            c.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = "placeholder" };
         }
         g.SetActive(false);
         UnityEngine.Object.DontDestroyOnLoad(g);
         models[url] = g;
         return g;
+    }
+
+    /// A 1 m cube about the child's origin: 8 corners, 12 triangles.
+    static Mesh BlankMesh()
+    {
+        var v = new Vector3[8];
+        for (int i = 0; i < 8; i++) v[i] = new Vector3((i & 1) - 0.5f, (i >> 1 & 1) - 0.5f, (i >> 2 & 1) - 0.5f);
+        var m = new Mesh { name = "placeholder", vertices = v,
+            triangles = new[] { 0, 2, 1, 1, 2, 3, 4, 5, 6, 5, 7, 6, 0, 1, 4, 1, 5, 4, 2, 6, 3, 3, 6, 7, 0, 4, 2, 2, 4, 6, 1, 3, 5, 3, 7, 5 } };
+        m.RecalculateNormals();
+        return m;
     }
 
     public bool ExistsModel(string url) { return FindFile(url, ".mu") != null; }
