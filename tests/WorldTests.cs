@@ -24,16 +24,13 @@ namespace Daltarex.Tests
 
         static bool Saw(string text) => GameHost.Shown.Any(s => s.Contains(text));
 
-        // Test-only art: the blank model placeholder gets the child transforms or meshes a modeller would have put in it.
+        // Test-only art: the blank model placeholder gets the child transforms a modeller would have put in it.
         static GameObject Model(string url) => GameDatabase.Instance.GetModelPrefab("Daltarex/World/Models/" + url);
-        static void Child(GameObject parent, string name, Vector3 at, Mesh mesh = null, string material = null)
+        static void Child(GameObject parent, string name, Vector3 at)
         {
             var go = new GameObject(name);
             go.transform.SetParent(parent.transform, false);
             go.transform.localPosition = at;
-            if (mesh == null) return;
-            go.AddComponent<MeshFilter>().sharedMesh = mesh;
-            go.AddComponent<MeshRenderer>().sharedMaterial = new Material(Shader.Find("KSP/Diffuse")) { name = material };
         }
 
         [Fact]
@@ -90,10 +87,6 @@ namespace Daltarex.Tests
             Game.Start();
             string dir = Path.Combine(Player.Root(), "GameData", "Daltarex", "PluginData", "ForestCache");
             foreach (string f in Directory.Exists(dir) ? Directory.GetFiles(dir, "glassGrove_*") : new string[0]) File.Delete(f);
-            GameObject kit = Model("forestKit");
-            Mesh cube = Object.Instantiate(GameObject.CreatePrimitive(PrimitiveType.Cube).GetComponent<MeshFilter>().sharedMesh);
-            Child(kit, "t_glassPine_0_0", Vector3.zero, cube, "forest_leaves");
-            Child(kit, "elder_0", Vector3.zero, cube, "forest_leaves");
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 6.0 -62.3", "wait 1", "goto 6.0 -62.995");
 
             XenoForest forest = ReadyForest("glassGrove");
@@ -104,6 +97,7 @@ namespace Daltarex.Tests
             Assert.True(XenoSpawner.Instance.Sites.ContainsKey("lairfossil:glassGrove:fossil_denBones_00"));
             Game.Run("wait 2");
             Assert.Contains(XenoSpawner.Instance.Creatures, c => c != null && c.def.name == "duneHopper" && c.homeLair == forest.GetComponent<LairInstance>());
+            Assert.Contains(forest.GetComponentsInChildren<MeshCollider>(), c => c.sharedMesh != null && c.gameObject.name == "ground_col");
 
             // Out of range and back: the forest is built again, from the cache and the same kit.
             Game.Run("goto 6.0 -62.3", "wait 2", "goto 6.0 -62.995");
