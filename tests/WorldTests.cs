@@ -24,20 +24,10 @@ namespace Daltarex.Tests
 
         static bool Saw(string text) => GameHost.Shown.Any(s => s.Contains(text));
 
-        // Test-only art: the blank model placeholder gets the child transforms a modeller would have put in it.
-        static GameObject Model(string url) => GameDatabase.Instance.GetModelPrefab("Daltarex/World/Models/" + url);
-        static void Child(GameObject parent, string name, Vector3 at)
-        {
-            var go = new GameObject(name);
-            go.transform.SetParent(parent.transform, false);
-            go.transform.localPosition = at;
-        }
-
         [Fact]
         public void LairIsSitedDiscoveredBuiltWithItsCreaturesSavedAndTakenDown()
         {
             Game.Start();
-            Child(Model("duneDen"), "den", new Vector3(0, 0, -20));
             Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.3", "wait 1", "goto 3.03 -63.03", "wait 3");
 
             LairRecord rec = XenoScenario.Instance.Lairs["duneDen"];
@@ -53,6 +43,10 @@ namespace Daltarex.Tests
             Assert.InRange(folk.Count(c => c.def.name == "duneHopper"), 2, 3);
             Assert.Contains(folk, c => c.def.name == "duneTrader" && c.VariantName == "farmer");
             Assert.True(lair.DistFromEntrance(lair.denLat, lair.denLon) > 15);   // the den child was found
+            // Fitted to the sloping ground: the snapped post, 25 m downhill, is sunk as deep in the ground as the lair's centre.
+            Vector3 post = lair.FindChild("snap_post").position;
+            double sunk = Kerbin.GetAltitude(post) - Geo.Terrain(Kerbin, Kerbin.GetLatitude(post), Kerbin.GetLongitude(post));
+            Assert.Equal(lair.alt - Geo.Terrain(Kerbin, lair.lat, lair.lon), sunk, 1);
 
             string save = File.ReadAllText(GameHost.Save("world-lair"));
             Assert.Contains("id = duneDen", save);
@@ -60,14 +54,28 @@ namespace Daltarex.Tests
             Game.Run("goto 3.0 -62.0", "wait 2");
             Assert.Null(Lair("duneDen"));
             Assert.DoesNotContain(XenoSpawner.Instance.Creatures, c => c != null && c.def.name == "duneHopper");
+
+            // Hilltown by day: the indoor lamp is lit, the street lamp waits for the dark, the gate stands open.
+            Game.Run("goto 8 36", "wait 3");
+            LairInstance town = Lair("hillTown");
+            Light indoor = town.FindChild("indoorLamp").GetComponent<Light>(), street = town.FindChild("streetLamp").GetComponent<Light>();
+            Animation gate = town.GetComponent<Animation>();
+            Assert.True(indoor.enabled);
+            Assert.False(street.enabled);
+            Assert.True(gate.IsPlaying("gateOpen"));
+            // At night the street lamp comes on, the gate shuts and the townsfolk leave along the road.
+            Assert.Contains(XenoSpawner.Instance.Creatures, c => c != null && c.homeLair == town && c.IsVillager);
+            Game.Run("warp 10800", "wait 240");
+            Assert.True(street.enabled);
+            Assert.True(gate.IsPlaying("gateShut"));
+            Assert.DoesNotContain(XenoSpawner.Instance.Creatures, c => c != null && c.homeLair == town && c.IsVillager);
         }
 
         [Fact]
         public void FossilSitesStandAroundTheKerbalAtLairMarkersAndAtTheLandmark()
         {
             Game.Start();
-            Child(Model("duneDen"), "fossil_denBones_a", new Vector3(5, 0, 5));
-            Game.Run("scene FLIGHT", "vessel kerbalEVA Kerbin 4.43 -62.75", "wait 2");
+            Game.Run("scene FLIGHT", "vessel xenoFieldPod Kerbin 4.43 -62.75", "eva Bob Kerman", "wait 2");
 
             var sites = XenoSpawner.Instance.Sites;
             FossilSite landmark = sites["landmark:sandWyrm"];
@@ -76,10 +84,12 @@ namespace Daltarex.Tests
             Assert.Contains(FinePrint.WaypointManager.Instance().Waypoints, w => w.name == "Sand Wyrm Skeleton");
             Assert.Contains(sites.Keys, k => k.StartsWith("duneShell@Kerbin:"));
 
-            Game.Run("goto 3.01 -63.01", "wait 3");
+            // Bob walks to the bones at the Dune Den's marker and studies them.
+            Game.Run("goto 3.00067 -63.00067", "wait 2", "event ModuleXenoFieldKit Study Fossil", "wait 20");
             FossilSite bones = sites["lairfossil:duneDen:fossil_denBones_a"];
             Assert.True(bones.lairOwned);
-            Assert.True(bones.DistanceTo(FlightGlobals.ActiveVessel.GetWorldPos3D()) < 2000);
+            Assert.True(bones.studied);
+            Assert.Equal("Bob Kerman", XenoScenario.Instance.Fossils["denBones"].studiedBy);
         }
         [Fact]
         public void ForestIsLaidOutOnAWorkerCachedBuiltFromItsKitAndBuiltAgain()
