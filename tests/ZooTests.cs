@@ -167,7 +167,8 @@ namespace Daltarex.Tests
                 Assert.NotNull(Find(n));
             Assert.Null(Find("bld_aquarium"));
             OpenSandbox();
-            Game.Run("type Tuft", "click Add", "click Add", "click x");
+            Game.Run("type Dune Trader", "click Add", "click Add", "click x");
+            Assert.NotNull(Find("holo_meadow").GetComponentInChildren<ZooHolo>());   // the meadow's sign shows its animal
             Game.Run(ByTheZoo);
             Game.Run("wait 3");
             var penned = XenoSpawner.Instance.Creatures.Where(c => c != null && c.zooPen != null).ToList();

@@ -1,0 +1,1 @@
+mesh body 0 0 0
