@@ -106,6 +106,7 @@ namespace Daltarex.Tests
             Assert.Contains(forest.GetComponentsInChildren<MeshFilter>(), mf => mf.sharedMesh != null && mf.sharedMesh.vertexCount > 100);
             Assert.True(XenoSpawner.Instance.Sites.ContainsKey("lairfossil:glassGrove:fossil_denBones_00"));
             Game.Run("wait 2");
+            Assert.True(Saw("Exposed fossil-bearing rock"), "the elder's bones are pointed out to the kerbal on foot");
             Assert.Contains(XenoSpawner.Instance.Creatures, c => c != null && c.def.name == "duneHopper" && c.homeLair == forest.GetComponent<LairInstance>());
             Assert.Contains(forest.GetComponentsInChildren<MeshCollider>(), c => c.sharedMesh != null && c.gameObject.name == "ground_col");
 
