@@ -59,7 +59,7 @@ namespace Daltarex
             if (dist > range || c.state == CreatureState.Underground)
                 return false;
             // no fish seen from above the water and no creature through a wall
-            bool underwater = vessel.mainBody.GetAltitude(eye) < -0.3;
+            bool underwater = vessel.mainBody.ocean && vessel.mainBody.GetAltitude(eye) < -0.3;
             if (PartUtil.Underwater(c) != underwater)
                 return false;
             RaycastHit hit;

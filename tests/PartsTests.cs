@@ -56,6 +56,10 @@ namespace Daltarex.Tests
             Assert.True(XenoScenario.Instance.IsDiscovered(XenoDatabase.Lifeforms["meadowStrider"]));
             Assert.Contains(GameHost.Shown, l => l.Contains("(tracking camera)"));
             Assert.True(ScienceTotal > 0);
+
+            // on the Mun's low ground, below its datum, the camera is not under water: it photographs a hopper
+            Game.Run("vessel xenoFieldPod,xenoTracker Mun -5 15", "key F8 LeftAlt", "click Despawn all", "click Dust Hopper  [Ground, Quadruped]", "key F8 LeftAlt", "wait 5");
+            Assert.True(XenoScenario.Instance.IsDiscovered(XenoDatabase.Lifeforms["dustHopper"]));
         }
 
         [Fact]
