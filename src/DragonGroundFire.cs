@@ -104,7 +104,8 @@ namespace Daltarex
             var em = ps.emission;
             em.rateOverTime = rate;
             var shape = ps.shape;
-            shape.shapeType = ParticleSystemShapeType.Circle;
+            shape.shapeType = ParticleSystemShapeType.Cone;
+            shape.angle = 0f;
             shape.radius = radius;
             var col = ps.colorOverLifetime;
             col.enabled = true;
