@@ -1274,7 +1274,8 @@ namespace Daltarex
             dStream = new float[n]; dPath = new float[n]; iStream = new int[n]; iPath = new int[n];
             for (int k = 0; k < n; k++) { dStream[k] = dPath[k] = 1e9f; }
             Splat(stream, dStream, iStream, streamMaxHW + 16);
-            Splat(path, dPath, iPath, pathHalfWidth * 1.4 + 4);
+            // Path distances are read out to 16 m (the old tree's ring, the trees' path falloff).
+            Splat(path, dPath, iPath, 16);
 
             // Undisturbed model + lift (used both for the output and, averaged, for the path)
             var natural = new float[n];
