@@ -444,7 +444,9 @@ namespace Daltarex
             {
                 flockSpawned = true;
                 int n = UnityEngine.Random.Range(def.flockMin, def.flockMax + 1);
-                if (n > 0) sp.SpawnGroup(def.flockDef, body, penLat, penLon, n);
+                if (n > 0)
+                    foreach (CreatureController c in sp.SpawnGroup(def.flockDef, body, penLat, penLon, n))
+                        c.homeLair = this;
             }
             if (sp != null && def.nightAbandoned && def.flocks.Count > 0)
                 NightAbandon(sp, day);
