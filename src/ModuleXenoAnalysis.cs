@@ -47,6 +47,9 @@ namespace Daltarex
         /// </summary>
         private float uiTimer;
 
+        /// <summary>Set by FixedUpdate when the last working step had too little power to progress.</summary>
+        private bool noPower;
+
         public override string GetInfo()
         {
             return $"Analyses daltarex specimens (CO-Z units), fossil samples and alien artifacts carried " +
@@ -248,7 +251,8 @@ namespace Daltarex
                 // Partial power slows work in proportion: need 1.5 and get 0.75 gives half speed.
                 // Below 5% nothing progresses.
                 powered = need > 0 ? Math.Min(1, got / need) : 1;
-                if (powered < 0.05) { if (uiTimer <= 0) status = "no power"; return; }
+                noPower = powered < 0.05;
+                if (noPower) { status = "no power"; return; }
             }
             jobProgress += dt * rate * powered;
             if (jobProgress >= JobSeconds) Complete();
@@ -340,6 +344,7 @@ namespace Daltarex
             if (!running) status = string.IsNullOrEmpty(jobKey) ? "idle" : "paused: " + jobTitle;
             else if (rate <= 0) status = "waiting for a scientist";
             else if (string.IsNullOrEmpty(jobKey)) status = "nothing to analyse";
+            else if (noPower) status = "no power";
             else
             {
                 // Time left is remaining scientist-seconds divided by the crew rate. It assumes

@@ -173,6 +173,15 @@ namespace Daltarex.Tests
         }
 
         [Fact]
+        public void LabWhoseChargeRanOutSaysSo()
+        {
+            Start();
+            Game.Run("scene FLIGHT", "vessel xenoLab,xenoIdol " + Ksc, "event ModuleXenoAnalysis Start Xeno Analysis", "wait 0.1",
+                "warp 1400", "wait 1.5");
+            Assert.Equal("no power", Module<ModuleXenoAnalysis>().status);
+        }
+
+        [Fact]
         public void GrappleOffersNothingForAFreeAnimal()
         {
             Start();
