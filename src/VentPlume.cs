@@ -61,8 +61,9 @@ namespace Daltarex
                      ?? Shader.Find("Legacy Shaders/Particles/Alpha Blended")
                      ?? Shader.Find("Particles/Alpha Blended");
 
-            speeds = new float[p.sheets];
-            phases = new float[p.sheets];
+            int start = sheets.Count;
+            Array.Resize(ref speeds, start + p.sheets);
+            Array.Resize(ref phases, start + p.sheets);
             // Seeded so the phase offsets repeat for the same seed.
             var rand = new System.Random(seed);
 
@@ -92,8 +93,8 @@ namespace Daltarex
                 rends.Add(mr);
                 // Speed in texture repeats per second: rise over height, scaled up per layer.
                 // Example: rise 2, height 10, sheet 1 gives 0.2 * 1.15 = 0.23.
-                speeds[i] = p.rise / p.height * (0.8f + 0.35f * i);
-                phases[i] = (float)rand.NextDouble();
+                speeds[start + i] = p.rise / p.height * (0.8f + 0.35f * i);
+                phases[start + i] = (float)rand.NextDouble();
             }
         }
 
