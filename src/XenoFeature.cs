@@ -339,8 +339,8 @@ namespace Daltarex
                     // b is the same column one ring outward. Each quad gives two triangles: 8 × 28
                     // × 2 = 448 in all.
                     int a = i * (seg + 1) + j, b = a + seg + 1;
-                    tri.Add(a); tri.Add(b); tri.Add(a + 1);
-                    tri.Add(a + 1); tri.Add(b); tri.Add(b + 1);
+                    tri.Add(a); tri.Add(a + 1); tri.Add(b);
+                    tri.Add(a + 1); tri.Add(b + 1); tri.Add(b);
                 }
             m = new Mesh();
             m.SetVertices(v); m.SetUVs(0, uv); m.SetTriangles(tri, 0);

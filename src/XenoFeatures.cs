@@ -401,7 +401,7 @@ namespace Daltarex
                 {
                     int a = r * 29 + j;
                     int b = a + 28 + 1;
-                    tris.AddRange(new[] { a, b, a + 1, a + 1, b, b + 1 });
+                    tris.AddRange(new[] { a, a + 1, b, a + 1, b + 1, b });
                 }
             }
             m = new Mesh();
