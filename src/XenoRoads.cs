@@ -95,6 +95,10 @@ namespace Daltarex
         {
             // Caravan creatures are removed with the add-on.
             foreach (CaravanRun c in caravans) Disband(c);
+            foreach (Chunk ch in chunks.Values) if (ch.go != null) Destroy(ch.go);
+            foreach (GameObject go in spanObjs.Values) if (go != null) Destroy(go);
+            chunks.Clear();
+            spanObjs.Clear();
             if (Instance == this) Instance = null;
         }
 

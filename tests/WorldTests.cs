@@ -143,6 +143,11 @@ namespace Daltarex.Tests
             var party = XenoSpawner.Instance.Creatures.Where(c => c != null && c.caravan != null).ToList();
             Assert.Contains(party, c => c.def.name == "duneTrader" && c.VariantName == "merchant" && c.caravanLeader == null);
             Assert.Equal(2, party.Count(c => c.def.name == "sandOx" && c.caravanLeader != null));
+
+            // Leaving the flight and coming back builds the road once, not a second time over the first.
+            int pieces = Object.FindObjectsOfType<RoadPiece>().Length;
+            Game.Run("scene SPACECENTER", "scene FLIGHT", "vessel kerbalEVA Kerbin 3.03 -62.97", "wait 4");
+            Assert.Equal(pieces, Object.FindObjectsOfType<RoadPiece>().Length);
         }
 
         [Fact]
