@@ -288,7 +288,7 @@ namespace Daltarex
             if (Facility.levels.Count == 0)
                 Facility.levels.Add(new ZooLevelDef { level = 1, name = "Field Station" });
             Facility.levels.Sort((a, b) => a.level.CompareTo(b.level));
-            foreach (var cfg in GameDatabase.Instance.GetConfigs("XENO_LIFEFORM"))
+            foreach (var cfg in GameDatabase.Instance != null ? GameDatabase.Instance.GetConfigs("XENO_LIFEFORM") : new UrlDir.UrlConfig[0])
             {
                 var z = cfg.config.GetNode("ZOO");
                 string nm = cfg.config.GetValue("name");
