@@ -29,6 +29,7 @@ namespace Daltarex
         private float syncTimer;
         private float neighbourTimer;
         private bool residentsOut;
+        private bool tickAdded;
         private readonly HashSet<Collider> myColliders = new HashSet<Collider>();
 
         bool SceneOk
@@ -51,7 +52,10 @@ namespace Daltarex
             // TunnelTick runs in the early fixed-update stage of every physics step. It must be
             // removed at the same stage in OnDestroy.
             if (HighLogic.LoadedSceneIsFlight)
+            {
                 TimingManager.FixedUpdateAdd(TimingManager.TimingStage.Early, TunnelTick);
+                tickAdded = true;
+            }
             // The coroutine waits up to 600 frames for the scenario, the creature database and the
             // bodies, and in flight for FlightGlobals.ready. It then gives up waiting and tries
             // anyway.
@@ -79,8 +83,9 @@ namespace Daltarex
         void OnDestroy()
         {
             ZooScenario.OnChanged -= OnZooChanged;
-            if (HighLogic.LoadedSceneIsFlight)
+            if (tickAdded)
                 TimingManager.FixedUpdateRemove(TimingManager.TimingStage.Early, TunnelTick);
+            tickAdded = false;
             // dryKerbals is static, so parts with buoyancy switched off would outlive this object.
             // Their buoyancy is restored before it goes.
             foreach (var k in dryKerbals.ToList()) RestoreBuoyancy(k);
