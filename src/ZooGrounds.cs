@@ -1677,6 +1677,8 @@ namespace Daltarex
             Vector2 mouth = s.pts[s.pts.Count - 1];
             // Only a stream whose mouth lies within 2 m of the seawall gets falls.
             if (mouth.y < f.front - 2f) return;
+            // Without a site there is no sea level for the falls to drop to.
+            if (site == null) return;
             float seaY = (float)site.SeaY;
             float w = s.w;
             List<Vector3> top = new List<Vector3>(), bot = new List<Vector3>();
