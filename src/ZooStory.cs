@@ -61,6 +61,8 @@ namespace Daltarex
                     }
                     return zoo.Research.Count(kv => kv.Value >= c.tier);
                 case "zoo_born":
+                    if (!string.IsNullOrEmpty(c.lifeform))
+                        return zoo.Born.Where(kv => kv.Key == c.lifeform).Sum(kv => kv.Value);
                     return zoo.Born.Values.Sum();
                 case "zoo_shows":
                     return zoo.feedingShows;
