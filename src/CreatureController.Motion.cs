@@ -196,9 +196,9 @@ namespace Daltarex
         void Place()
         {
             transform.position = WorldPos;
-            Vector3 pos, er, nor;
-            Geo.Frame(body, lat, lon, out pos, out er, out nor);
-            Vector3 fwd = er * (float)Math.Cos(heading * (Math.PI / 180.0)) + nor * (float)Math.Sin(heading * (Math.PI / 180.0));
+            Vector3 pos, nor, er;
+            Geo.Frame(body, lat, lon, out pos, out nor, out er);
+            Vector3 fwd = nor * (float)Math.Cos(heading * (Math.PI / 180.0)) + er * (float)Math.Sin(heading * (Math.PI / 180.0));
             Vector3 up = pos;
             // && binds tighter than ||, so "seafloor && !Provoked" is its own alternative.
             bool ground = def.habitat == Habitat.Ground || (def.habitat == Habitat.Flyer && !airborne) || def.seafloor && !Provoked;

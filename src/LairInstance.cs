@@ -59,11 +59,11 @@ namespace Daltarex
             foreach (Rigidbody rb in go.GetComponentsInChildren<Rigidbody>(true))
                 UnityEngine.Object.Destroy(rb);
 
-            Vector3 up, east, north;
-            Geo.Frame(b, rec.lat, rec.lon, out up, out east, out north);
-            // Heading is measured from east toward north: 0 faces east, 90 faces north.
-            Vector3 fwd = east * (float)Math.Cos(rec.heading * Mathf.Deg2Rad) +
-                          north * (float)Math.Sin(rec.heading * Mathf.Deg2Rad);
+            Vector3 up, north, east;
+            Geo.Frame(b, rec.lat, rec.lon, out up, out north, out east);
+            // Heading is a compass bearing: 0 faces north, 90 faces east.
+            Vector3 fwd = north * (float)Math.Cos(rec.heading * Mathf.Deg2Rad) +
+                          east * (float)Math.Sin(rec.heading * Mathf.Deg2Rad);
             go.transform.position = b.GetWorldSurfacePosition(rec.lat, rec.lon, inst.alt);
             go.transform.rotation = Quaternion.LookRotation(fwd, up);
 

@@ -140,17 +140,17 @@ namespace Daltarex
             builtLevel = level;
 
             root = new GameObject("Xenozoo");
-            Vector3 up, east, north;
-            Geo.Frame(body, site.lat, site.lon, out up, out east, out north);
-            // The heading is in degrees and measured from east towards north, so 0 points fwd east
-            // and 90 points it north.
+            Vector3 up, north, east;
+            Geo.Frame(body, site.lat, site.lon, out up, out north, out east);
+            // The heading is a compass bearing in degrees, so 0 points fwd north and 90 points it
+            // east.
             double h = site.heading * (Math.PI / 180.0);
-            var fwd = east * (float)Math.Cos(h) + north * (float)Math.Sin(h);
-            var right = -east * (float)Math.Sin(h) + north * (float)Math.Cos(h);
+            var fwd = north * (float)Math.Cos(h) + east * (float)Math.Sin(h);
+            var right = -north * (float)Math.Sin(h) + east * (float)Math.Cos(h);
 
             root.transform.position = body.GetWorldSurfacePosition(site.lat, site.lon, site.alt);
             root.transform.rotation = Quaternion.LookRotation(fwd, up);
-            // The mirror is -1 when the site's intended right, which is north at heading 0, comes
+            // The mirror is -1 when the site's intended right, which is east at heading 0, comes
             // out opposite to the transform's right in this frame. The builder flips local x by
             // it, and TryModel and SiteLocal must apply the same flip.
             float mirror = Vector3.Dot(root.transform.right, right) >= 0f ? 1f : -1f;
