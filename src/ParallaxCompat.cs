@@ -82,7 +82,7 @@ namespace Daltarex
             return names;
         }
 
-        /// <summary>Cleared-scatter mask for the decal: white = clear, feathered
+        /// <summary>Cleared-scatter mask for the decal: black = clear, feathered
         /// towards the edge. Decal texture UV is the radial distance from the
         /// decal centre, 0 (centre) to 1 (radius).</summary>
         private static Texture2D Mask(float discFraction, float edgeFraction, int N = 512)
