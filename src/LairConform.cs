@@ -309,7 +309,7 @@ namespace Daltarex
             foreach (SnapObj so in snaps)
             {
                 if (so.t == null) { continue; }
-                Vector3 w = so.t.parent != null ? so.t.parent.TransformPoint(so.baseLocal) : so.baseLocal;
+                Vector3 w = so.t.parent.TransformPoint(so.baseLocal);
                 if (((Vector3d)w - vp).sqrMagnitude > reach2) { continue; }
                 double g = RayGround(b.GetLatitude(w, false), b.GetLongitude(w, false));
                 rays++;

@@ -208,7 +208,7 @@ namespace Daltarex
                 if (gv != Vector3.zero) { alt = a - 0.25 * def.moundHeight; grounded = true; }   // sunk, not perched
             }
             transform.position = WorldPos;
-            Geo.Frame(body, lat, lon, out var u, out var n, out var e);
+            Geo.Frame(body, lat, lon, out var u, out var n, out _);
             // Forward is north and up is the surface normal. A per-site yaw turns each mound's
             // lumps differently.
             transform.rotation = Quaternion.LookRotation(n, u) * Quaternion.Euler(0f, XenoHash.Hash(id) % 360, 0f);

@@ -85,7 +85,6 @@ namespace Daltarex
             ZooScenario.OnChanged -= OnZooChanged;
             if (tickAdded)
                 TimingManager.FixedUpdateRemove(TimingManager.TimingStage.Early, TunnelTick);
-            tickAdded = false;
             // dryKerbals is static, so parts with buoyancy switched off would outlive this object.
             // Their buoyancy is restored before it goes.
             foreach (var k in dryKerbals.ToList()) RestoreBuoyancy(k);
